@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections;
+using System.Collections.Generic;
+using System.Xml;
+using RvXml=Welronix.Xml;
+
+namespace Welronix.RSet
+{
+    public class Array : RSetObject, IEnumerable<RSetObject>
+    {
+        public const string Name = "array";
+        public Array()
+        {
+        }
+
+        public void Add(RSetObject setObject)
+        {
+            values.Add(setObject);
+        }
+
+        public void Add(string value)
+        {
+            Add(new String(value));
+        }
+        public void Add(int value)
+        {
+            Add(new Integer(value));
+        }
+        public void Add(long value)
+        {
+            Add(new Integer(value));
+        }
+        public void Add(double value)
+        {
+            Add(new Real(value));
+        }
+        public void Add(float value)
+        {
+            Add(new Real(value));
+        }
+        public void Add(bool value)
+        {
+            Add(new Bool(value));
+        }
+        public void Add(DateTime value)
+        {
+            Add(new Date(value));
+        }
+        public void Add(byte[] value)
+        {
+            Add(new Data(value));
+        }
+
+        /// <summary>
+        /// ConcurrentBag cannot remove a chosen item, so this rebuilds the bag from a snapshot
+        /// without it. Matching is by reference, not Equals, and only one occurrence is dropped
+        /// even if the same object was added twice.
+        /// </summary>
+        public bool Remove(RSetObject setObject)
+        {
+            RSetObject[] items = values.ToArray();
+            ConcurrentBag<RSetObject> kept = new ConcurrentBag<RSetObject>();
+            bool removed = false;
+            for (int i = items.Length - 1; i >= 0; i--)
+            {
+                if (!removed && ReferenceEquals(items[i], setObject))
+                {
+                    removed = true;
+                }
+                else
+                {
+                    kept.Add(items[i]);
+                }
+            }
+            values = kept;
+            return removed;
+        }
+
+        public int Count
+        {
+            get { return values.Count; }
+        }
+
+        /// <summary>
+        /// Enumerates a snapshot of the bag, so adding or removing items during a loop does not
+        /// disturb it.
+        /// </summary>
+        public IEnumerator<RSetObject> GetEnumerator()
+        {
+            return values.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return values.GetEnumerator();
+        }
+
+        /// <summary>
+        /// Deep copy: every item is cloned rather than shared with the new array.
+        /// </summary>
+        public override object Clone()
+        {
+            Array cln = new Array();
+            foreach (RSetObject item in values)
+            {
+                cln.Add((RSetObject)item.Clone());
+            }
+            return cln;
+        }
+
+        public override string XmlNodeName
+        {
+            get { return Name; }
+        }
+
+        public override XmlNode XmlWrite(XmlDocument doc, RvXml.XmlWriteType wt)
+        {
+            XmlNode node = doc.CreateElement(Name);
+
+            // The bag keeps no insertion order, so child elements may come out in a different
+            // order than they were added.
+            foreach (var item in values)
+            {
+                node.AppendChild(item.XmlWrite(doc, wt));
+            }
+            return node;
+        }
+
+        /// <summary>
+        /// Returns false and leaves the current items in place when the element name is not
+        /// "array". Otherwise the contents are replaced.
+        /// </summary>
+        public override bool XmlRead(XmlNode node)
+        {
+            if (node.Name.Equals(Name))
+            {
+                values = new ConcurrentBag<RSetObject>();
+                RSetObject rsobj;
+                foreach (XmlNode item in node.ChildNodes)
+                {
+                    // Children whose name Create does not recognise, or whose own XmlRead fails,
+                    // are skipped without failing the whole read.
+                    RSetObject tmp = RSetObject.Create(item.Name);
+                    if ((rsobj = tmp) != null && rsobj.XmlRead(item))
+                    {
+                        values.Add(rsobj);
+                    }
+                }
+                return true;
+            }
+            return false;
+        }
+
+        protected ConcurrentBag<RSetObject> values = new ConcurrentBag<RSetObject>();
+    }
+}

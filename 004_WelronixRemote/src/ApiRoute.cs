@@ -1,0 +1,7 @@
+using Welronix.Collection;
+using Welronix.Common;
+using Welronix.IO;
+
+namespace Welronix.Remote
+{
+}

@@ -1,0 +1,5 @@
+using Welronix.Common;
+
+namespace Welronix.Remote
+{
+}

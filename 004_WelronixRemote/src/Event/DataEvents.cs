@@ -1,0 +1,11 @@
+using System;
+
+namespace Welronix.Remote.Event
+{
+    [Flags]
+    public enum DataEvents
+    {
+        Unknown = 0,
+        DataViewModified = 1,
+    }
+}

@@ -1,0 +1,12 @@
+using Newtonsoft.Json;
+
+namespace Welronix.Remote.Google.AndroidEMM
+{
+    /// <summary>
+    /// Base for types that report a kind name through the Kind property.
+    /// </summary>
+    public abstract class AndroidEMMKind
+    {
+        protected internal abstract string Kind { get; }
+    }
+}

@@ -1,0 +1,6 @@
+using Welronix.IO;
+
+
+namespace Welronix.Remote.HostedApp.Messaging
+{
+}

@@ -1,0 +1,6 @@
+using Welronix.Common;
+using Welronix.Compression;
+
+namespace Welronix.Remote.Messaging
+{
+}

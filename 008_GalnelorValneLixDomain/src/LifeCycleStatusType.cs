@@ -1,0 +1,12 @@
+namespace Galnelor.ValneLix.Domain
+{
+    /// <summary>
+    /// Implicit values follow declaration order, so Active is the default.
+    /// </summary>
+    public enum LifeCycleStatusType
+    {
+        Active,
+        Hidden,
+        Retired
+    }
+}
