@@ -11,6 +11,8 @@ namespace Galnelor.ValneLix.Domain
         None = 0,
         Checkout = 1,
         MyTasks = 2,
-        MyRequest = 4
+        MyRequest = 4,
+        Visible = Checkout | MyTasks | MyRequest,
+        DefaultValue = 8
     }
 }

@@ -21,6 +21,7 @@ namespace Galnelor.ValneLix.Domain
         WaitingForEternity,
         Complete_Approved,
         Complete_Disabled,
-        ConditionallySkipped
+        ConditionallySkipped,
+        Cancelled
     }
 }

@@ -1,0 +1,7 @@
+namespace Galnelor.ValneLix.Domain
+{ 
+    public class LookUp
+    {
+        public int Id { get; set; }
+    }
+}
