@@ -26,9 +26,8 @@ namespace Galnelor.ValneLix.Domain
                 // Throws if no activity with this Id exists.
                 var requestActivityInDb = context.RequestActivities.Single(r => r.Id == requestActivity.Id);
                 requestActivityInDb.Status = requestActivity.Status;
-                // The caller's detached activity, not the tracked row, is passed on, so its
-                // navigation properties must already be loaded.
-                SetRequestStatus(context, requestActivity);
+                // The tracked row is passed on, so the changes below are saved.
+                SetRequestStatus(context, requestActivityInDb);
             }
         }
         /// <summary>
