@@ -10,6 +10,7 @@ namespace Galnelor.ValneLix.Core.ClassExtensions
     using Galnelor.ValneLix.Domain;
     using BelleVo.Licensing;
     using BelleVo.Security;
+    using LicenseType = BelleVo.Licensing.LicenseType;
 
     /// <summary>
     /// Fills a LicenseKey with limits, validity, activation state and usage counts derived from its
