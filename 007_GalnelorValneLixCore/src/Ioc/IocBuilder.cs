@@ -9,9 +9,10 @@ namespace Galnelor.ValneLix.Core.Ioc
 {
     public class IocBuilder
     {
+        public IContainer Container { get; }
+
         /// <summary>
-        /// The container is configured but never built or stored, so these registrations have no
-        /// effect outside this constructor.
+        /// Builds the container from these registrations; Container holds it.
         /// </summary>
         public IocBuilder()
         {
@@ -38,6 +39,8 @@ namespace Galnelor.ValneLix.Core.Ioc
             // the application's lifetime.
             builder.RegisterType<PowershellHelper>().As<Core.Interfaces.IPowershellHelper>()
                .SingleInstance();
+
+            Container = builder.Build();
         }
     }
 }

@@ -1,10 +1,17 @@
 using System;
+using System.Linq;
+using Autofac;
+using Galnelor.ValneLix.Core.Interfaces;
+using Galnelor.ValneLix.Core.Ioc;
 using Galnelor.ValneLix.Core.Powershell;
+using Galnelor.ValneLix.Domain;
+using GalnelorValneLix.Tests.Domain;
 using Xunit;
 
 namespace GalnelorValneLix.Tests.Core
 {
     /// <summary>Runs pwsh.</summary>
+    [Collection(DomainDatabase.Collection)]
     public class PowershellHelperTests
     {
         private const string Script = "function Set-Mailbox { param([string]$Identity, [int]$Quota) \"$Identity=$Quota\" }";
@@ -20,6 +27,21 @@ namespace GalnelorValneLix.Tests.Core
             var error = Assert.Throws<Exception>(() => helper.ValidatePowershellFunction("function Broken { param($a"));
             Assert.Contains("Missing ')' in function parameter list.", error.Message);
             Assert.Throws<Exception>(() => helper.GetPowershellFunctionName("Get-Date"));
+        }
+
+        [Fact]
+        public void BuildsAndSavesAProxyCommand()
+        {
+            IocBuilderTests.CreateDatabase(new PowershellCommandExtension { CommandName = "Get-Date", MutexName = "ValneLixDate", Dependencies = "System.Web,System.Xml" });
+
+            var script = new IocBuilder().Container.Resolve<IPowershellHelper>().GetPsCommandProxyScript();
+
+            Assert.StartsWith("[System.Reflection.Assembly]::LoadWithPartialName(\"System.Web\")\r\n[System.Reflection.Assembly]::LoadWithPartialName(\"System.Xml\")\r\nfunction Get-Date {", script);
+            Assert.Contains("'ValneLixDate'", script);
+            using (var db = new DomainContainer())
+            {
+                Assert.Contains(db.PowershellCommandExtensions.Single().ProxyScript, script);
+            }
         }
     }
 }
