@@ -28,6 +28,14 @@ namespace Welronix.DeviceInfo
 		public const int DIN_FLAG_STICKY			= 0x10;
 		public const int DIN_FLAG_LOGGED			= 0x20;
 
+		/// <summary>
+		/// Flags of the section nodes: they render themselves.
+		/// </summary>
+		public static class esNodeState
+		{
+			public const int Other_Index = DIN_FLAG_RENDERABLE;
+		}
+
 		protected int flags;
 		protected long rendered;
 		protected LogEntryInfo logInfo;
@@ -556,7 +564,7 @@ namespace Welronix.DeviceInfo
 		/// <summary>
 		/// Throws if the node is not attached under a root, since RootNode is then null.
 		/// </summary>
-		protected internal bool IsLoggingStarted { get { return RootNode.IsLoggingStarted; } }
+		protected internal bool IsLoggingStarted { get { return RootNode.LoggingStarted; } }
 
 		protected internal bool HasLogEntryInPath
 		{

@@ -56,7 +56,7 @@ namespace Welronix.Log
 				checkLogThread.Start();
 			}
 
-			if (settings.ClassType == ClassType.Registry)
+			if (settings.ClassType == SettingsType.Registry)
 			{
 				// need to start a thread and watch key changes
 				keyWatcher = new Thread(RegKeyWatch);

@@ -21,35 +21,35 @@ namespace Welronix.RSet
 
         public void Add(string value)
         {
-            Add(new String(value));
+            Add((RSetObject)new String(value));
         }
         public void Add(int value)
         {
-            Add(new Integer(value));
+            Add((RSetObject)new Integer(value));
         }
         public void Add(long value)
         {
-            Add(new Integer(value));
+            Add((RSetObject)new Integer(value));
         }
         public void Add(double value)
         {
-            Add(new Real(value));
+            Add((RSetObject)new Real(value));
         }
         public void Add(float value)
         {
-            Add(new Real(value));
+            Add((RSetObject)new Real(value));
         }
         public void Add(bool value)
         {
-            Add(new Bool(value));
+            Add((RSetObject)new Bool(value));
         }
         public void Add(DateTime value)
         {
-            Add(new Date(value));
+            Add((RSetObject)new Date(value));
         }
         public void Add(byte[] value)
         {
-            Add(new Data(value));
+            Add((RSetObject)new Data(value));
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace Welronix.RSet
             this.value = value;
         }
 
-        public Bool(String untypedValue)
+        public Bool(string untypedValue)
         {
             // Text that fails to parse, including null, leaves the value false.
             Boolean.TryParse(untypedValue, out this.value);
@@ -38,12 +38,12 @@ namespace Welronix.RSet
             return new Bool(b);
         }
 
-        public override String ToString()
+        public override string ToString()
         {
             return Convert.ToString(this.value).ToLower();
         }
 
-        public override String XmlNodeName
+        public override string XmlNodeName
         {
             get { return Name; }
         }

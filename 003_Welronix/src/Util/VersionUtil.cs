@@ -13,6 +13,7 @@ namespace Welronix.Util
 			Build = 4,
 			Revivsion = 8,
 			Default = Major | Minor | Build,
+			ReleaseCandidate = Major | Minor | Build,
 			All = Major | Minor | Build | Revivsion
 		}
 		
