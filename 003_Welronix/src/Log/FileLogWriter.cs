@@ -76,15 +76,15 @@ namespace Welronix.Log
 		{
 			try
 			{
-				string dumpPath = _logDir + "\\Dump";
+				string dumpPath = Path.Combine(_logDir, "Dump");
 				if (!Directory.Exists(dumpPath))
 					Directory.CreateDirectory(dumpPath);
 
 				// CreateNew together with the tick count keeps two dumps in the same second from
 				// overwriting each other; a name clash throws and is only logged.
 				using (StreamWriter sw = new StreamWriter(File.Open(
-					string.Format("{0}\\{1}_{2}{3}-{4}.txt",
-					 dumpPath, logName, StringUtil.ToDateTimeString(DateTime.Now), _appendPID ? "-" + Process.GetCurrentProcess().Id : "", DateTime.Now.Ticks), FileMode.CreateNew, FileAccess.Write, FileShare.Read)))
+					Path.Combine(dumpPath, string.Format("{0}_{1}{2}-{3}.txt",
+					 logName, StringUtil.ToDateTimeString(DateTime.Now), _appendPID ? "-" + Process.GetCurrentProcess().Id : "", DateTime.Now.Ticks)), FileMode.CreateNew, FileAccess.Write, FileShare.Read)))
 				{
 					sw.Write(data);
 				}
@@ -123,7 +123,7 @@ namespace Welronix.Log
 					fileDateTime = DateTime.Now;
 
 					int iLogNum = 0;
-					string logFile = _logDir + "\\" + GetFilename(fileDateTime, logName, _appendPID) + ".log";
+					string logFile = Path.Combine(_logDir, GetFilename(fileDateTime, logName, _appendPID) + ".log");
 					// With RetainFilenameOnStart the existing file is moved to the first free "_n"
 					// name and the plain name is reused; otherwise the new log takes the first
 					// free "_n" name itself.
@@ -131,7 +131,7 @@ namespace Welronix.Log
 					{
 						// Suffix 0 gives the plain name, so the first pass only moves the file
 						// onto itself if that name is free, which it never is here.
-						string newLogFile = _logDir + "\\" + GetFilename(fileDateTime, logName, _appendPID) + ((iLogNum == 0) ? "" : "_" + iLogNum) + ".log";
+						string newLogFile = Path.Combine(_logDir, GetFilename(fileDateTime, logName, _appendPID) + ((iLogNum == 0) ? "" : "_" + iLogNum) + ".log");
 
 						if (_retainFilenameOnStart)
 						{
@@ -189,7 +189,7 @@ namespace Welronix.Log
 					{
 						// With no Directory set, a "log" folder beside the module is used and
 						// written back to the settings.
-						_logDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName) + "\\log";
+						_logDir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName), "log");
 						settings.SetString("Directory", _logDir);
 					}
 
@@ -261,7 +261,7 @@ namespace Welronix.Log
 					{
 						DateTime currentDateTime = (DateTime)state;
 
-						string archivePath = _logDir + "\\archive";
+						string archivePath = Path.Combine(_logDir, "archive");
 						if (_archive && !Directory.Exists(archivePath))
 							Directory.CreateDirectory(archivePath);
 
@@ -289,9 +289,9 @@ namespace Welronix.Log
 											newFilename = string.Format("{0}{1}.log", fileName, index > 0 ? "_" + index : "");
 											index++;
 										}
-										while (File.Exists(string.Format("{0}\\{1}", archivePath, newFilename)));
+										while (File.Exists(Path.Combine(archivePath, newFilename)));
 
-										string newFilenameFullPath = string.Format("{0}\\{1}", archivePath, newFilename);
+										string newFilenameFullPath = Path.Combine(archivePath, newFilename);
 										File.Move(f, newFilenameFullPath);
 
 										if (_compress)

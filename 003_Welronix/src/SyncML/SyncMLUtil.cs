@@ -11,7 +11,7 @@ namespace Welronix.SyncML
     /// <summary>
     /// Class for keeping track of a server's name
     /// </summary>
-    class SyncMLServer
+    public class SyncMLServer
     {
         /// <summary>
         /// Name throws until Initialize has run, so a null name read never goes unnoticed; a null

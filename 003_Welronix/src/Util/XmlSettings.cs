@@ -60,7 +60,7 @@ namespace Welronix.Util
 							// assembly.
 							if (directory == null) directory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
 
-							settingsfilepath = directory + @"\" + filename;
+							settingsfilepath = System.IO.Path.Combine(directory, filename);
 
 							if (File.Exists(settingsfilepath))
 							{

@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Linq;
+using Welronix.Log;
+using Welronix.Util;
+using Xunit;
+
+namespace GalnelorValneLix.Tests.Welronix
+{
+    /// <summary>XmlSettings and the LogManager that reads its writers from them (one shared settings file).</summary>
+    public class SettingsAndLogTests : TempFolderTest
+    {
+        public override void Dispose()
+        {
+            XmlSettings.Release();
+            base.Dispose();
+        }
+
+        [Fact]
+        public void XmlSettingsAreSavedAndReadBack()
+        {
+            Settings s = XmlSettings.NewFromFile("Settings.xml", dir, "App", false);
+            s["Server"].SetString("Host", "127.0.0.1");
+            s["Server"].SetInt("Port", 8080);
+            s.SetInt64("Big", 1L << 40);
+            s.SetBool("Enabled", true);
+            Assert.Throws<FormatException>(() => s.SetInt("Bad", "x", true));
+            XmlSettings.Release();
+
+            Assert.True(File.Exists(Path.Combine(dir, "Settings.xml")));
+            Settings back = XmlSettings.NewFromFile("Settings.xml", dir, "App", true);
+            Assert.Equal(new[] { "Server" }, back.GetSubKeys());
+            Assert.Equal("127.0.0.1", back["Server"].GetString("Host"));
+            Assert.Equal(8080, back["Server"].GetInt("Port"));
+            Assert.Equal(1L << 40, back.GetInt64("Big"));
+            Assert.True(back.GetBool("Enabled"));
+            Assert.Equal(5, back.GetInt("Missing", 5));
+        }
+
+        [Fact]
+        public void LoggerWritesToItsFileAndTheConsole()
+        {
+            Settings log = XmlSettings.NewFromFile("Settings.xml", dir, "Log", false);
+            log["Writers"]["Welronix.Log.FileLogWriter"].SetString("Directory", dir);
+            log["Writers"]["Welronix.Log.ConsoleLogWriter"].SetBool("Debug", false);
+            var console = new StringWriter();
+            TextWriter stdout = Console.Out;
+            Console.SetOut(console);
+            try
+            {
+                Logger logger = LogManager.Instance.GetLogger("unit");
+                logger.Info("Job.Run", "started");
+                logger.Debug("Job.Run", "hidden");
+                logger.Error("Job.Run", "failed");
+                Assert.Equal(1, logger.ErrorCount);
+            }
+            finally
+            {
+                LogManager.Instance.Release();
+                Console.SetOut(stdout);
+            }
+
+            string[] lines = File.ReadAllLines(Directory.GetFiles(dir, "unit_*.log").Single());
+            Assert.Equal(2, lines.Length);
+            Assert.EndsWith("Info Job.Run started", lines[0]);
+            Assert.EndsWith("Error Job.Run failed", lines[1]);
+            Assert.Contains("Error: failed", console.ToString());
+        }
+    }
+}
