@@ -3,7 +3,6 @@ using System.Linq;
 using Welronix.Remote.Session;
 using Welronix.Log;
 using Welronix.Serialization;
-using Welronix.Serialization.ObjectGraph.Binary;
 
 namespace Welronix.Remote
 {

@@ -1,6 +1,5 @@
 using Welronix.Collection;
 using Welronix.Common;
-using Welronix.IO;
 
 namespace Welronix.Remote
 {

@@ -2,7 +2,6 @@ using System;
 using System.Security.Principal;
 using Welronix.Collection;
 using Welronix.Common;
-using Welronix.Security.Cryptography;
 using Welronix.Remote.Network;
 using Welronix.Remote.Messaging;
 using Welronix.Remote;
@@ -10,7 +9,6 @@ using Welronix.Remote.App;
 using Welronix.Remote.AgentCheck;
 using System.Timers;
 using Welronix.Remote.HostedApp;
-using Welronix.Xml.Linq;
 
 namespace Welronix.Remote
 {

@@ -6,7 +6,6 @@ using System.Xml;
 
 using Welronix.Checksum;
 using Welronix.Collection;
-using Welronix.Data;
 using Welronix.Log;
 using Welronix.Remote.Data;
 using Welronix.Remote.Device;

@@ -532,7 +532,7 @@ namespace Welronix.Remote
                 {
                     // With useEncryption set, the stored key is decrypted before sending, so both
                     // fields below carry the decrypted form.
-                    key = Encryption.ConvertToUnSecureString(Encryption.Decrypt(key));
+                    key = Helpers.Encryption.ConvertToUnSecureString(Helpers.Encryption.Decrypt(key));
                 }
 
                 cmd.AddObject("key", key);

@@ -5,8 +5,6 @@ using System.Globalization;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using RvCommon;
-using ExtensionMethods;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Welronix.Util;

@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using Welronix.Collection;
-using Welronix.Threading;
 using Welronix.Common;
 using Welronix.Remote;
 using Welronix.Remote.Device;
@@ -10,7 +9,6 @@ using Welronix.Remote.Statistics;
 using Welronix.Remote.Data;
 using Welronix.Remote.App;
 using Welronix.Xml;
-using Welronix.Xml.Linq;
 
 namespace Welronix.Remote.Cluster
 {

@@ -2,13 +2,10 @@ using System;
 using System.Data.Common;
 using Welronix.Common;
 using Welronix.Collection;
-using Welronix.Collection.Concurrent;
 using System.Collections.Generic;
 using Welronix.Xml;
-using Welronix.Xml.Linq;
 using Welronix.Remote.Statistics;
 using Welronix.Remote.Device;
-using Welronix.Text;
 
 namespace Welronix.Remote.Data
 {

@@ -4,8 +4,6 @@ using System.Xml;
 using Welronix.Util;
 using Welronix.Collection;
 using Welronix.Xml;
-using Welronix.DataProcessing;
-using Welronix.DataProcessing.Datatype;
 using Welronix.Remote.Device;
 
 namespace Welronix.Remote.Deploy

@@ -496,7 +496,7 @@ namespace Welronix.Remote.Deploy
     /// </summary>
     private string GetCacheKey(string profileId, string engineVersion)
     {
-      return String.Format("{0}#{1}#{2}", id, profileId,StringUtil.HasContent(engineVersion));
+      return string.Format("{0}#{1}#{2}", id, profileId,StringUtil.HasContent(engineVersion));
     }
 
     #endregion

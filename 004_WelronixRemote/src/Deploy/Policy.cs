@@ -4,7 +4,6 @@ using System.Xml;
 using Welronix.Xml;
 using Welronix.Util;
 using Welronix.Remote.Device;
-using Welronix.Storage;
 
 namespace Welronix.Remote.Deploy
 {

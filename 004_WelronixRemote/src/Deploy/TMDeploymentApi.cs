@@ -6,7 +6,6 @@ using Welronix.Remote;
 using Welronix.Remote.Device;
 using Welronix.Remote.Statistics;
 using Welronix.Xml;
-using Welronix.Xml.Linq;
 
 namespace Welronix.Remote.Deploy
 {

@@ -8,7 +8,6 @@ using Welronix.Remote.User;
 using Welronix.Remote.Share;
 using Welronix.Remote.Manager;
 using Welronix.Remote;
-using Welronix.Storage;
 
 namespace Welronix.Remote.Deploy
 {

@@ -4,7 +4,6 @@ using System.Xml;
 using System.Runtime.Serialization;
 using Welronix.Xml;
 using Welronix.Remote.Device;
-using Welronix.Xml.Serializable;
 using Welronix.Util;
 using Welronix.Serialization;
 

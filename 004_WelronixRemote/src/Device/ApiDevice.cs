@@ -1,8 +1,6 @@
 using System;
 using Welronix.Xml;
-using Welronix.Xml.Linq;
 using Welronix.Collection;
-using Welronix.Security.Cryptography;
 using Welronix.Common;
 using Welronix.Remote;
 using Welronix.Remote.Device;

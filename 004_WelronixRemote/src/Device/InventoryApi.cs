@@ -1,13 +1,11 @@
 using System;
 using Welronix.Collection;
 using Welronix.Common;
-using Welronix.Collection.Concurrent;
 using Welronix.Remote;
 using Welronix.Remote.Device;
 using Welronix.Remote.Data;
 using Welronix.Xml;
 using System.Data.Common;
-using Welronix.Xml.Linq;
 
 namespace Welronix.Remote.Device
 {

@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography.X509Certificates;
 using System.Resources;
 using Welronix.Common;
-using Welronix.Common.Encoders;
 using System.Text.RegularExpressions;
 using Welronix.Remote.Device;
 

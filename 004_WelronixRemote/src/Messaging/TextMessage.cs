@@ -5,7 +5,6 @@ using System.Text;
 using Welronix.Remote.Messaging;
 using Welronix.Xml;
 using System.Xml;
-using Welronix.Common.Settings;
 
 namespace Welronix.Remote.Messaging
 {

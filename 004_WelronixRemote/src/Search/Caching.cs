@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Timers;
 using Welronix.Common.Cache;
-using Welronix.Common.System;
 using Welronix.Log;
 using Welronix.Util;
 

@@ -7,9 +7,6 @@ using Newtonsoft.Json.Linq;
 using System.Xml;
 using System.Data;
 
-using Welronix.Communication;
-using Welronix.Communication.Client;
-using Welronix.Communication.Web;
 using Welronix.Xml;
 using Welronix.Remote.Device;
 using Welronix.Util;

@@ -6,6 +6,7 @@ using System.Xml;
 using Welronix.DeviceInfo;
 using Welronix.Log;
 using Welronix.Remote.Device;
+using DeviceProfile = Welronix.Remote.Device.DeviceProfile;
 using Welronix.Util;
 
 namespace Welronix.Remote.Statistics

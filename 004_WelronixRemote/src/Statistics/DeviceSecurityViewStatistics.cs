@@ -4,6 +4,7 @@ using System.Xml;
 using Welronix.Collection;
 using Welronix.DeviceInfo;
 using Welronix.Remote.Device;
+using DeviceSupport = Welronix.Remote.Device.DeviceSupport;
 
 namespace Welronix.Remote.Statistics
 {

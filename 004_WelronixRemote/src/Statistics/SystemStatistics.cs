@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using Newtonsoft.Json;
-using Welronix.Remote.Monitor;
 using Welronix.Util;
 using Welronix.Xml;
 using System.Runtime.Serialization;

@@ -1,4 +1,3 @@
-using Welronix.IO;
 
 
 namespace Welronix.Remote.HostedApp.Messaging
