@@ -49,13 +49,17 @@ namespace System.DirectoryServices.AccountManagement
 
         public static UserPrincipal FindByIdentity(PrincipalContext context, string identityValue)
         {
-            SearchResult result = context.Find(Category, PrincipalContext.IdentityFilter(identityValue), identityValue);
-            return result == null ? null : new UserPrincipal(result);
+            return FindByIdentity(context, PrincipalContext.IdentityFilter(identityValue), identityValue);
         }
 
         public static UserPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
         {
-            SearchResult result = context.Find(Category, "(objectSid=" + PrincipalContext.Escape(identityValue) + ")", identityValue);
+            return FindByIdentity(context, "(objectSid=" + PrincipalContext.Escape(identityValue) + ")", identityValue);
+        }
+
+        private static UserPrincipal FindByIdentity(PrincipalContext context, string identityFilter, string identityValue)
+        {
+            SearchResult result = context.Find(Category, identityFilter, identityValue);
             return result == null ? null : new UserPrincipal(result);
         }
     }

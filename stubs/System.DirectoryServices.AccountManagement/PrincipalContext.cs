@@ -35,7 +35,8 @@ namespace System.DirectoryServices.AccountManagement
         public bool ValidateCredentials(string userName, string password)
         {
             SearchResult user = Find(UserPrincipal.Category, IdentityFilter(userName), userName);
-            if (user == null)
+            // An empty password would make the LDAP library bind anonymously, which always succeeds.
+            if (user == null || string.IsNullOrEmpty(password))
                 return false;
             string dn = (string)user.Properties["distinguishedName"][0];
             using (var entry = new DirectoryEntry(user.Path, dn, password))

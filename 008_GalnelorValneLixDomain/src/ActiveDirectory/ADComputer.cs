@@ -210,7 +210,7 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
             if (!filter.ToLower().Contains("(objectcategory="))
                 filter = "(&(objectCategory=computer)" + filter + ")";
 
-            var ldapSearchResult = ADUtils.SearchActiveDirectory(ADComputer.OU, SearchScope.Subtree, filter, String.Join(",", GetProperties()));
+            var ldapSearchResult = ADUtils.SearchActiveDirectory(OU, SearchScope.Subtree, filter, String.Join(",", GetProperties()));
             return ldapSearchResult.Select(res => new ADComputer(res)).ToArray();
         }
 

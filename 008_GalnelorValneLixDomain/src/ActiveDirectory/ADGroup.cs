@@ -255,12 +255,12 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
             }
             List<ADUser> owners = new List<ADUser>();
 
-            foreach (ADGroup grp in GetGroups(ownerGroup.GetMembers_DistinguishedName()))
+            foreach (ADGroup grp in GetGroups(ownerGroup.GetMembers_DistinguishedName()) ?? new ADGroup[0])
             {
-                owners.AddRange(ADUser.GetUsers(grp.GetMembers_DistinguishedName()));
+                owners.AddRange(ADUser.GetUsers(grp.GetMembers_DistinguishedName()) ?? new ADUser[0]);
             }
 
-            owners.AddRange(ADUser.GetUsers(ownerGroup.GetMembers_DistinguishedName()));
+            owners.AddRange(ADUser.GetUsers(ownerGroup.GetMembers_DistinguishedName()) ?? new ADUser[0]);
 
             return owners.ToArray();
         }

@@ -415,7 +415,7 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
         {
             // Queries the directory for groups listing this DN rather than parsing the memberOf
             // string.
-            string filter = "(&(ObjectCategory=Group)(member=" + distinguishedName + "))";
+            string filter = "(&(ObjectCategory=Group)(member=" + EscapeLdapFilterValue(distinguishedName) + "))";
             return ADGroup.GetGroupsFromFilter(filter);
 
         }
