@@ -37,7 +37,10 @@ CONF
 slapadd -q -f "$data/slapd.conf" -l "$ldif"
 slapd -f "$data/slapd.conf" -h "ldap://127.0.0.1:$port/"
 for _ in $(seq 50); do
-    (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && exit 0
+    if (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then
+        echo "directory DC=corp,DC=example on ldap://127.0.0.1:$port/ (slapd pid $(cat "$data/slapd.pid"))"
+        exit 0
+    fi
     sleep 0.1
 done
 echo "slapd did not start on port $port" >&2
