@@ -106,7 +106,7 @@ namespace GalnelorValneLix.Tests.WorkflowEngine
                 string script = Path.Combine(run.Folder, "activity.ps1");
                 File.WriteAllText(script, "param($Id)\nSet-Content -Path \"$PSCommandPath.args\" -Value $Id\n");
                 run.Start(new JArray(EngineRun.Activity(5, script)));
-                run.WaitFor(d => File.Exists(script + ".args"));
+                run.WaitFor(d => File.Exists(script + ".args") && File.ReadAllText(script + ".args").Trim().Length > 0);
                 Assert.Equal("/id:5", File.ReadAllText(script + ".args").Trim());
             }
         }
