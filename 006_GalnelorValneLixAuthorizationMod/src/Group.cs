@@ -25,7 +25,7 @@ namespace Galnelor.ValneLix.AuthorizationModule
         /// <summary>
         /// The name of the group
         /// </summary>
-        public string Name { get; private set; }
+        public string Name { get; set; }
 
         /// <summary>
         /// Original name of group.

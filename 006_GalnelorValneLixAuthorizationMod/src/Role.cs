@@ -14,7 +14,7 @@ namespace Galnelor.ValneLix.AuthorizationModule
     public class Role : ItemAuthorization.IItemAuthorization
     {
         /// <summary>Current Role Name</summary>
-        public string Name { get; private set; }
+        public string Name { get; set; }
 
         /// <summary>Original Role Name used for legacy operations e.g. Rename</summary>
         private string OriginalName { get; set; }

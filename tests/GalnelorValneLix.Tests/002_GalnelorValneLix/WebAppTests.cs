@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using Xunit;
@@ -18,8 +19,10 @@ namespace GalnelorValneLix.Tests.WebApp
         {
             _site = Path.Combine(Path.GetTempPath(), "valnelix-site-" + Guid.NewGuid().ToString("N"));
             string source = Path.Combine(TestPaths.Root, "002_GalnelorValneLix");
-            foreach (string file in new[] { "Global.asax", "Web.config", "index.html", "index-debug.html",
-                "responsive/index.html", "responsive/index-debug.html", "bin/Galnelor.ValneLix.dll" })
+            // The bin files include the authorization module (006), its role provider and what they load.
+            foreach (string file in new[] { "Global.asax", "Web.config", "Web.sitemap", "index.html", "index-debug.html",
+                "responsive/index.html", "responsive/index-debug.html" }
+                .Concat(Directory.GetFiles(Path.Combine(source, "bin"), "*.dll").Select(f => "bin/" + Path.GetFileName(f))))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_site, file)));
                 File.Copy(Path.Combine(source, file), Path.Combine(_site, file));

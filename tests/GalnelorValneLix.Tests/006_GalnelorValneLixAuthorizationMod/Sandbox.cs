@@ -1,0 +1,101 @@
+using System;
+using System.Configuration;
+using System.Data.SQLite;
+using System.IO;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Security.Principal;
+using NetSqlAzMan;
+using NetSqlAzMan.Interfaces;
+
+namespace GalnelorValneLix.Tests.Authorization
+{
+    /// <summary>
+    /// A fresh authorization store and domain database in a temp folder, and an app domain configured by the
+    /// web app's own Web.config (its |DataDirectory| is that folder) in which a test body runs. Bodies capture
+    /// nothing (their delegates cross into the domain) and return what the test asserts on.
+    /// </summary>
+    public sealed class Sandbox : IDisposable
+    {
+        public static readonly SqlAzManSID UserSid = Sid("S-1-5-21-7-7-7-1001"), StaffSid = Sid("S-1-5-21-7-7-7-513"), BobSid = Sid("S-1-5-21-7-7-7-1002");
+        public const string Bob = @"CORP\bob";
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "valnelix-authz-" + Guid.NewGuid().ToString("N"));
+        private readonly AppDomain _domain;
+        private readonly Runner _runner;
+
+        public Sandbox()
+        {
+            Directory.CreateDirectory(_dir);
+            var setup = new AppDomainSetup
+            {
+                ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+                ConfigurationFile = Path.Combine(TestPaths.Root, "002_GalnelorValneLix", "Web.config")
+            };
+            _domain = AppDomain.CreateDomain(_dir, null, setup);
+            _domain.SetData("DataDirectory", _dir);
+            _runner = (Runner)_domain.CreateInstanceAndUnwrap(typeof(Runner).Assembly.FullName, typeof(Runner).FullName);
+            Run(CreateStores);
+        }
+
+        private static SqlAzManSID Sid(string value)
+        {
+            return new SqlAzManSID(new SecurityIdentifier(value));
+        }
+
+        /// <summary>The store and application Web.config names, two accounts, and the domain schema.</summary>
+        private static bool CreateStores()
+        {
+            using (var storage = new SqlAzManStorage(ConfigurationManager.ConnectionStrings["ValneLixAzmanConnectionString"].ConnectionString))
+            {
+                storage.CreateStore("AlvotoStore", "").CreateApplication("AlvotoApplication", "");
+                storage.MapAccount(Environment.UserName, UserSid, StaffSid);
+                storage.MapAccount(Bob, BobSid);
+            }
+            using (var connection = new SQLiteConnection(ConfigurationManager.ConnectionStrings["DomainContainer"].ConnectionString))
+            using (var command = new SQLiteCommand(File.ReadAllText(TestPaths.Output("Schema.sql")), connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
+            return true;
+        }
+
+        /// <summary>The application of the store, opened for setup outside 006.</summary>
+        public static IAzManApplication Application(IAzManStorage storage)
+        {
+            return storage.GetStore("AlvotoStore").GetApplication("AlvotoApplication");
+        }
+
+        public static IAzManStorage Storage()
+        {
+            return new SqlAzManStorage(ConfigurationManager.ConnectionStrings["ValneLixAzmanConnectionString"].ConnectionString);
+        }
+
+        public T Run<T>(Func<T> body)
+        {
+            return (T)_runner.Run(body);
+        }
+
+        public void Dispose()
+        {
+            AppDomain.Unload(_domain);
+            Directory.Delete(_dir, true);
+        }
+
+        private class Runner : MarshalByRefObject
+        {
+            public object Run(Delegate body)
+            {
+                try
+                {
+                    return body.DynamicInvoke();
+                }
+                catch (TargetInvocationException e)
+                {
+                    ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                    throw;
+                }
+            }
+        }
+    }
+}
