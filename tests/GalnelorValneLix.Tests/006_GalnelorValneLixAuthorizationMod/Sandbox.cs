@@ -17,8 +17,7 @@ namespace GalnelorValneLix.Tests.Authorization
     /// </summary>
     public sealed class Sandbox : IDisposable
     {
-        public static readonly SqlAzManSID UserSid = Sid("S-1-5-21-7-7-7-1001"), StaffSid = Sid("S-1-5-21-7-7-7-513"), BobSid = Sid("S-1-5-21-7-7-7-1002");
-        public const string Bob = @"CORP\bob";
+        public static readonly SqlAzManSID UserSid = Sid("S-1-5-21-7-7-7-1001"), StaffSid = Sid("S-1-5-21-7-7-7-513"), NobodySid = Sid("S-1-5-21-7-7-7-1002");
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "valnelix-authz-" + Guid.NewGuid().ToString("N"));
         private readonly AppDomain _domain;
         private readonly Runner _runner;
@@ -42,14 +41,14 @@ namespace GalnelorValneLix.Tests.Authorization
             return new SqlAzManSID(new SecurityIdentifier(value));
         }
 
-        /// <summary>The store and application Web.config names, two accounts, and the domain schema.</summary>
+        /// <summary>The store and application Web.config names, the accounts of this user (in a directory group) and "nobody", and the domain schema.</summary>
         private static bool CreateStores()
         {
             using (var storage = new SqlAzManStorage(ConfigurationManager.ConnectionStrings["ValneLixAzmanConnectionString"].ConnectionString))
             {
                 storage.CreateStore("AlvotoStore", "").CreateApplication("AlvotoApplication", "");
                 storage.MapAccount(Environment.UserName, UserSid, StaffSid);
-                storage.MapAccount(Bob, BobSid);
+                storage.MapAccount("nobody", NobodySid);
             }
             using (var connection = new SQLiteConnection(ConfigurationManager.ConnectionStrings["DomainContainer"].ConnectionString))
             using (var command = new SQLiteCommand(File.ReadAllText(TestPaths.Output("Schema.sql")), connection))
