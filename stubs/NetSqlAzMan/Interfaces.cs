@@ -42,7 +42,6 @@ namespace NetSqlAzMan.Interfaces
     public interface IAzManSid
     {
         string StringValue { get; }
-        byte[] BinaryValue { get; }
     }
 
     public interface IAzManStorage : IDisposable
@@ -120,12 +119,9 @@ namespace NetSqlAzMan.Interfaces
 
     public interface IAzManAuthorization
     {
-        IAzManSid Owner { get; }
         IAzManSid SID { get; }
         WhereDefined SidWhereDefined { get; }
         AuthorizationType AuthorizationType { get; }
-        DateTime? ValidFrom { get; }
-        DateTime? ValidTo { get; }
         void Delete();
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for NetSqlAzMan.SqlAzManSID of the NetSqlAzMan library (not served): a SID kept as bytes.
-// Bytes that form a Windows SID read as "S-1-..."; others (the SIDs made for application groups) as hex.
+// Stand-in for NetSqlAzMan.SqlAzManSID of the NetSqlAzMan library (not served): a SID made from a Windows SID
+// or from bytes. Bytes that form a Windows SID read as "S-1-..."; others (the SIDs made for application groups) as hex.
 using System;
 using System.Linq;
 using System.Security.Principal;
@@ -9,18 +9,13 @@ namespace NetSqlAzMan
 {
     public class SqlAzManSID : IAzManSid
     {
-        private readonly byte[] _binary;
-
         public SqlAzManSID(SecurityIdentifier sid)
         {
-            _binary = new byte[sid.BinaryLength];
-            sid.GetBinaryForm(_binary, 0);
             StringValue = sid.Value;
         }
 
         public SqlAzManSID(byte[] binary)
         {
-            _binary = (byte[])binary.Clone();
             bool windowsSid = binary.Length >= 8 && binary[0] == 1 && binary.Length == 8 + 4 * binary[1];
             StringValue = windowsSid ? new SecurityIdentifier(binary, 0).Value : string.Concat(binary.Select(b => b.ToString("X2")));
         }
@@ -40,11 +35,6 @@ namespace NetSqlAzMan
         }
 
         public string StringValue { get; private set; }
-
-        public byte[] BinaryValue
-        {
-            get { return (byte[])_binary.Clone(); }
-        }
 
         public override bool Equals(object obj)
         {

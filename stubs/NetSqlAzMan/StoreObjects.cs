@@ -245,10 +245,9 @@ namespace NetSqlAzMan
 
         public IAzManAuthorization[] GetAuthorizations()
         {
-            return _storage.Rows("SELECT Id, OwnerSid, Sid, SidWhere, Type, ValidFrom, ValidTo FROM Authorizations WHERE ItemId = @p0", Id)
-                .Select(r => (IAzManAuthorization)new SqlAzManAuthorization(_storage, (long)r[0],
-                    r[1] == null ? null : SqlAzManSID.Parse((string)r[1]), SqlAzManSID.Parse((string)r[2]),
-                    (WhereDefined)(long)r[3], (AuthorizationType)(long)r[4], ApplicationModel.Date(r[5]), ApplicationModel.Date(r[6])))
+            return _storage.Rows("SELECT Id, Sid, SidWhere, Type FROM Authorizations WHERE ItemId = @p0", Id)
+                .Select(r => (IAzManAuthorization)new SqlAzManAuthorization(_storage, (long)r[0], SqlAzManSID.Parse((string)r[1]),
+                    (WhereDefined)(long)r[2], (AuthorizationType)(long)r[3]))
                 .ToArray();
         }
 
@@ -258,8 +257,7 @@ namespace NetSqlAzMan
             long id = _storage.Insert("INSERT INTO Authorizations (ItemId, OwnerSid, OwnerWhere, Sid, SidWhere, Type, ValidFrom, ValidTo) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
                 Id, owner?.StringValue, (int)ownerSidWhereDefined, sid.StringValue, (int)sidWhereDefined, (int)authorizationType,
                 validFrom?.Ticks, validTo?.Ticks);
-            return new SqlAzManAuthorization(_storage, id, owner == null ? null : SqlAzManSID.Parse(owner.StringValue),
-                SqlAzManSID.Parse(sid.StringValue), sidWhereDefined, authorizationType, validFrom, validTo);
+            return new SqlAzManAuthorization(_storage, id, SqlAzManSID.Parse(sid.StringValue), sidWhereDefined, authorizationType);
         }
     }
 
@@ -268,25 +266,19 @@ namespace NetSqlAzMan
         private readonly SqlAzManStorage _storage;
         private readonly long _id;
 
-        internal SqlAzManAuthorization(SqlAzManStorage storage, long id, IAzManSid owner, IAzManSid sid, WhereDefined sidWhereDefined,
-            AuthorizationType authorizationType, DateTime? validFrom, DateTime? validTo)
+        internal SqlAzManAuthorization(SqlAzManStorage storage, long id, IAzManSid sid, WhereDefined sidWhereDefined,
+            AuthorizationType authorizationType)
         {
             _storage = storage;
             _id = id;
-            Owner = owner;
             SID = sid;
             SidWhereDefined = sidWhereDefined;
             AuthorizationType = authorizationType;
-            ValidFrom = validFrom;
-            ValidTo = validTo;
         }
 
-        public IAzManSid Owner { get; private set; }
         public IAzManSid SID { get; private set; }
         public WhereDefined SidWhereDefined { get; private set; }
         public AuthorizationType AuthorizationType { get; private set; }
-        public DateTime? ValidFrom { get; private set; }
-        public DateTime? ValidTo { get; private set; }
 
         public void Delete()
         {
