@@ -7,6 +7,7 @@ using Xunit;
 
 namespace GalnelorValneLix.Tests.Authorization
 {
+    [Collection(Sandbox.Collection)]
     public class AccessTests
     {
         /// <summary>

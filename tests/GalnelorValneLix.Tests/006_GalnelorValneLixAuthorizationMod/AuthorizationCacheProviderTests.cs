@@ -9,6 +9,7 @@ using Xunit;
 
 namespace GalnelorValneLix.Tests.Authorization
 {
+    [Collection(Sandbox.Collection)]
     public class AuthorizationCacheProviderTests
     {
         [Fact]

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace GalnelorValneLix.Tests.Authorization
 {
+    [Collection(Sandbox.Collection)]
     public class CachedRoleProviderTests
     {
         [Fact]

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace GalnelorValneLix.Tests.Authorization
 {
+    [Collection(Sandbox.Collection)]
     public class GroupTests
     {
         /// <summary>Groups Helpdesk and Contractors, and Staff with Helpdesk as a member and Contractors as a non-member.</summary>

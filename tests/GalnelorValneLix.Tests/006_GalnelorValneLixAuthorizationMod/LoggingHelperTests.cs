@@ -10,6 +10,7 @@ using Xunit;
 
 namespace GalnelorValneLix.Tests.Authorization
 {
+    [Collection(Sandbox.Collection)]
     public class LoggingHelperTests
     {
         [Fact]

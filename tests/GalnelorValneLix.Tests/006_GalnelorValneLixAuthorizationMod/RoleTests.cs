@@ -4,6 +4,7 @@ using Xunit;
 
 namespace GalnelorValneLix.Tests.Authorization
 {
+    [Collection(Sandbox.Collection)]
     public class RoleTests
     {
         [Fact]

@@ -7,16 +7,19 @@ using System.Runtime.ExceptionServices;
 using System.Security.Principal;
 using NetSqlAzMan;
 using NetSqlAzMan.Interfaces;
+using Xunit;
 
 namespace GalnelorValneLix.Tests.Authorization
 {
     /// <summary>
     /// A fresh authorization store and domain database in a temp folder, and an app domain configured by the
     /// web app's own Web.config (its |DataDirectory| is that folder) in which a test body runs. Bodies capture
-    /// nothing (their delegates cross into the domain) and return what the test asserts on.
+    /// nothing (their delegates cross into the domain) and return what the test asserts on. Mono does not
+    /// make or unload app domains safely in parallel: the test classes that use one join the collection below.
     /// </summary>
     public sealed class Sandbox : IDisposable
     {
+        public const string Collection = "Authorization sandbox";
         public static readonly SqlAzManSID UserSid = Sid("S-1-5-21-7-7-7-1001"), StaffSid = Sid("S-1-5-21-7-7-7-513"), NobodySid = Sid("S-1-5-21-7-7-7-1002");
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "valnelix-authz-" + Guid.NewGuid().ToString("N"));
         private readonly AppDomain _domain;
@@ -77,7 +80,8 @@ namespace GalnelorValneLix.Tests.Authorization
 
         public void Dispose()
         {
-            AppDomain.Unload(_domain);
+            // The domain is left to the end of the process: unloading one under Mono 6.8 at times brings the
+            // runtime down (assertion in class.c) while its cache timers and SQLite handles wind down.
             Directory.Delete(_dir, true);
         }
 
@@ -96,5 +100,10 @@ namespace GalnelorValneLix.Tests.Authorization
                 }
             }
         }
+    }
+
+    [CollectionDefinition(Sandbox.Collection, DisableParallelization = true)]
+    public class SandboxCollection
+    {
     }
 }
