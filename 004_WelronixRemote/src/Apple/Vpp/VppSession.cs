@@ -470,7 +470,7 @@ namespace Welronix.Remote.Apple.Vpp
             // Users are always targeted by ClientUserId, even when they have a numeric UserId. A
             // user with a null ClientUserId is passed through as a null entry.
             string[] idsToAssociate = vppUsers.Select(u => u.ClientUserId).ToArray();
-            if (associationType == VppAssociationType.Associate)
+            if (associationType == VppAssociationType.Association)
             {
                 result = ManageLicenses(vppAsset.AdamId, VppLicenseTargetType.ClientUserId, idsToAssociate, VppLicenseTargetType.None, null, pricingQuality, notifyDisassociation);
             }
@@ -489,7 +489,7 @@ namespace Welronix.Remote.Apple.Vpp
         public VppManageLicensesResult ManageLicenses(VppAsset vppAsset, string[] serialNumbers, VppAssociationType associationType, VppPricingQuality pricingQuality, bool notifyDisassociation)
         {
             VppManageLicensesResult result;
-            if (associationType == VppAssociationType.Associate)
+            if (associationType == VppAssociationType.Association)
             {
                 result = ManageLicenses(vppAsset.AdamId, VppLicenseTargetType.SerialNumber, serialNumbers, VppLicenseTargetType.None, null, pricingQuality, notifyDisassociation);
             }
@@ -513,7 +513,7 @@ namespace Welronix.Remote.Apple.Vpp
             {
                 throw new VppException("Vpp license array must not be null");
             }
-            if (associationType == VppAssociationType.Associate)
+            if (associationType == VppAssociationType.Association)
             {
                 throw new VppException("License assignment using ManageLicenses method is not supported by VPP service");
             }
@@ -534,7 +534,7 @@ namespace Welronix.Remote.Apple.Vpp
             }
             VppManageLicensesResult result;
             string[] idsToAssociate = vppUsers.Select(u => u.ClientUserId).ToArray();
-            if (associationType == VppAssociationType.Associate)
+            if (associationType == VppAssociationType.Association)
             {
                 result = ManageLicenses(licensedApp.AdamId, VppLicenseTargetType.ClientUserId, idsToAssociate, VppLicenseTargetType.None, null, pricingQuality, notifyDisassociation);
             }
@@ -553,7 +553,7 @@ namespace Welronix.Remote.Apple.Vpp
         public VppManageLicensesResult ManageLicenses(VppLicensedApp licensedApp, string[] serialNumbers, VppAssociationType associationType, VppPricingQuality pricingQuality, bool notifyDisassociation)
         {
             VppManageLicensesResult result;
-            if (associationType == VppAssociationType.Associate)
+            if (associationType == VppAssociationType.Association)
             {
                 result = ManageLicenses(licensedApp.AdamId, VppLicenseTargetType.SerialNumber, serialNumbers, VppLicenseTargetType.None, null, pricingQuality, notifyDisassociation);
             }
@@ -575,7 +575,7 @@ namespace Welronix.Remote.Apple.Vpp
             {
                 throw new VppException("Vpp license array must not be null");
             }
-            if (associationType == VppAssociationType.Associate)
+            if (associationType == VppAssociationType.Association)
             {
                 throw new VppException("License association using ManageLicenses method is not supported by VPP service");
             }

@@ -8,5 +8,13 @@ namespace Welronix.Remote.Google.AndroidEMM
     public abstract class AndroidEMMKind
     {
         protected internal abstract string Kind { get; }
+
+        /// <summary>
+        /// The resource as JSON; types that are sent as request bodies write the API's own shape.
+        /// </summary>
+        public virtual string ToJson()
+        {
+            return JsonConvert.SerializeObject(this);
+        }
     }
 }

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Welronix.Remote.Google.AndroidEMM.Enterprises;
 using Welronix.Remote.Google.AndroidEMM.Devices;
-using Welronix.Remote.Google.AndroidEMM.Storelayout;
 using Welronix.Remote.Google.AndroidEMM.Users;
 using Welronix.Remote.Google.AndroidEMM.ManagedConfigurations;
 using Welronix.Remote.Google.AndroidEMM.Products;

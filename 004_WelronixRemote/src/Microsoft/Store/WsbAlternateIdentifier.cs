@@ -2,17 +2,6 @@ using System;
 
 namespace Welronix.Remote.Microsoft.Store
 {
-    /// <summary>
-    /// Unknown covers a missing or unrecognised type string.
-    /// </summary>
-    public enum WsbAlternateIdentifierType
-    {
-        Unknown,
-        LegacyWindowStoreProductId,
-        LegacyWindowsPhoneProductId,
-        RedirectToThresholdProductId
-    }
-
     public class WsbAlternateIdentifier
     {
         public WsbAlternateIdentifierType Type { get; private set; }

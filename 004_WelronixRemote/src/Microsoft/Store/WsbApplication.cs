@@ -216,19 +216,19 @@ namespace Welronix.Remote.Microsoft.Store
                     // Architecture flags are merged over all supported platforms, so the result is
                     // the union. For example, x86 on one platform and Arm on another gives x86 |
                     // Arm.
-                    if ((supported.Architectures & ArchitectureKind.Neutral) > 0)
+                    if ((supported.Architectures & WsbProductArchitectures.Neutral) > 0)
                     {
                         architecture |= AppArchitecture.Neutral;
                     }
-                    if ((supported.Architectures & ArchitectureKind.Arm) > 0)
+                    if ((supported.Architectures & WsbProductArchitectures.Arm) > 0)
                     {
                         architecture |= AppArchitecture.Arm;
                     }
-                    if ((supported.Architectures & ArchitectureKind.X64) > 0)
+                    if ((supported.Architectures & WsbProductArchitectures.x64) > 0)
                     {
                         architecture |= AppArchitecture.x64;
                     }
-                    if ((supported.Architectures & ArchitectureKind.X86) > 0)
+                    if ((supported.Architectures & WsbProductArchitectures.x86) > 0)
                     {
                         architecture |= AppArchitecture.x86;
                     }

@@ -182,7 +182,7 @@ namespace Welronix.Remote.Google.AndroidEMM.Extras
 
             // Entitlements are refused unless the product is approved and its permissions need no
             // reapproval. These early returns report an affected count of 0 and make no changes.
-            if (groupLicense.Approval != ProductApprovalState.Approved)
+            if (groupLicense.Approval != ProductApprovalType.Approved)
             {
                 return new AndroidEMMEntitlementsResult(EntitlementResult.NotApproved, groupLicense, 0);
             }
@@ -198,10 +198,10 @@ namespace Welronix.Remote.Google.AndroidEMM.Extras
 
             if (newEntitlementsUsersIdList.Count > 0)
             {
-                // Free trials skip the seat check. Otherwise remaining seats are purchased minus
+                // Free licences skip the seat check. Otherwise remaining seats are purchased minus
                 // provisioned: with 10 purchased and 8 provisioned, entitling 3 new users returns
                 // NotEnoughLicenses and the count 3, before any entitlement is created.
-                if (groupLicense.Acquisition != AcquisitionKind.FreeTrial && (groupLicense.NumberPurchased - groupLicense.NumberProvisioned) < newEntitlementsUsersIdList.Count)
+                if (groupLicense.Acquisition != AcquisitionKind.Free && (groupLicense.NumberPurchased - groupLicense.NumberProvisioned) < newEntitlementsUsersIdList.Count)
                 {
                     return new AndroidEMMEntitlementsResult(EntitlementResult.NotEnoughLicenses, groupLicense, newEntitlementsUsersIdList.Count());
                 }

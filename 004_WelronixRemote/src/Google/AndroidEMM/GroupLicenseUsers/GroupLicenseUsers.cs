@@ -7,6 +7,8 @@ using Welronix.Remote.Google.AndroidEMM.Users;
 
 namespace Welronix.Remote.Google.AndroidEMM.GroupLicenseUsers
 {
+    using User = Welronix.Remote.Google.AndroidEMM.Users.User;
+
     /// <summary>
     /// AndroidEnterprise.groupLicenseUsers Resource Class
     /// </summary>
