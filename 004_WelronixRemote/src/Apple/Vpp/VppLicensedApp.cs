@@ -21,7 +21,10 @@ namespace Welronix.Remote.Apple.Vpp
         protected internal const string XMLNODENAME = "vpplicensedapp";
         private const string defaultCountry = "us";
         private const string defaultLanguage = "en";
-        private const string defaultServiceUrl = "https://uclient-api.itunes.apple.com/WebObjects/MZStorePlatform.woa/wa/lookup";
+        /// <summary>
+        /// Store lookup used when the service configuration names none.
+        /// </summary>
+        public static string DefaultServiceUrl { get; set; } = "https://uclient-api.itunes.apple.com/WebObjects/MZStorePlatform.woa/wa/lookup";
 
         public string Kind { get; private set; }
         public string FormattedPrice { get; private set; }
@@ -431,7 +434,7 @@ namespace Welronix.Remote.Apple.Vpp
             try
             {
                 string requestUrl = String.Format("{0}?version=2&id={1}&p=mdm-lockup&caller=MDM&platform=itunes&cc={2}&l={3}",
-                    VppServiceConfiguration.ContentMetadataLookupUrl ?? defaultServiceUrl, vppAsset.AdamId,
+                    VppServiceConfiguration.ContentMetadataLookupUrl ?? DefaultServiceUrl, vppAsset.AdamId,
                     countryCode.ToLower(), languageCode.ToLower());
 
                 // The session's service token is sent as a cookie only when a session exists.
@@ -439,7 +442,7 @@ namespace Welronix.Remote.Apple.Vpp
                 if (vppSession != null)
                 {
                     webReponseCookies = new CookieContainer();
-                    webReponseCookies.Add(new Uri(requestUrl), new Cookie("itvt", vppSession.ServiceToken) { Domain = "uclient-api.itunes.apple.com" });
+                    webReponseCookies.Add(new Uri(requestUrl), new Cookie("itvt", vppSession.ServiceToken));
                 }
 
                 HttpWebRequest httpRequest = (HttpWebRequest)HttpWebRequest.Create(requestUrl);
@@ -528,13 +531,13 @@ namespace Welronix.Remote.Apple.Vpp
             try
             {
                 string requestUrl = String.Format("{0}?version=2&id={1}&p=mdm-lockup&caller=MDM&platform=itunes&cc={2}&l={3}",
-                    VppServiceConfiguration.ContentMetadataLookupUrl ?? defaultServiceUrl, adamId,
+                    VppServiceConfiguration.ContentMetadataLookupUrl ?? DefaultServiceUrl, adamId,
                     countryCode.ToLower(), languageCode.ToLower());
 
                 if (vppSession != null)
                 {
                     webReponseCookies = new CookieContainer();
-                    webReponseCookies.Add(new Uri(requestUrl), new Cookie("itvt", vppSession.ServiceToken) { Domain = "uclient-api.itunes.apple.com" });
+                    webReponseCookies.Add(new Uri(requestUrl), new Cookie("itvt", vppSession.ServiceToken));
                 }
 
                 HttpWebRequest httpRequest = (HttpWebRequest)HttpWebRequest.Create(requestUrl);

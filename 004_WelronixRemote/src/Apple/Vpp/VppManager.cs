@@ -20,6 +20,15 @@ namespace Welronix.Remote.Apple.Vpp
     /// The HTTP User-Agent header value that is used when contacting the VPP webservices
     /// </summary>
     public string UserAgent { get; set; }
+
+    /// <summary>
+    /// The URL of the VPP service configuration, which names every other VPP service URL
+    /// </summary>
+    public static string ServiceConfigurationUrl
+    {
+      get { return VppServiceConfiguration.ServiceConfigurationUrl; }
+      set { VppServiceConfiguration.ServiceConfigurationUrl = value; }
+    }
     #endregion
 
     #region Constructors and destructors

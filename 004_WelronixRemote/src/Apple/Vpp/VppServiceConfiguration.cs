@@ -23,8 +23,30 @@ namespace Welronix.Remote.Apple.Vpp
         private static Dictionary<string, string> vppServices;
         private static Dictionary<int, string> vppErrorCodes;
         private static ReaderWriterLockSlim rwLock;
-        private const string serviceConfigurationUrl = "https://vpp.itunes.apple.com/WebObjects/MZFinance.woa/wa/VPPServiceConfigSrv";
+        private static string serviceConfigurationUrl = "https://vpp.itunes.apple.com/WebObjects/MZFinance.woa/wa/VPPServiceConfigSrv";
         #endregion
+
+        /// <summary>
+        /// Where the configuration is fetched from. Another URL drops the cached configuration, so
+        /// the next use fetches it from there.
+        /// </summary>
+        public static string ServiceConfigurationUrl
+        {
+            get { return serviceConfigurationUrl; }
+            set
+            {
+                try
+                {
+                    rwLock.EnterWriteLock();
+                    serviceConfigurationUrl = value;
+                    LastFetched = DateTime.MinValue;
+                }
+                finally
+                {
+                    rwLock.ExitWriteLock();
+                }
+            }
+        }
 
         #region Properties
 

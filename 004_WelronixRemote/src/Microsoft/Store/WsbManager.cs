@@ -20,7 +20,16 @@ namespace Welronix.Remote.Microsoft.Store
     public class WsbManager
     {
         private const string DefaultResource = "https://onestore.microsoft.com";
-        private const string BaseRequestUrl = "https://bspmts.mp.microsoft.com/V1/";
+
+        /// <summary>
+        /// Root of the Store for Business API; every command path is appended to it.
+        /// </summary>
+        public string BaseRequestUrl { get; set; } = "https://bspmts.mp.microsoft.com/V1/";
+
+        /// <summary>
+        /// Key discovery used to check the token signature.
+        /// </summary>
+        public AzurePublicKeys PublicKeys { get; set; } = new AzurePublicKeys();
 
         public WsbManager()
         {
@@ -103,7 +112,7 @@ namespace Welronix.Remote.Microsoft.Store
                         throw new Exception(string.Format("Authentication code algorithm '{0}' not supported", wsbAccessToken.AuthCodeAlgorithm));
                     }
 
-                    AzurePublicKeys publicKeys = new AzurePublicKeys();
+                    AzurePublicKeys publicKeys = PublicKeys;
                     X509Certificate2 publicSigningCertificate = publicKeys.FetchPublicSigningCertificate(wsbAccessToken.x509Thumbprint);
                     if (publicSigningCertificate == null)
                     {
@@ -287,12 +296,11 @@ namespace Welronix.Remote.Microsoft.Store
                     break;
 
                 case WsbCommand.GetLocalizedProductDetails:
-                    // Language, packageId and contentId are read only from QueryString parameters
-                    // and go into the path. They are also appended again as query parameters by
-                    // the loop below.
+                    // Language, packageId and contentId are Resource parameters and go into the
+                    // path.
                     string language = null;
 
-                    if (wsbParameters != null && (wsbParameters.ParametersType == WsbParametersType.QueryString))
+                    if (wsbParameters != null && (wsbParameters.ParametersType == WsbParametersType.Resource))
                     {
                         language = wsbParameters.Get("language");
                     }
@@ -345,7 +353,7 @@ namespace Welronix.Remote.Microsoft.Store
                 case WsbCommand.GetProductPackage:
                     string packageId = null;
 
-                    if (wsbParameters != null && (wsbParameters.ParametersType == WsbParametersType.QueryString))
+                    if (wsbParameters != null && (wsbParameters.ParametersType == WsbParametersType.Resource))
                     {
                         packageId = wsbParameters.Get("packageId");
                     }
@@ -362,7 +370,7 @@ namespace Welronix.Remote.Microsoft.Store
                     // body.
                     method = "POST";
 
-                    if (wsbParameters != null && (wsbParameters.ParametersType == WsbParametersType.QueryString))
+                    if (wsbParameters != null && (wsbParameters.ParametersType == WsbParametersType.Resource))
                     {
                         contentId = wsbParameters.Get("contentId");
                     }

@@ -3,8 +3,8 @@ using System.Collections.Specialized;
 namespace Welronix.Remote.Microsoft.Store
 {
     /// <summary>
-    /// Name/value collection tagged with how the parameters are meant to be sent. Only the
-    /// QueryString type is read when building request URLs, so other types are ignored there.
+    /// Name/value collection tagged with how the parameters are meant to be sent: QueryString
+    /// parameters become the query, Resource parameters parts of the path.
     /// </summary>
     public class WsbParameters : NameValueCollection
     {
