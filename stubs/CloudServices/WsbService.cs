@@ -1,0 +1,183 @@
+// Part of the cloud services stand-in: Microsoft Store for Business under /wsb. The token endpoint
+// (client credentials) issues RS256 JWTs signed with the stand-in's certificate, which the OpenID
+// discovery document and key list publish; the V1 API checks those tokens and serves the inventory
+// (paged), product details, localized details and seats, and assigns seats within the seat capacity.
+// Errors are JSON {"message": ...} with an HTTP error status.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace CloudServices
+{
+    public class WsbService
+    {
+        private readonly string baseUrl;
+        private readonly Keys keys;
+        private readonly JObject clients;
+        private readonly List<JObject> products = new List<JObject>();
+
+        public string OpenIdConfigurationUrl { get { return baseUrl + "openid-configuration"; } }
+        public string KeysUrl { get { return baseUrl + "keys"; } }
+
+        public WsbService(JObject data, string baseUrl, Keys keys)
+        {
+            this.baseUrl = baseUrl;
+            this.keys = keys;
+            clients = (JObject)data["clients"];
+            foreach (JObject product in (JArray)data["products"])
+                products.Add(product);
+        }
+
+        public void Handle(Exchange x)
+        {
+            switch (x.Path)
+            {
+                case "token": Token(x); return;
+                case "openid-configuration": x.Json(new JObject { { "issuer", baseUrl }, { "token_endpoint", baseUrl + "token" }, { "jwks_uri", KeysUrl } }); return;
+                case "keys": x.Json(new JObject { { "keys", new JArray(new JObject { { "kty", "RSA" }, { "use", "sig" }, { "kid", keys.X5t }, { "x5t", keys.X5t }, { "x5c", new JArray(Convert.ToBase64String(keys.Certificate.RawData)) } }) } }); return;
+            }
+            string bearer = x.Header("Authorization") ?? "";
+            JObject claims = bearer.StartsWith("Bearer ") ? Keys.VerifyJwt(bearer.Substring(7), (System.Security.Cryptography.RSACryptoServiceProvider)keys.Certificate.PublicKey.Key) : null;
+            if (claims == null || (long)claims["exp"] < Keys.UnixTime(DateTime.UtcNow))
+            {
+                Error(x, 401, "Authentication failed");
+                return;
+            }
+            string[] p = x.Path.Split('/');
+            if (p[0] != "V1" || p.Length < 2)
+            {
+                Error(x, 404, "Not found");
+                return;
+            }
+            if (p[1] == "Inventory" && p.Length == 2)
+            {
+                Inventory(x);
+                return;
+            }
+            JObject product = p.Length >= 4 ? products.FirstOrDefault(e => (string)e["productId"] == p[2] && (string)e["skuId"] == p[3]) : null;
+            if (product == null)
+            {
+                Error(x, 404, "Product not found");
+                return;
+            }
+            string route = x.Method + " " + p[1] + (p.Length > 4 ? "/" + p[4] : "") + (p.Length > 5 ? "/*" : "");
+            switch (route)
+            {
+                case "GET Products": x.Json(Details(product)); break;
+                case "GET Products/LocalizedDetails/*": Localized(x, product, p[5]); break;
+                case "GET Inventory/Seats": Seats(x, product); break;
+                case "POST Inventory/Seats/*": AssignSeat(x, product, Uri.UnescapeDataString(p[5])); break;
+                default: Error(x, 404, "Not found"); break;
+            }
+        }
+
+        private void Token(Exchange x)
+        {
+            var form = x.FormBody();
+            string secret = (string)clients[form["client_id"] ?? ""];
+            if (form["grant_type"] != "client_credentials" || secret == null || secret != form["client_secret"])
+            {
+                x.Json(401, new JObject { { "error", "invalid_client" }, { "error_description", "Unknown client or wrong secret" } });
+                return;
+            }
+            DateTime now = DateTime.UtcNow;
+            JObject header = new JObject { { "typ", "JWT" }, { "alg", "RS256" }, { "x5t", keys.X5t } };
+            JObject claims = new JObject
+            {
+                { "aud", form["resource"] }, { "iss", baseUrl }, { "iat", Keys.UnixTime(now) }, { "nbf", Keys.UnixTime(now) },
+                { "exp", Keys.UnixTime(now.AddHours(1)) }, { "appid", form["client_id"] }
+            };
+            x.Json(new JObject { { "token_type", "Bearer" }, { "access_token", keys.SignJwt(header, claims) }, { "expires_in", "3600" } });
+        }
+
+        private void Inventory(Exchange x)
+        {
+            string[] types = x.Query.GetValues("licenseTypes") ?? new[] { "online", "offline" };
+            List<JObject> entries = products.Where(e => types.Contains((string)e["licenseType"])).ToList();
+            int offset = int.Parse(x.Query["continuationToken"] ?? "0");
+            int max = int.Parse(x.Query["maxResults"] ?? "25");
+            JObject result = new JObject { { "inventoryEntries", new JArray(entries.Skip(offset).Take(max).Select(e => Entry(e))) } };
+            if (offset + max < entries.Count)
+                result["continuationToken"] = (offset + max).ToString();
+            x.Json(result);
+        }
+
+        private static JObject Key(JObject product)
+        {
+            return new JObject { { "productId", product["productId"] }, { "skuId", product["skuId"] } };
+        }
+
+        private static JObject Entry(JObject product)
+        {
+            JArray seats = (JArray)product["seats"];
+            return new JObject
+            {
+                { "productKey", Key(product) }, { "seatCapacity", product["seatCapacity"] },
+                { "availableSeats", (int)product["seatCapacity"] - seats.Count(s => (string)s["state"] == "active") },
+                { "lastModified", product["lastModified"] }, { "licenseType", product["licenseType"] },
+                { "distributionPolicy", "open" }, { "status", "active" }
+            };
+        }
+
+        private static JObject Details(JObject product)
+        {
+            JObject details = (JObject)product["details"].DeepClone();
+            details["productKey"] = Key(product);
+            return details;
+        }
+
+        private void Localized(Exchange x, JObject product, string language)
+        {
+            JObject localized = product["localized"][language] as JObject;
+            if (localized == null)
+            {
+                Error(x, 404, "No details in language " + language);
+                return;
+            }
+            localized = (JObject)localized.DeepClone();
+            localized["language"] = language;
+            x.Json(localized);
+        }
+
+        private void Seats(Exchange x, JObject product)
+        {
+            int offset = int.Parse(x.Query["continuationToken"] ?? "0");
+            int max = int.Parse(x.Query["maxResults"] ?? "25");
+            JArray seats = (JArray)product["seats"];
+            JObject result = new JObject { { "seats", new JArray(seats.Skip(offset).Take(max).Select(s => Seat(product, (JObject)s))) } };
+            if (offset + max < seats.Count)
+                result["continuationToken"] = (offset + max).ToString();
+            x.Json(result);
+        }
+
+        private static JObject Seat(JObject product, JObject seat)
+        {
+            JObject result = (JObject)seat.DeepClone();
+            result["productKey"] = Key(product);
+            return result;
+        }
+
+        private void AssignSeat(Exchange x, JObject product, string user)
+        {
+            JArray seats = (JArray)product["seats"];
+            JObject seat = seats.Cast<JObject>().FirstOrDefault(s => (string)s["assignedTo"] == user && (string)s["state"] == "active");
+            if (seat == null)
+            {
+                if (seats.Count(s => (string)s["state"] == "active") >= (int)product["seatCapacity"])
+                {
+                    Error(x, 409, "No seats available for product " + product["productId"]);
+                    return;
+                }
+                seat = new JObject { { "assignedTo", user }, { "dateAssigned", DateTime.UtcNow }, { "state", "active" } };
+                seats.Add(seat);
+            }
+            x.Json(Seat(product, seat));
+        }
+
+        private static void Error(Exchange x, int status, string message)
+        {
+            x.Json(status, new JObject { { "message", message } });
+        }
+    }
+}
