@@ -2,7 +2,6 @@ using System;
 using System.Security.Principal;
 using Welronix.Collection;
 using Welronix.Common;
-using Welronix.Remote.Network;
 using Welronix.Remote.Messaging;
 using Welronix.Remote;
 using Welronix.Remote.App;

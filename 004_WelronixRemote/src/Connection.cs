@@ -16,7 +16,6 @@ using Welronix.Remote.Update;
 using Welronix.Remote.Culture;
 using Welronix.Remote.User;
 using Welronix.Util;
-using Welronix.Remote.Report;
 using Welronix.Checksum;
 using Welronix.Xml;
 using Welronix.Net;

@@ -9,6 +9,25 @@ namespace Welronix.Remote
 	{
 		public static string XMLNODENAME = "domain";
 
+        public DomainInfo()
+        {
+        }
+
+        public DomainInfo(XmlNode node)
+        {
+            if (!this.XmlRead(node))
+            {
+                throw new Exception("Failed to read XmlNode!");
+            }
+        }
+
+        /// <summary>
+        /// Changes whenever the server changes the domain, e.g. its access control list.
+        /// </summary>
+        public ulong Checksum { get; set; }
+
+        public bool HasAcl { get; set; }
+
         public long StorageId { get; set; }
 
 		public string Id { get; set; }
@@ -89,6 +108,8 @@ namespace Welronix.Remote
             XmlHelper.AppendAttribute(doc, node, "serverid", this.ServerId.ToString());
             XmlHelper.AppendAttribute(doc, node, "serveroption", ((int)this.ServerOption).ToString());
             XmlHelper.AppendAttribute(doc, node, "culture", this.Culture.NotNull());
+            XmlHelper.AppendAttribute(doc, node, "checksum", this.Checksum.ToString());
+            XmlHelper.AppendAttribute(doc, node, "acl", this.HasAcl);
 
 			return node;
 		}
@@ -115,6 +136,8 @@ namespace Welronix.Remote
                 this.ServerId = XmlHelper.GetAttributeAsLong(node, "serverid", 0);
                 this.ServerOption = (ServerOption)XmlHelper.GetAttributeAsInt(node, "serveroption", 0);
                 this.Culture = XmlHelper.GetAttribute(node, "culture", ""); 
+                this.Checksum = XmlHelper.GetAttributeAsULong(node, "checksum", 0);
+                this.HasAcl = XmlHelper.GetAttributeAsBool(node, "acl", false);
 
 
                 this.Flags = DomainFlag.None;

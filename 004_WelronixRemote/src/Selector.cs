@@ -7,6 +7,10 @@ using Welronix.Remote.User;
 
 namespace Welronix.Remote
 {
+    enum SelectorMatchType { user, metadata }
+
+    enum SelectorMatchTest { equal, notequal, contains, startswith }
+
     class SelectionField
     {
         private string name;

@@ -8,13 +8,6 @@ namespace Welronix.Remote
   using Collection;
   using Util;
 
-  public enum TcQueueState
-  {
-    Growing,
-    Shrinking,
-    Steady
-  }
-
   public class TcPool<T>
   {
     private Logger _log;

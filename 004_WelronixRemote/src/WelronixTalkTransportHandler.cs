@@ -9,7 +9,6 @@ using Welronix.Log;
 using Welronix.Collection;
 using Welronix.Util;
 using Welronix.Remote.Session;
-using Welronix.Remote.Transport;
 using Welronix.Checksum;
 using Welronix.Compression;
 using Welronix.Serialization;

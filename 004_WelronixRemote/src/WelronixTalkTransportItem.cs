@@ -1,7 +1,6 @@
 using System;
 using Welronix.Net.Transport;
 using Welronix.Remote.Session;
-using Welronix.Remote.Transport;
 using Welronix.Checksum;
 using Welronix.Compression;
 using Welronix.Serialization;

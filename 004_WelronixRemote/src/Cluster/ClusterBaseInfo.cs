@@ -1,6 +1,5 @@
 using Welronix.Common;
 using Welronix.Remote.Cluster;
-using Welronix.Remote.Response;
 using Welronix.Util;
 using Welronix.Xml;
 using System;

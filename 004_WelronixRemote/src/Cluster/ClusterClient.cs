@@ -15,14 +15,12 @@ using Welronix.Remote;
 using Welronix.Remote.Acl;
 using Welronix.Remote.Multicast;
 using Welronix.Remote.Session;
-using Welronix.Remote.Filter;
 using Welronix.Remote.Update;
 using Welronix.Checksum;
 using Welronix;
 using Welronix.Collection;
 using Welronix.Remote.Cluster;
 using Welronix.Common.Threading;
-using Welronix.Remote.Script;
 
 namespace Welronix.Remote.Cluster
 {

@@ -1,6 +1,5 @@
 using Welronix.Collection;
 using Welronix.Common;
-using Welronix.Remote.Response;
 using Welronix.Util;
 using Welronix.Xml;
 using System;

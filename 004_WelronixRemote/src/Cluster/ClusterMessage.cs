@@ -1,5 +1,4 @@
 using Welronix.Common;
-using Welronix.Remote.Response;
 using Welronix.Util;
 using Welronix.Xml;
 using System;

@@ -60,3 +60,38 @@ namespace Welronix.Remote.Event
         DeviceRegisterFailure = 0x10000,
     }
 }
+
+namespace Welronix.Remote.Event
+{
+    /// <summary>
+    /// A Device group event about one device node.
+    /// </summary>
+    [Serializable]
+    public class DeviceEvent : IEvent
+    {
+        public DeviceEvent(DeviceEvents eventId, string domain, string nodeId, string description)
+        {
+            this.EventId = (uint)eventId;
+            this.Domain = domain;
+            this.NodeId = nodeId;
+            this.Description = description;
+        }
+
+        public uint EventId { get; private set; }
+
+        public string EventName { get { return ((DeviceEvents)this.EventId).ToString(); } }
+
+        public EventGroup EventGroup { get { return EventGroup.Device; } }
+
+        public string Description { get; private set; }
+
+        public string Domain { get; private set; }
+
+        public string NodeId { get; private set; }
+
+        public override string ToString()
+        {
+            return EventName + " -> " + Description;
+        }
+    }
+}

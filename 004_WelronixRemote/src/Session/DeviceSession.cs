@@ -11,7 +11,6 @@ using Welronix.Xml;
 using Welronix.Remote.Device;
 using Welronix.Util;
 using Welronix.Common;
-using Welronix.Remote.Profile;
 
 namespace Welronix.Remote.Session
 {
