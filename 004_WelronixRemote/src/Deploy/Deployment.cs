@@ -27,7 +27,7 @@ namespace Welronix.Remote.Deploy
         /// <param name="id">unique deployment id</param>
         public Deployment(string id)
         {
-            meta = new Basic.Metadata(id, this.XmlNodeName);
+            meta = new Metadata(id, this.XmlNodeName);
             this.id = id;
         }
 
@@ -52,7 +52,7 @@ namespace Welronix.Remote.Deploy
                 throw new Exception("Failed to read XmlNode!");
 
             if (meta == null)
-                meta = new Basic.Metadata(this.NodeId, this.XmlNodeName);
+                meta = new Metadata(this.NodeId, this.XmlNodeName);
         }
 
         /// <summary>
@@ -605,10 +605,10 @@ namespace Welronix.Remote.Deploy
 
             XmlNode metarootnode = XmlHelper.AppendElement(doc, rootnode, "parameters");
 
-            Welronix.Remote.Basic.MetadataRow[] rows = this.meta.GetRows(true);
+            Welronix.Remote.MetadataRow[] rows = this.meta.GetRows(true);
             if (rows != null)
             {
-                foreach (Welronix.Remote.Basic.MetadataRow r in rows)
+                foreach (Welronix.Remote.MetadataRow r in rows)
                 {
                     if (StringUtil.HasContent(r.Value))
                     {
@@ -619,7 +619,7 @@ namespace Welronix.Remote.Deploy
                         if (r.Value.StartsWith("$") ||
                             r.Value.Contains("[$"))
                         {
-                            val = Dynamic.DynamicHelper.ProcessData(r.Value, device, (IUser)user);
+                            val = DynamicHelper.ProcessData(r.Value, device, (IUser)user);
                         }
                         else
                         {

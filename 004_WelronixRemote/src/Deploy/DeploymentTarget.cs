@@ -483,7 +483,7 @@ namespace Welronix.Remote.Deploy
                     bool re = bool.Parse(XmlHelper.GetAttribute(node, "redeploy", "False"));
                     // The flags attribute wins when present. Otherwise, a redeploy="True" becomes
                     // the Redeploy flag.
-                    targetFlags = XmlHelper.GetAttributeAsEnum<TargetFlag>(node, "flags", re ? TargetFlag.Redeploy : TargetFlag.None);
+                    targetFlags = XmlHelper.GetAttributeAsEnum<TargetFlag>(node, "flags", re ? TargetFlag.Redeploy : TargetFlag.Unknown);
 
                     XmlNode n = node.SelectSingleNode(DeploymentStatus.XMLNODENAME);
                     if (n != null)

@@ -256,7 +256,7 @@ namespace Welronix.Remote.Deploy
       XmlHelper.AppendAttribute(doc, xml, "category", Category);
       XmlHelper.AppendAttribute(doc, xml, "description", Description);
       // This records how much was written, so a reader knows that Basic output is not a full load.
-      XmlHelper.AppendAttribute(doc, xml, "loadstate", (wt == XmlWriteType.Basic ? LoadState.None : LoadState.Loaded).ToString());
+      XmlHelper.AppendAttribute(doc, xml, "loadstate", (wt == XmlWriteType.Basic ? LoadState.None : LoadState.Full).ToString());
       XmlHelper.AppendAttribute(doc, xml, "onerror", OnError.ToString());
       XmlHelper.AppendAttribute(doc, xml, "flags", Flags.ToString());
       // These mirror the flag bits for readers that check the older separate attributes; the flags

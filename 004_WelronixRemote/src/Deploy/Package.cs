@@ -4,7 +4,6 @@ using System.Linq;
 using Welronix.Util;
 using System.Xml;
 using Welronix.Xml;
-using Welronix.Remote.Server;
 using Welronix.Remote.Device;
 using Welronix.Remote.User;
 

@@ -517,7 +517,7 @@ namespace Welronix.Remote.Deploy
                                 // The list is replaced, not appended to, so a node carrying more
                                 // than one conditions element keeps only the last one.
                                 this.conditions = new List<DynamicMatch>();
-                                XmlNodeList matches = child.SelectNodes(Welronix.Remote.Deploy.DynamicMatch.XMLNODENAME);
+                                XmlNodeList matches = child.SelectNodes(Welronix.Remote.DynamicMatch.XMLNODENAME);
                                 if (matches != null && matches.Count > 0)
                                 {
                                     foreach (XmlNode match in matches)

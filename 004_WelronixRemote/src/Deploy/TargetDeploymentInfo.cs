@@ -5,8 +5,6 @@ using System.Xml;
 using Welronix.Remote.Device;
 using Welronix.Util;
 using Welronix.Remote.User;
-using Welronix.Remote.Share;
-using Welronix.Remote.Manager;
 using Welronix.Remote;
 
 namespace Welronix.Remote.Deploy

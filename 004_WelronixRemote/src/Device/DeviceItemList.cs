@@ -204,7 +204,7 @@ namespace Welronix.Remote.Device
 
                         // Adds a CRC of the application's attributes, so that an attribute change
                         // alters the list sum even when the keys are unchanged.
-                        string attribString = ((Welronix.Remote.Device.DeviceApplication)(collection[key])).Attributes.ToString();
+                        string attribString = ((Welronix.Remote.Device.DeviceApplication)(object)(collection[key])).Attributes.ToString();
                         checksum += Crc32.GetStringCRC32(String.Format("{0}", StringUtil.NotNull(attribString).ToLower()), Encoding.UTF8);
                     
                     }

@@ -4,6 +4,7 @@ using Welronix.Xml;
 using Welronix.Serialization;
 using System.Collections.Generic;
 using Welronix.Util;
+using Welronix.Remote.User;
 
 namespace Welronix.Remote.File
 {

@@ -4,7 +4,6 @@ using System.Data;
 
 using Welronix.Util;
 using Welronix.Xml;
-using Welronix.Remote.Logging;
 using Welronix.Remote.User;
 
 namespace Welronix.Remote.Rules

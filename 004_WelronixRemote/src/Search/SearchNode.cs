@@ -65,9 +65,9 @@ namespace Welronix.Remote.Search
 
         public override string ToString()
         {
-            // Shows the operation only when it is not NONE and the result count only when a result
+            // Shows the operation only when it is not None and the result count only when a result
             // is set, e.g. "AND key(3)".
-            return string.Format("{0}{1}{2}", Operation == SearchOperation.NONE ? "" : Operation + " ", Key == null ? "" : Key,
+            return string.Format("{0}{1}{2}", Operation == SearchOperation.None ? "" : Operation + " ", Key == null ? "" : Key,
                 Result != null ? "(" + Result.Count + ")" : "");
         }
 

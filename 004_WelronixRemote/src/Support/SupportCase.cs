@@ -19,7 +19,7 @@ namespace Welronix.Remote.Support
 		/// </summary>
 		public static readonly string XMLNODENAME = "supportcase";
 
-		private CaseStatus caseStatus = CaseStatus.None;
+		private CaseStatus caseStatus = CaseStatus.none;
 		private string description = String.Empty;
 		private string deviceId = String.Empty;
 		private bool resolved;
@@ -111,7 +111,7 @@ namespace Welronix.Remote.Support
 				return false;
 			if (!deviceId.HasContent())
 				return false;
-			if (caseStatus == CaseStatus.None)
+			if (caseStatus == CaseStatus.none)
 				return false;
 			if (!ownerUserId.HasContent())
 				return false;

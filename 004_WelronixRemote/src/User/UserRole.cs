@@ -309,7 +309,7 @@ namespace Welronix.Remote.User
             XmlHelper.AppendAttribute(doc, xml, "domain", domain);
             // Full writes are marked LoadStateFull; every other type is marked LoadStateMinimal.
             XmlHelper.AppendAttribute(doc, xml, "loadstate",
-                (wt == XmlWriteType.Full ? LoadState.LoadStateFull : LoadState.LoadStateMinimal).ToString());
+                (wt == XmlWriteType.Full ? LoadState.Full : LoadState.Info).ToString());
 
             // Privilege elements are written only for Minimal and Config. A Full write is marked
             // full but carries no privileges.

@@ -12,6 +12,7 @@ using Welronix.Remote.Event;
 using Welronix.Remote.File;
 using Welronix.Remote.Session;
 using Welronix.Util;
+using FileInfo = Welronix.Remote.File.FileInfo;
 
 #endregion
 
@@ -367,7 +368,7 @@ namespace Welronix.Remote.VirtualFolders
 				// count only after all findings are queued. Each enqueue is paired with a Release
 				// as in EnqueueAction.
 				lock (this.actionQueue) {
-					if ((File.GetAttributes(localpath) & FileAttributes.Directory) == FileAttributes.Directory) {
+					if ((System.IO.File.GetAttributes(localpath) & FileAttributes.Directory) == FileAttributes.Directory) {
 						var files = Directory.GetFiles(localpath, "*", SearchOption.AllDirectories);
 
 						if (files != null && files.Length > 0) {
@@ -426,7 +427,7 @@ namespace Welronix.Remote.VirtualFolders
 			var idx = this.GetIndex(localpath);
 
 			if (idx != null) {
-				File.Delete(localpath);
+				System.IO.File.Delete(localpath);
 				idx.Delete(localpath);
 			}
 		}
@@ -518,7 +519,7 @@ namespace Welronix.Remote.VirtualFolders
 				String path, name;
 				this.SplitServerPath(serverpath, out path, out name);
 
-				var fa = File.GetAttributes(localpath);
+				var fa = System.IO.File.GetAttributes(localpath);
 
 				// Directories, temporary files and hidden files are never uploaded.
 				if ((fa & FileAttributes.Directory) != FileAttributes.Directory &&
@@ -640,7 +641,7 @@ namespace Welronix.Remote.VirtualFolders
 		private void SetAttributes(String fulllocalpath, FileInfo fi)
 		{
 			try {
-				var attr = File.GetAttributes(fulllocalpath);
+				var attr = System.IO.File.GetAttributes(fulllocalpath);
 
 				// Only ReadOnly is ever added here and never removed. A Global, NoDelete or
 				// ReadOnly node makes the local file read-only.
@@ -648,7 +649,7 @@ namespace Welronix.Remote.VirtualFolders
 					if (fi.HasNodeAttribute(NodeAttribute.Global) || fi.HasNodeAttribute(NodeAttribute.NoDelete) ||
 										fi.HasNodeAttribute(NodeAttribute.ReadOnly)) {
 						attr = attr | FileAttributes.ReadOnly;
-						File.SetAttributes(fulllocalpath, attr);
+						System.IO.File.SetAttributes(fulllocalpath, attr);
 					}
 				}
 			} catch (Exception e) {
@@ -943,7 +944,7 @@ namespace Welronix.Remote.VirtualFolders
 		{
 			var ret = false;
 
-			fat = File.GetAttributes(localpath);
+			fat = System.IO.File.GetAttributes(localpath);
 
 			// Nothing is accepted before the first indexing pass completes or after Stop.
 			// GetAttributes throws for a path that no longer exists, and callers catch that.

@@ -170,7 +170,7 @@ namespace Welronix.Remote.VirtualFolders
       } // lock
     } // Delete
 
-    public VFIndexEntry Find( String fulllocalpath, Boolean clone )
+    public VFIndexEntry Find( String fulllocalpath, Boolean clone = false )
     {
       VFIndexEntry    result  = null;
 
@@ -215,7 +215,7 @@ namespace Welronix.Remote.VirtualFolders
     /// <summary>
     /// Get Entries from path and check on state. Returns clones of the entries found
     /// </summary>
-    public List<VFIndexEntry> GetEntries( VFIndexEntryState states, String localpath, Boolean clone )
+    public List<VFIndexEntry> GetEntries( VFIndexEntryState states, String localpath, Boolean clone = false )
     {
       List<VFIndexEntry>  result  = new List<VFIndexEntry>();
 

@@ -17,7 +17,7 @@ namespace Welronix.Remote.VirtualFolders
         public string FileId { get; set; }
         public NodeAttribute NodeAttributes { get; set; }
 
-        public VFIndexEntry(string localpath, string serverpath, long created, long size, long checksum, VFIndexEntryState state, string fileid, NodeAttribute attributes)
+        public VFIndexEntry(string localpath, string serverpath, long created, long size, long checksum, VFIndexEntryState state, string fileid = null, NodeAttribute attributes = NodeAttribute.None)
         {
             LocalPath = localpath;
             ServerPath = serverpath;
