@@ -6,13 +6,13 @@ using Welronix.Remote.Google.AndroidEMM.Entitlements;
 using Welronix.Remote.Google.AndroidEMM.ManagedConfigurations;
 using Welronix.Remote.Google.AndroidEMM.Permissions;
 using Welronix.Remote.Google.AndroidEMM.Products;
-using Welronix.Remote.Google.AndroidEMM.Remote;
 using Welronix.Remote.Google.AndroidEMM.Users;
 using Welronix.Remote.Service;
 using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Xml;
+using Formatting = Newtonsoft.Json.Formatting;
 
 namespace Welronix.Remote.Google.AndroidEMM
 {
