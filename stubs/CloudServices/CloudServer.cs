@@ -10,7 +10,6 @@ using System.Net;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -150,7 +149,7 @@ namespace CloudServices
         {
             this.context = context;
             Path = context.Request.Url.AbsolutePath.TrimStart('/');
-            Query = HttpUtility.ParseQueryString(context.Request.Url.Query);
+            Query = Parse(context.Request.Url.Query.TrimStart('?'));
             using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
                 Body = reader.ReadToEnd();
         }
@@ -167,7 +166,27 @@ namespace CloudServices
 
         public NameValueCollection FormBody()
         {
-            return HttpUtility.ParseQueryString(Body);
+            return Parse(Body);
+        }
+
+        /// <summary>
+        /// Reads a query or form body. System.Web's parser is not used: under Mono it installs the
+        /// web configuration system for the whole process.
+        /// </summary>
+        private static NameValueCollection Parse(string text)
+        {
+            NameValueCollection values = new NameValueCollection();
+            foreach (string pair in text.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] kv = pair.Split(new[] { '=' }, 2);
+                values.Add(Decode(kv[0]), kv.Length > 1 ? Decode(kv[1]) : "");
+            }
+            return values;
+        }
+
+        private static string Decode(string text)
+        {
+            return Uri.UnescapeDataString(text.Replace('+', ' '));
         }
 
         public void Json(JToken json)
