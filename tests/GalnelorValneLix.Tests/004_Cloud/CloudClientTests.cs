@@ -95,6 +95,7 @@ namespace GalnelorValneLix.Tests.Remote.Cloud
         {
             WsbManager manager = new WsbManager { BaseRequestUrl = server.Url + "wsb/V1/" };
             manager.PublicKeys.PrimaryPublicKeysUrl = server.Wsb.OpenIdConfigurationUrl;
+            manager.PublicKeys.SecondaryPublicKeysUrl = server.Wsb.KeysUrl;
             WsbSession session = manager.EstablishSession(new WsbCredentials(server.Url + "wsb/token", null, "2b6f0d3e-wsb-client", "wsb-secret", false));
 
             WsbApplication app = session.GetApplications("en-us").Single();
