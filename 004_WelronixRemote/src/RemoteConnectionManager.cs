@@ -36,6 +36,8 @@ namespace Welronix.Remote
 
         private int _cacheMinutes = 5;
 
+        private readonly Thread _timeoutThread;
+
         public IRemoteConnection Callback { get; set; }
 
         public static RemoteConnectionManager Instance
@@ -60,8 +62,8 @@ namespace Welronix.Remote
             _mode = mode;
 
             // a long time thread to check the timeouts
-            var thread = new Thread(CheckTimeouts);
-            thread.Start();
+            _timeoutThread = new Thread(CheckTimeouts);
+            _timeoutThread.Start();
 
         }
 
@@ -78,9 +80,21 @@ namespace Welronix.Remote
             return _instance;
         }
         
+        /// <summary>
+        /// Stops the timeout check and closes the connections the pool holds.
+        /// </summary>
         public void Release()
         {
-
+            _timeoutThread.Abort();
+            List<string> ids;
+            using (new Common.Threading.ReaderLock(_connectionsRwLock))
+            {
+                ids = new List<string>(_connections.Keys);
+            }
+            foreach (var id in ids)
+            {
+                CloseConnection(id, "Released");
+            }
         }
 
         /// <summary>

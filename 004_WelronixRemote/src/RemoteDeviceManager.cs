@@ -100,7 +100,7 @@ namespace Welronix.Remote {
                     // which logs it.
                     doc.LoadXml(m.Data);
 
-                    RemoteResult result = RemoteResult.Unset;
+                    RemoteResult result = RemoteResult.Unknown;
                     result = WelronixMessage.GetResult(doc);
                     if (result == RemoteResult.Ok) {
                         XmlNodeList nodelist = doc.SelectNodes("/payload/profiles/" 
@@ -535,7 +535,7 @@ namespace Welronix.Remote {
                     log.Info("RemoteDeviceManager.SetDeviceMetadataRow", "Updating, device=" + device + " key=" + key + " value=" + value);
                     IMessage m = connection.SyncHandler.WaitForResponse(
                         connection.MessageHandler.SendUpdateDevice(
-                        connection.SyncHandler, device as Device
+                        connection.SyncHandler, device as Device.Device
                         ));
 
                     if (m != null) {
@@ -598,7 +598,7 @@ namespace Welronix.Remote {
 
                     // The whole new status value is computed here and sent, not just the single
                     // flag.
-                    DeviceStatus newStatus = Device.AddStatus(device.Status, s);
+                    DeviceStatus newStatus = Device.Device.AddStatus(device.Status, s);
                     SetDeviceStatus(device, newStatus);
                 }
             } else {
@@ -617,7 +617,7 @@ namespace Welronix.Remote {
                 if (device.HasStatus(s)) {
                     log.Info("RemoteDeviceManager.RemoveDeviceStatus", "Removing devicestatus, device=" + device + " status=" + s);
 
-                    DeviceStatus newStatus = Device.RemoveStatus(device.Status, s);
+                    DeviceStatus newStatus = Device.Device.RemoveStatus(device.Status, s);
                     SetDeviceStatus(device, newStatus);
                 }
             } else {
@@ -789,10 +789,10 @@ namespace Welronix.Remote {
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(m.Data);
 
-            RemoteResult result = RemoteResult.Unset;
+            RemoteResult result = RemoteResult.Unknown;
             result = WelronixMessage.GetResult(doc);
             if (result == RemoteResult.Ok) {
-                XmlNode node = doc.SelectSingleNode("/payload/" + Device.XMLNODENAME);
+                XmlNode node = doc.SelectSingleNode("/payload/" + Device.Device.XMLNODENAME);
                 if (node != null) {
                     // Cache based on deviceIsd, not NodeId, because we don't answer to the node
                     // id (it's fake), while the deviceid is real and known
@@ -807,7 +807,7 @@ namespace Welronix.Remote {
                         if (devices.TryGetValue(q, out device)) {
                             device.XmlRead(node);
                         } else {
-                            device = new Device(node);
+                            device = new Device.Device(node);
                             devices.Add(q, device);
                         }
                         ((IDirectoryNode)device).LoadState = LoadState.Full;

@@ -109,6 +109,13 @@ namespace Welronix.Remote.Cluster
 
         public void Release()
         {
+            foreach (Thread t in new[] { _updateThread, _processingThread })
+            {
+                if (t != null)
+                {
+                    t.Abort();
+                }
+            }
             if (_listenerThread != null)
             {
                 _listenerThread.Abort();

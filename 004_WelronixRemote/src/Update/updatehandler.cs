@@ -18,11 +18,11 @@ namespace Welronix.Remote.Update
             bool res = false;
 
             // create download folder && filename
-            string fn = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\Welronix";
+            string fn = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Welronix");
             if (!Directory.Exists(fn))
                 Directory.CreateDirectory(fn);
 
-            fn += "\\Download";
+            fn = Path.Combine(fn, "Download");
 
             if (!Directory.Exists(fn))
                 Directory.CreateDirectory(fn);
@@ -30,7 +30,7 @@ namespace Welronix.Remote.Update
             string[] x = url.Split('/');
             string lm = x[x.Length - 1];
 
-            string fnfn = fn + "\\" + lm;
+            string fnfn = Path.Combine(fn, lm);
 
             UpdateHandlerForm exe = new UpdateHandlerForm(
                 ct.ToString(),
@@ -41,7 +41,7 @@ namespace Welronix.Remote.Update
             if (exe.ShowDialog() == DialogResult.OK)
             {
                 Process p = new Process();
-                p.StartInfo.FileName = lm;
+                p.StartInfo.FileName = fnfn;
                 p.StartInfo.WorkingDirectory = fn;
                 p.StartInfo.CreateNoWindow = false;
                 p.Start();
