@@ -17,11 +17,11 @@ namespace Welronix.Remote
         protected long retrieved;
 
         /// <summary>
-        /// True once a position has been retrieved.
+        /// True once a position is held (0,0 counts as none).
         /// </summary>
         public bool HasCoordinates
         {
-            get { return retrieved != 0 && (latitude != 0 || longitude != 0); }
+            get { return latitude != 0 || longitude != 0; }
         }
 
         public abstract string XmlNodeName { get; }
