@@ -7,10 +7,6 @@ using Welronix.Remote.User;
 
 namespace Welronix.Remote
 {
-    enum SelectorMatchType { user, metadata }
-
-    enum SelectorMatchTest { equal, notequal, contains, startswith }
-
     class SelectionField
     {
         private string name;
