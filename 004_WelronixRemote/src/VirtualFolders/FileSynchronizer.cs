@@ -81,6 +81,7 @@ namespace Welronix.Remote.VirtualFolders
 				this.actionBlock = null;
 
 				if (this.actionThread != null) this.actionThread.Abort();
+				if (this.checkThread != null) this.checkThread.Abort();
 			} catch (Exception e) {
 				this.log.Exception("FileSynchronizer.Stop", e.Message);
 			} finally {
@@ -791,8 +792,8 @@ namespace Welronix.Remote.VirtualFolders
 		private String GetLocalPath(String serverpath)
 		{
 			// This is the inverse of GetServerPath and requires the "root/" prefix:
-			// "root/Docs/a.txt" becomes "C:\Sync\Docs\a.txt".
-			var localpath = serverpath.Substring("root/".Length).Replace('/', '\\');
+			// "root/Docs/a.txt" becomes "C:\Sync\Docs\a.txt" (with this system's separator).
+			var localpath = serverpath.Substring("root/".Length).Replace('/', Path.DirectorySeparatorChar);
 
 			return Path.Combine(this.location, localpath);
 		}

@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Xml;
+using GalnelorValneLix.Tests.Remote.Protocol;
+using Welronix.Checksum;
+using Welronix.Log;
+using Welronix.Remote;
+using Welronix.Remote.Device;
+using Welronix.Remote.User;
+using Welronix.Remote.VirtualFolders;
+using Welronix.Xml;
+using Xunit;
+using RemoteFileInfo = Welronix.Remote.File.FileInfo;
+
+namespace GalnelorValneLix.Tests.Remote.Model
+{
+    /// <summary>The device, user and file helpers and the FileSynchronizer over a Connection to the loopback server.</summary>
+    public class ConnectionTests
+    {
+        [Fact]
+        public void DeviceAndUserHelpersSendTheirRequestsAndReadTheReplies()
+        {
+            using (var server = new LoopbackSdmServer())
+            {
+                var store = new Dictionary<string, string>();
+                Func<IMessage, string, IMessage> add = (m, xpath) =>
+                {
+                    XmlNode n = m.GetDataNode(xpath);
+                    lock (store) store[n.Attributes["id"].Value] = n.OuterXml;
+                    return m.CreateReplyMessage(n.OuterXml, RemoteResult.Ok);
+                };
+                Func<IMessage, string, RemoteResult, IMessage> get = (m, id, missing) =>
+                {
+                    string xml;
+                    lock (store) return store.TryGetValue(id, out xml) ? m.CreateReplyMessage(xml, RemoteResult.Ok) : m.CreateReplyMessage(missing);
+                };
+                server.Handlers["createdevicegroup"] = m => add(m, "/payload/path/group");
+                server.Handlers["createdevice"] = m => add(m, "/payload/path/device");
+                server.Handlers["createuser"] = m => add(m, "/payload/path/user");
+                server.Handlers["getdeviceinfo"] = m => get(m, m.GetDataNode("/payload/device/id").InnerText, RemoteResult.DeviceNotFound);
+                server.Handlers["getuser"] = m => get(m, m.GetDataNode("/payload/user").Attributes["id"].Value, RemoteResult.UserNotFound);
+                server.Handlers["deletedevice"] = m =>
+                {
+                    lock (store) return m.CreateReplyMessage(store.Remove(m.GetDataNode("/payload/device").Attributes["id"].Value) ? RemoteResult.Ok : RemoteResult.DeviceNotFound);
+                };
+                RemoteResult r;
+                Connection c = ProtocolTests.Open(server, "secret", out r);
+                try
+                {
+                    Assert.Equal(RemoteResult.Ok, r);
+                    DeviceGroup group = DeviceHelper.AddGroup(c, "root", "Sales", out r);
+                    Assert.Equal(RemoteResult.Ok, r);
+                    Assert.Equal("Sales", group.NodeName);
+
+                    var phone = new Device("D1") { NodeName = "Phone 1", Imei = "352000000000000" };
+                    Device added = DeviceHelper.AddDevice(c, "root/Sales", phone, new[] { "jdoe@acme.example" }, null, true, out r);
+                    Assert.Equal(new[] { "jdoe@acme.example" }, added.Metadata.GetListValue("X_Welronix_ActivationMail"));
+                    Assert.Equal("352000000000000", DeviceHelper.GetDevice(c, "D1", IdType.deviceid, out r).Imei);
+                    Assert.True(DeviceHelper.DeleteDevice(c, "D1", out r));
+                    Assert.Null(DeviceHelper.GetDevice(c, "D1", IdType.deviceid, out r));
+                    Assert.Equal(RemoteResult.DeviceNotFound, r);
+                    Assert.False(DeviceHelper.DeleteDevice(c, "D1", out r));
+
+                    User created = UserHelper.CreateUser(c, "root", new User("U2", "anna", UserStatus.None, null, null) { Email = "anna@acme.example" }, out r);
+                    Assert.Equal("acme", created.Domain);
+                    Assert.Equal("anna@acme.example", UserHelper.GetUser(c, "U2").Email);
+                    Assert.Null(UserHelper.GetUser(c, "U9"));
+                }
+                finally
+                {
+                    c.Close("done");
+                }
+            }
+        }
+
+        [Fact]
+        public void FileSynchronizerFetchesServerFilesAndUploadsLocalOnes()
+        {
+            string location = Path.Combine(Path.GetTempPath(), "w-sync-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(location, "Docs"));
+            File.WriteAllText(Path.Combine(location, "Docs", "local.txt"), "mine");
+            var files = new Dictionary<string, byte[]> { { "root/Docs/server.txt", Encoding.UTF8.GetBytes("theirs") } };
+            Func<string, byte[], string> fileXml = (serverpath, data) =>
+            {
+                RemoteFileInfo fi = RemoteFileInfo.New();
+                fi.Path = serverpath.Substring(0, serverpath.LastIndexOf('/'));
+                fi.NodeName = serverpath.Substring(serverpath.LastIndexOf('/') + 1);
+                fi.Size = (uint)data.Length;
+                fi.Checksum = Crc32.GetBytesCRC32(data);
+                var doc = new XmlDocument();
+                XmlNode n = fi.XmlWrite(doc, XmlWriteType.Default);
+                n.AppendChild(doc.CreateTextNode(Convert.ToBase64String(data)));
+                return n.OuterXml;
+            };
+
+            using (var server = new LoopbackSdmServer())
+            {
+                server.Handlers["getfilelist"] = m =>
+                {
+                    string path = m.GetDataNode("/payload/path").Attributes["node"].Value, list = "";
+                    lock (files) foreach (var f in files) if (f.Key.StartsWith(path + "/")) list += fileXml(f.Key, new byte[0]);
+                    return m.CreateReplyMessage("<path node=\"" + path + "\">" + list + "</path>", RemoteResult.Ok);
+                };
+                server.Handlers["getfile"] = m =>
+                {
+                    string path = m.GetDataNode("/payload/path").Attributes["node"].Value;
+                    lock (files) return m.CreateReplyMessage(fileXml(path, files[path]), RemoteResult.Ok);
+                };
+                server.Handlers["addfile"] = m =>
+                {
+                    XmlNode file = m.GetDataNode("/payload/path/file");
+                    string path = m.GetDataNode("/payload/path").Attributes["node"].Value + "/" + file.Attributes["name"].Value;
+                    byte[] data = Convert.FromBase64String(file.InnerText);
+                    lock (files) files[path] = data;
+                    return m.CreateReplyMessage(fileXml(path, data), RemoteResult.Ok);
+                };
+                RemoteResult r;
+                Connection c = ProtocolTests.Open(server, "secret", out r);
+                var sync = new FileSynchronizer(c, new Logger("sync", false, false), location, new[] { "root/Docs" }, false);
+                try
+                {
+                    sync.Start();
+                    Assert.True(ProtocolTests.WaitFor(() => { lock (files) return files.ContainsKey("root/Docs/local.txt"); }));
+                    Assert.Equal("mine", Encoding.UTF8.GetString(files["root/Docs/local.txt"]));
+                    string fetched = Path.Combine(location, "Docs", "server.txt");
+                    Assert.True(ProtocolTests.WaitFor(() => File.Exists(fetched)));
+                    Assert.True(ProtocolTests.WaitFor(() => File.ReadAllText(fetched) == "theirs"));
+                }
+                finally
+                {
+                    sync.Stop();
+                    c.Close("done");
+                    Directory.Delete(location, true);
+                }
+            }
+        }
+    }
+}
