@@ -202,7 +202,7 @@ namespace Welronix.Remote.Multicast
         {
             if (multicastEndpoint != null)
             {
-                multicastEndpoint.Socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.DropMembership, new MulticastOption(MulticastAddress, IPAddress.Any));
+                multicastEndpoint.Socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.DropMembership, new MulticastOption(MulticastAddress, LocalAddress));
                 multicastEndpoint.Socket.Close();
                 multicastEndpoint = null;
             }

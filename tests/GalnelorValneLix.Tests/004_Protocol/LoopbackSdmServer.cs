@@ -107,12 +107,13 @@ namespace GalnelorValneLix.Tests.Remote.Protocol
                                      Pair<string, object>[] systemInfo, MethodInfo[] methods, IPAddress realIp, int realPort, string cultureid)
         {
             WelronixTalkTransport cmd = this.GetCommand(WelronixTalkCommand.Login);
-            if (user == this.server.User && key == this.server.Key && domain == this.server.Domain)
+            // An empty domain is a system login (the cluster client's).
+            if (user == this.server.User && key == this.server.Key && (domain == this.server.Domain || domain == ""))
             {
                 this.Session = new Session(domain, realIp == null ? "" : realIp.ToString(), realPort, "U1", "S1", SessionType.User, ct, new[] { "user" }, false, cultureid);
                 cmd.AddObject("s", this.Session);
                 cmd.AddObject("u", "<user id=\"U1\" name=\"" + user + "\" domain=\"" + domain + "\" culture=\"\" archived=\"False\" archivedtime=\"0\" created=\"0\" nattrib=\"None\" displayname=\"John Doe\" status=\"None\"><notes/></user>");
-                cmd.AddObject("d", LoopbackSdmServer.DomainXml(domain));
+                cmd.AddObject("d", LoopbackSdmServer.DomainXml(this.server.Domain));
                 cmd.AddObject("l", "test licence");
             }
             else
