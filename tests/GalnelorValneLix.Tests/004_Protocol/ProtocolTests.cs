@@ -12,6 +12,7 @@ using Welronix.Log;
 using Welronix.Net.Transport;
 using Welronix.Remote;
 using Welronix.Remote.Event;
+using Welronix.Remote.Messaging;
 using Welronix.Remote.Session;
 using Welronix.Serialization;
 using Xunit;
@@ -89,6 +90,50 @@ namespace GalnelorValneLix.Tests.Remote.Protocol
                 Assert.Equal(m1.Data, reply.Data);
                 Assert.True(server.Last.CompressedIn > 10, "compressed packets: " + server.Last.CompressedIn);
             }
+        }
+
+        [Fact]
+        public void ARemoteDatabaseOpensAndRunsAQueryOnTheServer()
+        {
+            using (var server = new LoopbackSdmServer())
+            {
+                server.Handlers["dbopen"] = m => m.CreateReplyMessage(m.GetDataNode("/payload/db/@name").Value == "main" ? RemoteResult.Ok : RemoteResult.NotFound);
+                server.Handlers["dbexecute"] = m => m.CreateReplyMessage("<scalar>" + Convert.ToBase64String(SerializeHelper.SerializeObject(42)) + "</scalar>", RemoteResult.Ok);
+                RemoteResult r;
+                Connection c = Open(server, "secret", out r);
+                Assert.Throws<Exception>(() => RemoteDatabase.Open(c, "other", c.Log));
+                RemoteDatabase db = RemoteDatabase.Open(c, "main", c.Log);
+                Assert.Equal(42, db.ExecuteScalar("select count(*) from device where name <> ''"));
+                c.Close("done");
+                Assert.Contains("dbexecute <payload><query db=\"main\" type=\"Scalar\">select count(*) from device where name &lt;&gt; &apos;&apos;</query></payload>", server.Requests);
+            }
+        }
+
+        [Fact]
+        public void SmsAndApplePushPayloadsReachTheMessagingPlugin()
+        {
+            using (var server = new LoopbackSdmServer())
+            {
+                var received = new ConcurrentQueue<IMessage>();
+                server.Handlers["sendsms"] = server.Handlers["sendapplepush"] = m => { received.Enqueue(m); return m.CreateReplyMessage(RemoteResult.Ok); };
+                RemoteResult r;
+                Connection c = Open(server, "secret", out r);
+                var push = new IphoneMessage("0a0b", "{\"mdm\":\"magic\"}", CertificateType.SSL_Apple_MDM, "acme");
+                Assert.NotNull(c.SyncHandler.WaitForResponse(c.MessageHandler.SendSms(c.SyncHandler, new TextMessage("Welronix", "+46700000000", "hälsning <&>"))));
+                Assert.NotNull(c.SyncHandler.WaitForResponse(c.MessageHandler.SendApplePush(c.SyncHandler, push)));
+                c.Close("done");
+
+                IMessage[] got = received.ToArray();
+                var sms = new TextMessage();
+                Assert.True(sms.XmlRead(got[0].GetDataNode("/payload/sms")));
+                Assert.Equal(new[] { "Welronix", "+46700000000", "hälsning <&>" }, new[] { sms.From, sms.Recipients.Single().Address, sms.Text });
+                Assert.Equal("549B0757-A1E9-49DF-A163-51B2E884780F", got[1].Destination);
+                Assert.Equal("0a0b", got[1].GetDataNode("/payload/iphonemessage/@token").Value);
+            }
+            // command 1, identifier 7, expiry 0, token length 2, token, payload length 15, payload
+            var frame = new IphoneMessage("0a0b", "{\"mdm\":\"magic\"}", CertificateType.SSL_Apple_MDM, "acme").CreateEnhancedPushNotification(7);
+            Assert.Equal(new byte[] { 1, 0, 0, 0, 7, 0, 0, 0, 0, 0, 2, 0x0a, 0x0b, 0, 15 }, frame.Take(15).ToArray());
+            Assert.Equal(30, frame.Length);
         }
 
         [Fact]
