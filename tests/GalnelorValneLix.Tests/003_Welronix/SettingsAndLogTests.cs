@@ -7,7 +7,12 @@ using Xunit;
 
 namespace GalnelorValneLix.Tests.Welronix
 {
+    /// <summary>XmlSettings and the LogManager are process-wide: these tests run alone, after the others.</summary>
+    [CollectionDefinition("Process-wide settings", DisableParallelization = true)]
+    public class ProcessWideSettings { }
+
     /// <summary>XmlSettings and the LogManager that reads its writers from them (one shared settings file).</summary>
+    [Collection("Process-wide settings")]
     public class SettingsAndLogTests : TempFolderTest
     {
         public override void Dispose()
@@ -41,8 +46,14 @@ namespace GalnelorValneLix.Tests.Welronix
         public void LoggerWritesToItsFileAndTheConsole()
         {
             Settings log = XmlSettings.NewFromFile("Settings.xml", dir, "Log", false);
-            log["Writers"]["Welronix.Log.FileLogWriter"].SetString("Directory", dir);
+            // The file writer's directory is read once per process: with none set it is "log" beside Welronix.dll.
+            string logDir = Path.Combine(Path.GetDirectoryName(typeof(FileLogWriter).Assembly.Location), "log");
+            if (Directory.Exists(logDir))
+                foreach (string old in Directory.GetFiles(logDir, "unit_*.log")) File.Delete(old);
+            log["Writers"]["Welronix.Log.FileLogWriter"].SetString("Directory", logDir);
             log["Writers"]["Welronix.Log.ConsoleLogWriter"].SetBool("Debug", false);
+            // Another part's test may have built the manager from other settings already.
+            if (LogManager.HasInstance) LogManager.Instance.Release();
             var console = new StringWriter();
             TextWriter stdout = Console.Out;
             Console.SetOut(console);
@@ -60,7 +71,7 @@ namespace GalnelorValneLix.Tests.Welronix
                 Console.SetOut(stdout);
             }
 
-            string[] lines = File.ReadAllLines(Directory.GetFiles(dir, "unit_*.log").Single());
+            string[] lines = File.ReadAllLines(Directory.GetFiles(logDir, "unit_*.log").Single());
             Assert.Equal(2, lines.Length);
             Assert.EndsWith("Info Job.Run started", lines[0]);
             Assert.EndsWith("Error Job.Run failed", lines[1]);
