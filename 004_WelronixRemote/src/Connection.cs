@@ -869,12 +869,13 @@ namespace Welronix.Remote
                 this._updateThread.Abort();
                 this._updateThread = null;
             }
+            // Cleared before Disconnected goes out: listeners check IsLoggedIn() when they get it.
+            this.session = null;
             if (!this._disconnectSent)
             {
                 this._disconnectSent = true;
                 this.SendEvent(ConnectionInfoEvent.Disconnected);
             }
-            this.session = null;
             this._remoteMessageHandler.Release();
             this._remoteMessageHandler = new RemoteMessageHandler();
             this._remoteSystemHandler.Release();

@@ -101,9 +101,10 @@ namespace GalnelorValneLix.Tests.Remote.Protocol
             Process xvfb = null;
             if (Environment.GetEnvironmentVariable("DISPLAY") == null)
             {
-                xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":57 -nolisten tcp") { UseShellExecute = false });
-                Environment.SetEnvironmentVariable("DISPLAY", ":57");
-                Thread.Sleep(1000);
+                int display = 100 + Process.GetCurrentProcess().Id % 400;
+                xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + display + " -nolisten tcp") { UseShellExecute = false });
+                Environment.SetEnvironmentVariable("DISPLAY", ":" + display);
+                Assert.True(ProtocolTests.WaitFor(() => File.Exists("/tmp/.X11-unix/X" + display)));
             }
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Welronix", "Download");
             string installer = Path.Combine(Path.GetTempPath(), "WelronixUpdate.exe");
@@ -135,13 +136,17 @@ namespace GalnelorValneLix.Tests.Remote.Protocol
                 // The user: press OK once the download is done.
                 ProtocolTests.WaitFor(() =>
                 {
-                    Form f = Application.OpenForms.OfType<UpdateHandlerForm>().FirstOrDefault();
-                    return f != null && (bool)f.Invoke((Func<bool>)(() =>
+                    try
                     {
-                        var ok = (Button)f.AcceptButton;
-                        if (ok.Enabled) ok.PerformClick();
-                        return ok.Enabled;
-                    }));
+                        Form f = Application.OpenForms.OfType<UpdateHandlerForm>().FirstOrDefault();
+                        return f != null && (bool)f.Invoke((Func<bool>)(() =>
+                        {
+                            var ok = (Button)f.AcceptButton;
+                            if (ok.Enabled) ok.PerformClick();
+                            return ok.Enabled;
+                        }));
+                    }
+                    catch (Exception) { return false; }
                 }, 30000);
             }) { IsBackground = true }.Start();
 
