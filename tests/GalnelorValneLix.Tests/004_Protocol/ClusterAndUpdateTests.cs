@@ -166,6 +166,7 @@ namespace GalnelorValneLix.Tests.Remote.Protocol
                 http.Stop();
                 File.Delete(Path.Combine(dir, "WelronixUpdate.exe"));
                 File.Delete(Path.Combine(dir, "ran.txt"));
+                File.Delete(installer);
                 if (xvfb != null)
                 {
                     xvfb.Kill();
