@@ -175,7 +175,7 @@ namespace Galnelor.ValneLix.Domain
                 {
                     var settingValue = new SettingValue
                     {
-                        Value = DateTimeOffset.Now.ToString()
+                        Value = DateTimeOffset.Now.ToString("o")
                     };
                     setting.SettingValues.Add(settingValue);
                     context.SaveChanges();
@@ -184,10 +184,10 @@ namespace Galnelor.ValneLix.Domain
                 // raising an error.
                 if (!DateTimeOffset.TryParse(setting.SettingValues.First().Value, out result))
                 {
-                    setting.SettingValues.First().Value = DateTimeOffset.Now.ToString();
+                    setting.SettingValues.First().Value = DateTimeOffset.Now.ToString("o");
                     context.SaveChanges();
-                    // Parse is expected to succeed because the value was just written by ToString
-                    // in the same culture.
+                    // Parse is expected to succeed because the value was just written in the
+                    // round-trip format, which also keeps the fractions of a second.
                     result = DateTimeOffset.Parse(setting.SettingValues.First().Value);
                 }
             }
@@ -226,7 +226,7 @@ namespace Galnelor.ValneLix.Domain
                 {
                     var settingValue = new SettingValue
                     {
-                        Value = timeStamp.ToString()
+                        Value = timeStamp.ToString("o")
                     };
                     setting.SettingValues.Add(settingValue);
                     context.SaveChanges();
@@ -234,7 +234,7 @@ namespace Galnelor.ValneLix.Domain
                 else
                 {
                     var settingValue = context.SettingValues.First(s => s.SettingId == setting.Id);
-                    settingValue.Value = timeStamp.ToString();
+                    settingValue.Value = timeStamp.ToString("o");
                     context.SaveChanges();
                 }
             }

@@ -24,8 +24,6 @@ namespace GalnelorValneLix.Tests.Authorization
                     Func<string> items = () => string.Join(",", cache.AzmanStorageCache.GetAuthorizedItems("AlvotoStore", "AlvotoApplication",
                         me.GetUserBinarySSid(), me.GetGroupsBinarySSid(), DateTime.Now, null).Select(i => i.Name));
                     cache.AddItem("entry", "kept");
-                    // The time stamp is stored to the second: a change in the second the cache was built goes unseen.
-                    Thread.Sleep(1100);
                     Role.Create(0, "page_new.aspx");
                     string before = cache.GetItem("entry") + "|" + items();
                     // The read time stamp is kept for 10 seconds; removing it stands for their end.
