@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using Welronix.Xml;
@@ -89,12 +90,7 @@ namespace Welronix.RSet
 					current = set.Get(part);
 				else if (indexArrays && array != null && part.StartsWith("[") && part.EndsWith("]")
 					&& int.TryParse(part.Substring(1, part.Length - 2), out index) && index >= 0 && index < array.Count)
-				{
-					IEnumerator<RSetObject> e = array.GetEnumerator();
-					for (int i = 0; i <= index; i++)
-						e.MoveNext();
-					current = e.Current;
-				}
+					current = array.ElementAtOrDefault(index);
 				else
 					current = null;
 
@@ -136,7 +132,7 @@ namespace Welronix.RSet
 				{
 					if (json.Length > 1)
 						json.Append(',');
-					json.Append(item is Set ? "{" + ((Set)item).ToJson(false) + "}" : ValueToJson(item));
+					json.Append(ValueToJson(item));
 				}
 				return json.Append(']').ToString();
 			}
