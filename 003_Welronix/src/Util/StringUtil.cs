@@ -202,10 +202,7 @@ namespace Welronix.Util
 
 		public static string ToHexString(byte[] b)
 		{
-			StringBuilder sb = new StringBuilder(b.Length * 2);
-			foreach (byte x in b)
-				sb.Append(x.ToString("X2"));
-			return sb.ToString();
+			return Codec.HexStringFromBinary(b);
 		}
 
 		/// <summary>
