@@ -125,6 +125,8 @@ namespace Welronix.Util
 			return s.IndexOf(sub, caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase) >= 0;
 		}
 
+		private static readonly char[] InvalidFileNameChars = Path.GetInvalidFileNameChars();
+
 		/// <summary>
 		/// True when s is not empty and can name a file: no invalid file name characters, no path
 		/// separators unless allowPath, no wildcards unless allowWildcards.
@@ -143,7 +145,7 @@ namespace Welronix.Util
 				{
 					if (!allowWildcards) return false;
 				}
-				else if (c < 32 || "<>:\"|".IndexOf(c) >= 0 || System.Array.IndexOf(Path.GetInvalidFileNameChars(), c) >= 0)
+				else if (c < 32 || "<>:\"|".IndexOf(c) >= 0 || System.Array.IndexOf(InvalidFileNameChars, c) >= 0)
 					return false;
 			}
 			return true;
