@@ -156,8 +156,7 @@ namespace Welronix.Xml
 
 		public static int GetAttributeAsInt(this XmlNode node, string name, int def)
 		{
-			int value;
-			return int.TryParse(GetAttribute(node, name), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : def;
+			return ToInt(GetAttribute(node, name), def);
 		}
 
 		public static long GetAttributeAsLong(this XmlNode node, string name)
@@ -239,8 +238,7 @@ namespace Welronix.Xml
 
 		public static int GetElementInnerTextAsInt(this XmlNode node, string name, int def)
 		{
-			int value;
-			return int.TryParse(GetElementInnerText(node, name), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : def;
+			return ToInt(GetElementInnerText(node, name), def);
 		}
 
 		public static long GetElementInnerTextAsLong(this XmlNode node, string name, long def)
@@ -317,6 +315,12 @@ namespace Welronix.Xml
 		{
 			bool value;
 			return bool.TryParse(s, out value) ? value : def;
+		}
+
+		private static int ToInt(string s, int def)
+		{
+			int value;
+			return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : def;
 		}
 
 		private static long ToLong(string s, long def)
