@@ -17,7 +17,6 @@ namespace Welronix.DeviceInfo
 
 		public void SetValue(string value) { this.value = value; }
 		public void SetValue(long value) { this.value = Convert.ToString(value); }
-		public void SetValue(int value) { this.value = Convert.ToString(value); }
 		public void SetValue(bool value) { this.value = Convert.ToString(value).ToLower(); }
 
 		public string GetValue()
