@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Xml;
 using Welronix.Remote.Acl;
@@ -12,12 +11,8 @@ namespace Welronix.Remote
     /// </summary>
     public class Domain : DomainInfo
     {
-        public Domain(XmlNode node)
+        public Domain(XmlNode node) : base(node)
         {
-            if (!this.XmlRead(node))
-            {
-                throw new Exception("Failed to read XmlNode!");
-            }
         }
 
         /// <summary>
