@@ -80,11 +80,7 @@ namespace Welronix.Remote.Messaging
 
         private byte[] Frame(byte[] head)
         {
-            byte[] token = new byte[this.PushToken.Length / 2];
-            for (int i = 0; i < token.Length; i++)
-            {
-                token[i] = Convert.ToByte(this.PushToken.Substring(i * 2, 2), 16);
-            }
+            byte[] token = Welronix.Util.Codec.ByteArrayFromHexString(this.PushToken);
             byte[] payload = System.Text.Encoding.UTF8.GetBytes(this.Payload ?? "");
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
             ms.Write(head, 0, head.Length);
