@@ -82,39 +82,25 @@ namespace Welronix.Remote.OAuth {
 				oauth.Add("oauth_token", Token);
 
 			// Signature base string: method, URL without query, and all oauth and query parameters
-			// encoded and sorted (RFC 5849 3.4.1).
+			// encoded and sorted (RFC 5849 3.4.1). Uri.EscapeDataString is the RFC 3986 encoding
+			// this needs: all but unreserved characters, as UTF-8 bytes.
 			List<KeyValuePair<string, string>> parameters = oauth.ToList();
 			foreach (string pair in uri.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)) {
 				string[] kv = pair.Split(new[] { '=' }, 2);
 				parameters.Add(new KeyValuePair<string, string>(Uri.UnescapeDataString(kv[0]), kv.Length > 1 ? Uri.UnescapeDataString(kv[1]) : ""));
 			}
 			string normalized = string.Join("&", parameters
-				.Select(p => new KeyValuePair<string, string>(Encode(p.Key), Encode(p.Value)))
+				.Select(p => new KeyValuePair<string, string>(Uri.EscapeDataString(p.Key), Uri.EscapeDataString(p.Value)))
 				.OrderBy(p => p.Key, StringComparer.Ordinal).ThenBy(p => p.Value, StringComparer.Ordinal)
 				.Select(p => p.Key + "=" + p.Value));
 			string baseUrl = uri.GetLeftPart(UriPartial.Path);
-			string baseString = method.ToUpperInvariant() + "&" + Encode(baseUrl) + "&" + Encode(normalized);
+			string baseString = method.ToUpperInvariant() + "&" + Uri.EscapeDataString(baseUrl) + "&" + Uri.EscapeDataString(normalized);
 			string signature;
-			using (HMACSHA1 hmac = new HMACSHA1(Encoding.ASCII.GetBytes(Encode(ConsumerSecret) + "&" + Encode(TokenSecret ?? "")))) {
+			using (HMACSHA1 hmac = new HMACSHA1(Encoding.ASCII.GetBytes(Uri.EscapeDataString(ConsumerSecret) + "&" + Uri.EscapeDataString(TokenSecret ?? "")))) {
 				signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.ASCII.GetBytes(baseString)));
 			}
-			oauth.Add("oauth_signature", EncodeSignature ? Encode(signature) : signature);
-			return "OAuth " + string.Join(", ", oauth.Select(p => p.Key + "=\"" + (p.Key == "oauth_signature" ? p.Value : Encode(p.Value)) + "\""));
-		}
-
-		/// <summary>
-		/// RFC 3986 percent-encoding of everything but unreserved characters.
-		/// </summary>
-		internal static string Encode(string value) {
-			StringBuilder sb = new StringBuilder();
-			foreach (byte b in Encoding.UTF8.GetBytes(value ?? "")) {
-				char c = (char)b;
-				if ((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9') || c == '-' || c == '.' || c == '_' || c == '~')
-					sb.Append(c);
-				else
-					sb.AppendFormat("%{0:X2}", b);
-			}
-			return sb.ToString();
+			oauth.Add("oauth_signature", EncodeSignature ? Uri.EscapeDataString(signature) : signature);
+			return "OAuth " + string.Join(", ", oauth.Select(p => p.Key + "=\"" + (p.Key == "oauth_signature" ? p.Value : Uri.EscapeDataString(p.Value)) + "\""));
 		}
 	}
 }
