@@ -267,9 +267,9 @@ namespace CloudServices
             List<KeyValuePair<string, string>> parameters = oauth.Where(p => p.Key != "oauth_signature" && p.Key != "realm").ToList();
             foreach (string key in x.Query.AllKeys)
                 parameters.Add(new KeyValuePair<string, string>(key, x.Query[key]));
-            string normalized = string.Join("&", parameters.Select(p => Encode(p.Key) + "=" + Encode(p.Value)).OrderBy(s => s, StringComparer.Ordinal));
-            string baseString = x.Method + "&" + Encode(x.Url.GetLeftPart(UriPartial.Path)) + "&" + Encode(normalized);
-            using (HMACSHA1 hmac = new HMACSHA1(Encoding.ASCII.GetBytes(Encode((string)credentials["consumer_secret"]) + "&" + Encode((string)credentials["access_secret"]))))
+            string normalized = string.Join("&", parameters.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value)).OrderBy(s => s, StringComparer.Ordinal));
+            string baseString = x.Method + "&" + Uri.EscapeDataString(x.Url.GetLeftPart(UriPartial.Path)) + "&" + Uri.EscapeDataString(normalized);
+            using (HMACSHA1 hmac = new HMACSHA1(Encoding.ASCII.GetBytes(Uri.EscapeDataString((string)credentials["consumer_secret"]) + "&" + Uri.EscapeDataString((string)credentials["access_secret"]))))
                 return Convert.ToBase64String(hmac.ComputeHash(Encoding.ASCII.GetBytes(baseString))) == signature;
         }
 
@@ -277,20 +277,6 @@ namespace CloudServices
         {
             string value;
             return values.TryGetValue(key, out value) ? value : null;
-        }
-
-        private static string Encode(string value)
-        {
-            StringBuilder sb = new StringBuilder();
-            foreach (byte b in Encoding.UTF8.GetBytes(value ?? ""))
-            {
-                char c = (char)b;
-                if (char.IsLetterOrDigit(c) && c < 128 || c == '-' || c == '.' || c == '_' || c == '~')
-                    sb.Append(c);
-                else
-                    sb.AppendFormat("%{0:X2}", b);
-            }
-            return sb.ToString();
         }
     }
 }
