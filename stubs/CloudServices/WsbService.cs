@@ -94,13 +94,21 @@ namespace CloudServices
         private void Inventory(Exchange x)
         {
             string[] types = x.Query.GetValues("licenseTypes") ?? new[] { "online", "offline" };
-            List<JObject> entries = products.Where(e => types.Contains((string)e["licenseType"])).ToList();
+            x.Json(Page(x, "inventoryEntries", products.Where(e => types.Contains((string)e["licenseType"])).ToList(), Entry));
+        }
+
+        /// <summary>
+        /// One page of items, each as toJson writes it, under the given name: maxResults from the
+        /// continuationToken offset, with the next token while more follow.
+        /// </summary>
+        private static JObject Page(Exchange x, string name, List<JObject> items, Func<JObject, JObject> toJson)
+        {
             int offset = int.Parse(x.Query["continuationToken"] ?? "0");
             int max = int.Parse(x.Query["maxResults"] ?? "25");
-            JObject result = new JObject { { "inventoryEntries", new JArray(entries.Skip(offset).Take(max).Select(e => Entry(e))) } };
-            if (offset + max < entries.Count)
+            JObject result = new JObject { { name, new JArray(items.Skip(offset).Take(max).Select(toJson)) } };
+            if (offset + max < items.Count)
                 result["continuationToken"] = (offset + max).ToString();
-            x.Json(result);
+            return result;
         }
 
         private static JObject Key(JObject product)
@@ -142,13 +150,7 @@ namespace CloudServices
 
         private void Seats(Exchange x, JObject product)
         {
-            int offset = int.Parse(x.Query["continuationToken"] ?? "0");
-            int max = int.Parse(x.Query["maxResults"] ?? "25");
-            JArray seats = (JArray)product["seats"];
-            JObject result = new JObject { { "seats", new JArray(seats.Skip(offset).Take(max).Select(s => Seat(product, (JObject)s))) } };
-            if (offset + max < seats.Count)
-                result["continuationToken"] = (offset + max).ToString();
-            x.Json(result);
+            x.Json(Page(x, "seats", product["seats"].Cast<JObject>().ToList(), s => Seat(product, s)));
         }
 
         private static JObject Seat(JObject product, JObject seat)
