@@ -102,7 +102,7 @@ namespace CloudServices
 
         private JObject Configuration()
         {
-            JObject configuration = new JObject
+            return new JObject
             {
                 { "status", 0 },
                 { "errorCodes", new JArray(
@@ -112,11 +112,11 @@ namespace CloudServices
                     new JObject { { "errorNumber", InvalidAuthenticationToken }, { "errorMessage", "Invalid authentication token" } }) },
                 { "maxBatchAssociateLicenseCount", MaxBatchCount },
                 { "maxBatchDisassociateLicenseCount", MaxBatchCount },
-                { "contentMetadataLookupUrl", baseUrl + "lookup" }
+                { "contentMetadataLookupUrl", baseUrl + "lookup" },
+                { "clientConfigSrvUrl", baseUrl + "VPPClientConfigSrv" },
+                { "getVPPAssetsSrvUrl", baseUrl + "getVPPAssetsSrv" },
+                { "manageVPPLicensesByAdamIdSrvUrl", baseUrl + "manageVPPLicensesByAdamIdSrv" }
             };
-            foreach (string service in new[] { "clientConfigSrvUrl:VPPClientConfigSrv", "getVPPAssetsSrvUrl:getVPPAssetsSrv", "manageVPPLicensesByAdamIdSrvUrl:manageVPPLicensesByAdamIdSrv" })
-                configuration.Add(service.Split(':')[0], baseUrl + service.Split(':')[1]);
-            return configuration;
         }
 
         private JObject Asset(JObject asset)
