@@ -47,7 +47,7 @@ namespace GalnelorValneLix.Tests.Authorization
         /// <summary>The store and application Web.config names, the accounts of this user (in a directory group) and "nobody", and the domain schema.</summary>
         private static bool CreateStores()
         {
-            using (var storage = new SqlAzManStorage(ConfigurationManager.ConnectionStrings["ValneLixAzmanConnectionString"].ConnectionString))
+            using (IAzManStorage storage = Storage())
             {
                 storage.CreateStore("AlvotoStore", "").CreateApplication("AlvotoApplication", "");
                 storage.MapAccount(Environment.UserName, UserSid, StaffSid);
