@@ -14,13 +14,15 @@ namespace System.Management.Automation
         /// <summary>Splits the script into tokens; syntax errors come back in errors. The script is not run.</summary>
         public static Collection<PSToken> Tokenize(string script, out Collection<PSParseError> errors)
         {
+            // The script goes as a parameter, quoted by PwshHost like any other value.
             var tokenize = new Command(
+                "param($Script)\n" +
                 "$tokenizeErrors = $null\n" +
-                "foreach ($token in [System.Management.Automation.PSParser]::Tokenize('" +
-                Language.CodeGeneration.EscapeSingleQuotedStringContent(script) + "', [ref]$tokenizeErrors)) " +
+                "foreach ($token in [System.Management.Automation.PSParser]::Tokenize($Script, [ref]$tokenizeErrors)) " +
                 "{ [pscustomobject]@{ Content = $token.Content; Type = [string]$token.Type; Start = $token.Start; Length = $token.Length } }\n" +
                 "foreach ($tokenizeError in $tokenizeErrors) { [pscustomobject]@{ Message = $tokenizeError.Message } }",
                 true);
+            tokenize.Parameters.Add("Script", script);
             var result = PwshHost.Run(new[] { new[] { tokenize } });
             result.ThrowIfStopped();
             var tokens = new Collection<PSToken>();
