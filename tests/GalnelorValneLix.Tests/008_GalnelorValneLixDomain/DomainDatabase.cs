@@ -14,7 +14,7 @@ namespace GalnelorValneLix.Tests.Domain
     {
         public const string Collection = "Domain database";
 
-        public static string CreateFresh()
+        public static void CreateFresh()
         {
             string dir = Path.Combine(Path.GetTempPath(), "valnelix-domain-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -23,7 +23,6 @@ namespace GalnelorValneLix.Tests.Domain
             {
                 context.Database.ExecuteSqlCommand(File.ReadAllText(TestPaths.Output("Schema.sql")));
             }
-            return Path.Combine(dir, "domain.db");
         }
     }
 
