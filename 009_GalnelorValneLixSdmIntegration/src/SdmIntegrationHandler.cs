@@ -18,9 +18,10 @@ namespace Galnelor.ValneLix.Sdm.Integration
     {
         public static Device GetDevice(ISdmConnector connector, string deviceId)
         {
-            Connection c = LoggedIn(connector);
-            XmlDocument doc = Reply(c, "getdeviceinfo " + deviceId, c.MessageHandler.SendGetDeviceInfo(c.SyncHandler, deviceId, IdType.deviceid));
-            return new Device(doc.SelectSingleNode("/payload/" + Device.XMLNODENAME));
+            RemoteResult result;
+            Device device = DeviceHelper.GetDevice(LoggedIn(connector), deviceId, IdType.deviceid, out result);
+            Check("getdeviceinfo " + deviceId, result);
+            return device;
         }
 
         /// <summary>
@@ -92,12 +93,16 @@ namespace Galnelor.ValneLix.Sdm.Integration
         {
             XmlDocument doc = null;
             IMessage m = c.SyncHandler.WaitForResponse(messageId);
-            RemoteResult result = m == null ? RemoteResult.Timeout : WelronixMessage.GetResult(m, out doc);
+            Check(request, m == null ? RemoteResult.Timeout : WelronixMessage.GetResult(m, out doc));
+            return doc;
+        }
+
+        private static void Check(string request, RemoteResult result)
+        {
             if (result != RemoteResult.Ok)
             {
                 throw new InvalidOperationException(string.Format("SDM request {0} failed: {1}", request, result));
             }
-            return doc;
         }
     }
 }
