@@ -178,7 +178,7 @@ namespace Welronix.Document
                 }
                 else
                 {
-                    hdrData = Encoding.Unicode.GetBytes((String)documentInfo.Data);
+                    hdrData = documentInfo.Data as byte[] ?? Encoding.Unicode.GetBytes((String)documentInfo.Data);
                     fs.Write(hdrData, 0, hdrData.Length);
                 }
             }
@@ -235,7 +235,7 @@ namespace Welronix.Document
                     documentInfo.Data = data;
                     break;
                 case DocumentType.documentTypeText:
-                    documentInfo.Data = Encoding.UTF8.GetString(data);
+                    documentInfo.Data = Encoding.Unicode.GetString(data);
                     break;
             }
         }

@@ -16,7 +16,7 @@ namespace Welronix.RSet
 
         public void Add(RSetObject setObject)
         {
-            values.Add(setObject);
+            values.Enqueue(setObject);
         }
 
         public void Add(string value)
@@ -53,16 +53,16 @@ namespace Welronix.RSet
         }
 
         /// <summary>
-        /// ConcurrentBag cannot remove a chosen item, so this rebuilds the bag from a snapshot
+        /// ConcurrentQueue cannot remove a chosen item, so this rebuilds the queue from a snapshot
         /// without it. Matching is by reference, not Equals, and only one occurrence is dropped
         /// even if the same object was added twice.
         /// </summary>
         public bool Remove(RSetObject setObject)
         {
             RSetObject[] items = values.ToArray();
-            ConcurrentBag<RSetObject> kept = new ConcurrentBag<RSetObject>();
+            ConcurrentQueue<RSetObject> kept = new ConcurrentQueue<RSetObject>();
             bool removed = false;
-            for (int i = items.Length - 1; i >= 0; i--)
+            for (int i = 0; i < items.Length; i++)
             {
                 if (!removed && ReferenceEquals(items[i], setObject))
                 {
@@ -70,7 +70,7 @@ namespace Welronix.RSet
                 }
                 else
                 {
-                    kept.Add(items[i]);
+                    kept.Enqueue(items[i]);
                 }
             }
             values = kept;
@@ -83,7 +83,7 @@ namespace Welronix.RSet
         }
 
         /// <summary>
-        /// Enumerates a snapshot of the bag, so adding or removing items during a loop does not
+        /// Enumerates a snapshot of the queue, so adding or removing items during a loop does not
         /// disturb it.
         /// </summary>
         public IEnumerator<RSetObject> GetEnumerator()
@@ -118,8 +118,6 @@ namespace Welronix.RSet
         {
             XmlNode node = doc.CreateElement(Name);
 
-            // The bag keeps no insertion order, so child elements may come out in a different
-            // order than they were added.
             foreach (var item in values)
             {
                 node.AppendChild(item.XmlWrite(doc, wt));
@@ -135,7 +133,7 @@ namespace Welronix.RSet
         {
             if (node.Name.Equals(Name))
             {
-                values = new ConcurrentBag<RSetObject>();
+                values = new ConcurrentQueue<RSetObject>();
                 RSetObject rsobj;
                 foreach (XmlNode item in node.ChildNodes)
                 {
@@ -144,7 +142,7 @@ namespace Welronix.RSet
                     RSetObject tmp = RSetObject.Create(item.Name);
                     if ((rsobj = tmp) != null && rsobj.XmlRead(item))
                     {
-                        values.Add(rsobj);
+                        values.Enqueue(rsobj);
                     }
                 }
                 return true;
@@ -152,6 +150,6 @@ namespace Welronix.RSet
             return false;
         }
 
-        protected ConcurrentBag<RSetObject> values = new ConcurrentBag<RSetObject>();
+        protected ConcurrentQueue<RSetObject> values = new ConcurrentQueue<RSetObject>();
     }
 }

@@ -27,7 +27,7 @@ namespace Welronix.RSet
 		/// </summary>
 		public Data(string untypedValue)
 		{
-			value = Convert.FromBase64String(untypedValue);
+			value = Convert.FromBase64String(untypedValue ?? "");
 		}
 		
 		public static implicit operator byte[](Data d)

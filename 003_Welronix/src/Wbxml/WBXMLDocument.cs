@@ -378,7 +378,10 @@ namespace Welronix.Wbxml
             {
                 case XmlNodeType.Element:
 
-                    bool hasAttributes = (xmlNode.Attributes.Count > 0);
+                    // Namespace declarations are carried by the code space, not written as attributes
+                    bool hasAttributes = false;
+                    foreach (XmlAttribute attribute in xmlNode.Attributes)
+                        hasAttributes |= attribute.Name != "xmlns" && attribute.Prefix != "xmlns";
                     bool hasContent = xmlNode.HasChildNodes;
 
                     // See if this element exists in the current codepage

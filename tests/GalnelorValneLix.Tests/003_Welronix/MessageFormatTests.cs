@@ -32,7 +32,7 @@ namespace GalnelorValneLix.Tests.Welronix
         public void WbxmlEncodesAndDecodesASyncMLDocument()
         {
             var doc = new WBXMLDocument();
-            doc.LoadXml(Request("<Alert><CmdID>2</CmdID><Data>1201</Data></Alert><Final/>").Replace(" xmlns='" + Ns + "'", ""));
+            doc.LoadXml(Request("<Alert><CmdID>2</CmdID><Data>1201</Data></Alert><Final/>"));
             var wbxml = new MemoryStream();
             doc.SaveWBXML(wbxml, new SyncMLCodeSpace());
 
@@ -90,8 +90,11 @@ namespace GalnelorValneLix.Tests.Welronix
             inner.Add("count", new Integer(42));
             inner.Add("on", new Bool(true));
             var list = new global::Welronix.RSet.Array();
-            list.Add(7);
+            list.Add("mail");
+            list.Add(42);
+            list.Add(false);
             inner.Add("list", list);
+            inner.Add("blob", new Data(new byte[] { 1, 2, 3 }));
             var set = new RSet();
             set.Add("bookmark", inner);
 
@@ -99,6 +102,7 @@ namespace GalnelorValneLix.Tests.Welronix
             var xml = new XmlDocument();
             xml.LoadXml(set.ToXml());
             Assert.True(fromXml.XmlRead(xml.DocumentElement));
+            Assert.Contains("[{\"string\":\"mail\"},{\"int\":42},{\"bool\":false}]", set.ToJson());
             var fromJson = new RSet(set.ToJson());
 
             foreach (RSet back in new[] { fromXml, fromJson })
@@ -106,7 +110,8 @@ namespace GalnelorValneLix.Tests.Welronix
                 Assert.Equal("a \"quoted\" <name>", back.Find("bookmark/name").ToString());
                 Assert.Equal(42L, (long)(Integer)back.Find("bookmark/count"));
                 Assert.True((bool)(Bool)back.Find("bookmark/on"));
-                Assert.Equal("7", back.Find("bookmark/list/[0]").ToString());
+                Assert.Equal("mail,42,false", string.Join(",", (global::Welronix.RSet.Array)back.Find("bookmark/list")));
+                Assert.Equal("AQID", back.Find("bookmark/blob").ToString());
             }
         }
     }

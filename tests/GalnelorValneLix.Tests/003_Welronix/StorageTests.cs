@@ -55,8 +55,17 @@ namespace GalnelorValneLix.Tests.Welronix
         }
 
         [Fact]
-        public void DocumentServiceSavesAndLoadsAnUnencryptedXmlDocument()
+        public void DocumentServiceSavesAndLoadsUnencryptedDocuments()
         {
+            foreach (object data in new object[] { "Grüße, Zeile 1", new byte[] { 0, 1, 2, 0xFE, 0xFF, 7 } })
+            {
+                var type = data is string ? DocumentType.documentTypeText : DocumentType.documentTypeBinary;
+                DocumentService.SaveDocument(new DocumentInfo(Path.Combine(dir, "doc"), type) { Data = data, Flags = DocumentFlags.documentFlagForceNoEncryption });
+                var document = new DocumentInfo(Path.Combine(dir, "doc"), type);
+                DocumentService.LoadDocument(document);
+                Assert.Equal(data, document.Data);
+            }
+
             string path = Path.Combine(dir, "doc.xml");
             var xml = new XmlDocument();
             xml.LoadXml("<config><item key='a'>1</item></config>");
