@@ -38,6 +38,10 @@ namespace System.DirectoryServices.AccountManagement
             // An empty password would make the LDAP library bind anonymously, which always succeeds.
             if (user == null || string.IsNullOrEmpty(password))
                 return false;
+            // The directory refuses a disabled (0x2) or locked-out (0x10) account whatever the password.
+            ResultPropertyValueCollection flags = user.Properties["userAccountControl"];
+            if (flags.Count > 0 && (Convert.ToInt32(flags[0]) & 0x12) != 0)
+                return false;
             string dn = (string)user.Properties["distinguishedName"][0];
             using (var entry = new DirectoryEntry(user.Path, dn, password))
             using (var searcher = new DirectorySearcher(entry, "(objectClass=*)", new[] { "cn" }, SearchScope.Base))
@@ -66,7 +70,7 @@ namespace System.DirectoryServices.AccountManagement
         internal SearchResult Find(string category, string identityFilter, string identity)
         {
             using (var root = new DirectoryEntry())
-            using (var searcher = new DirectorySearcher(root, "(&" + category + identityFilter + ")", new[] { "distinguishedName", "userPrincipalName", "objectSid" }, SearchScope.Subtree))
+            using (var searcher = new DirectorySearcher(root, "(&" + category + identityFilter + ")", new[] { "distinguishedName", "userPrincipalName", "objectSid", "userAccountControl" }, SearchScope.Subtree))
             {
                 List<SearchResult> results = searcher.FindAll().Cast<SearchResult>().ToList();
                 if (results.Count > 1)

@@ -12,6 +12,7 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
     /// names that are requested and filled by reflection, so renaming a property changes which
     /// attribute it reads.
     /// </summary>
+    [Serializable()]
     public class ADComputer : ADObject, IComparable, ISerializable, IEquatable<ADComputer>
     {
         #region Properties

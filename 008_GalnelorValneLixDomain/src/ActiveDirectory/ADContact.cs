@@ -11,6 +11,7 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
     /// A directory contact, selected by objectCategory person together with objectClass contact.
     /// Property names double as the requested attribute names.
     /// </summary>
+    [Serializable()]
     public class ADContact : ADObject, IComparable, ISerializable, IEquatable<ADContact>
     {
         #region Properties

@@ -87,9 +87,9 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
                 var g = GroupPrincipal.FindByIdentity(pc, groupID);
                 groupID = g.DistinguishedName;
                 // The search base is the group's DN from its first "OU=" onward, so the lookup
-                // below searches that container. The DN must contain "OU=", or IndexOf gives -1
-                // and Substring throws.
-                o = g.DistinguishedName.Substring(g.DistinguishedName.IndexOf("OU=", StringComparison.InvariantCultureIgnoreCase));
+                // below searches that container; without "OU=" it is empty (the default base).
+                int ouIndex = g.DistinguishedName.IndexOf("OU=", StringComparison.InvariantCultureIgnoreCase);
+                o = ouIndex != -1 ? g.DistinguishedName.Substring(ouIndex) : "";
             }
 
             // The prefix is removed so the value can be compared against the distinguishedname

@@ -14,6 +14,7 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
     /// A directory user whose attributes are all flattened into strings. Equality, ordering and
     /// serialization are driven by these public properties.
     /// </summary>
+    [Serializable()]
     public class ADUser : ADObject, IComparable, ISerializable, IEquatable<ADUser>
     {
         /// <summary>
@@ -61,7 +62,7 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
         public string employeeType { get; set; }
         public string facsimileTelephoneNumber { get; set; }
         /// <summary>
-        /// An empty value reads as "0" so SetIsLockedOut can parse it. A null value is returned
+        /// An empty value reads as "0". A null value is returned
         /// unchanged.
         /// </summary>
         public string flags { get => _flags == "" ? "0" : _flags; set => _flags = value; }
@@ -432,11 +433,11 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
         public void SetIsAccountDisabled(bool value)
         {
             // userAccountControl must hold a number. An empty string throws FormatException.
-            userAccountControl = ADUtils.SetBitValue(int.Parse(userAccountControl), 2, value).ToString();
+            userAccountControl = ADUtils.SetBitValue(int.Parse(userAccountControl), 1, value).ToString();
         }
         public void SetIsLockedOut(bool value)
         {
-            flags = ADUtils.SetBitValue(int.Parse(flags), 4, value).ToString();
+            userAccountControl = ADUtils.SetBitValue(int.Parse(userAccountControl), 4, value).ToString();
         }
         private void SetPropertiesFromSearchResult(SearchResult searchResult)
         {

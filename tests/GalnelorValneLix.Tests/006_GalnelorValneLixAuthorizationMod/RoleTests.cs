@@ -15,6 +15,7 @@ namespace GalnelorValneLix.Tests.Authorization
                 string[] seen = sandbox.Run(() =>
                 {
                     Role created = ServiceRole.Create(7, Constants.RoleTypeRead);
+                    ServiceRole.Create(7, "readonly");
                     Role role = ServiceRole.GetRole(7, Constants.RoleTypeRead);
                     role.Name = "service_8_read";
                     role.CreateOrUpdate();

@@ -1,8 +1,11 @@
 using System;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using Galnelor.ValneLix.Domain.ActiveDirectory;
+using Welronix.Util;
 using Xunit;
 
 namespace GalnelorValneLix.Tests.ActiveDirectory
@@ -56,6 +59,16 @@ namespace GalnelorValneLix.Tests.ActiveDirectory
             Assert.Equal(new[] { "Sales" }, Names(new ADUser("CADA01").GetMemberOf()));
             var states = new[] { "ANBE01", "anbe02", "CADA01" }.Select(id => new ADUser(id)).Select(u => (u.GetIsAccountDisabled(), u.GetIsLockedOut()));
             Assert.Equal(new[] { (false, false), (true, false), (false, true) }, states);
+            var anna = new ADUser("ANBE01");
+            anna.SetIsAccountDisabled(true);
+            anna.SetIsLockedOut(true);
+            Assert.Equal((true, true), (anna.GetIsAccountDisabled(), anna.GetIsLockedOut()));
+            anna.SetIsAccountDisabled(false);
+            anna.SetIsLockedOut(false);
+            Assert.Equal((false, false, "512"), (anna.GetIsAccountDisabled(), anna.GetIsLockedOut(), anna.userAccountControl));
+            // Only the enabled account signs in with its right password; disabled (514) and locked (528) are refused.
+            Assert.Equal(new[] { true, false, false }, new[] { "ANBE01:Anna-Secret1", "anbe02:Anders-Secret2", "CADA01:Carl-Secret3" }
+                .Select(login => WinAuthUtil.Authenticate("CORP\\" + login.Split(':')[0], login.Split(':')[1])));
             Assert.Equal("ANBE03", ADUser.GetUniqeUserName("Anna", "Berg", false));
             Assert.Equal("EXANBE01", ADUser.GetUniqeUserName("Anna", "Berg", true));
         }
@@ -72,6 +85,7 @@ namespace GalnelorValneLix.Tests.ActiveDirectory
             // APP_Sales_RW_O does not exist, so the owners are those of APP_Sales_O (one of its groups is empty).
             Assert.Equal(new[] { "Anders Bell", "Anna Berg" }, Names(ADGroup.GetOwnersOfGroup("APP_Sales_RW")));
             Assert.Contains("No group was found", Assert.Throws<Exception>(() => new ADGroup("Nobody")).Message);
+            Assert.Equal(new[] { "Anders Bell" }, new ADGroup("CORP\\Help Desk").GetMembers().Select(m => m.cn));
         }
 
         [Fact]
@@ -90,6 +104,15 @@ namespace GalnelorValneLix.Tests.ActiveDirectory
             Assert.Equal(new[] { "eva.lund@partner.example", "support@other.example" },
                 ADContact.GetContacts(new[] { "Eva Lund", "CN=Support Desk,OU=External,DC=corp,DC=example" }).Select(c => c.mail));
             Assert.Equal(2, ADContact.GetContactsFromFilter("(mail=support@*)").Length);
+
+            var formatter = new BinaryFormatter();
+            foreach (ADObject entry in new ADObject[] { new ADUser("ANBE01"), pc, new ADContact("Eva Lund") })
+            {
+                var stream = new MemoryStream();
+                formatter.Serialize(stream, entry);
+                stream.Position = 0;
+                Assert.Equal(entry.ToString(), formatter.Deserialize(stream).ToString());
+            }
         }
 
         [Fact]
