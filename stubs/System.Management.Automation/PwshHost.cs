@@ -148,7 +148,11 @@ ConvertTo-Json -InputObject @{ Output = $__smaOutput.ToArray(); Errors = $__smaE
             }
             var text = (string)value["Text"];
             var type = Type.GetType((string)value["Type"]);
-            return type != null && IsSimple(type) ? Convert.ChangeType(text, type, CultureInfo.InvariantCulture) : text;
+            if (type == null || !IsSimple(type))
+            {
+                return text;
+            }
+            return type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
     }
 

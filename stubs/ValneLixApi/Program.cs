@@ -3,12 +3,15 @@
 // settings, activities, workflows, authorization roles, service accounts and activity logs. Lists are
 // wrapped in {"records":[...]}, writes need the XSRF token of the tokens endpoint, every status change is
 // kept in "statusLog", and GET /dump returns the whole store, with what the engine wrote.
+// POST /API/Encrypt and /API/Decrypt take {"value":...}: AES with a key made at start, the IV and an
+// HMAC-SHA256 of IV and cipher text sent with it, so a value not encrypted here is refused.
 // Paths listed in the file's "answerGarbage" are answered with text that is not JSON.
 // Usage: mono ValneLixApi.exe <data file> <port>
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -22,6 +25,8 @@ namespace ValneLixApi
 
         private static readonly string XsrfToken = Guid.NewGuid().ToString("N");
         private static readonly string XsrfCookie = Guid.NewGuid().ToString("N");
+        private static readonly Aes Cipher = Aes.Create();
+        private static readonly HMACSHA256 Mac = new HMACSHA256();
         private static JObject _store;
 
         public static int Main(string[] args)
@@ -117,6 +122,11 @@ namespace ValneLixApi
             if (Is(resource, "session") && p.Length == 3 && Is(p[2], "tokens") && method == "GET")
                 return JsonConvert.SerializeObject(XsrfToken + ":" + XsrfCookie);
 
+            if (Is(resource, "Encrypt") && p.Length == 2 && method == "POST")
+                return Text(Encrypt((string)Value(JObject.Parse(body), "value")));
+            if (Is(resource, "Decrypt") && p.Length == 2 && method == "POST")
+                return Text(Decrypt((string)Value(JObject.Parse(body), "value")));
+
             if (Is(resource, "RequestActivity") && p.Length == 3)
             {
                 var activities = _store["activities"];
@@ -202,6 +212,24 @@ namespace ValneLixApi
                 return log.ToString();
             }
             return null;
+        }
+
+        private static string Encrypt(string value)
+        {
+            Cipher.GenerateIV();
+            byte[] data = Encoding.UTF8.GetBytes(value);
+            byte[] sealedData = Cipher.IV.Concat(Cipher.CreateEncryptor().TransformFinalBlock(data, 0, data.Length)).ToArray();
+            return Convert.ToBase64String(sealedData.Concat(Mac.ComputeHash(sealedData)).ToArray());
+        }
+
+        private static string Decrypt(string text)
+        {
+            byte[] all = Convert.FromBase64String(text);
+            byte[] sealedData = all.Take(all.Length - 32).ToArray();
+            if (sealedData.Length < 32 || !Mac.ComputeHash(sealedData).SequenceEqual(all.Skip(sealedData.Length)))
+                throw new CryptographicException("The value was not encrypted here or has been changed.");
+            byte[] data = Cipher.CreateDecryptor(Cipher.Key, sealedData.Take(16).ToArray()).TransformFinalBlock(sealedData, 16, sealedData.Length - 16);
+            return Encoding.UTF8.GetString(data);
         }
 
         private static string UpdateStatus(string kind, JToken entity, string body)

@@ -38,10 +38,10 @@ namespace Galnelor.ValneLix.Domain.Helpers
                 if (response.IsSuccessStatusCode) {
                     var xsrf = response.Content.ReadAsAsync<string>().Result;
                     // The token string is split at the first colon: the part before it becomes the
-                    // XSRF-COOKIE cookie and the part after it becomes the X-XSRF-TOKEN header;
+                    // X-XSRF-TOKEN header and the part after it becomes the XSRF-COOKIE cookie;
                     // with no colon, indexing [1] throws.
-                    var cookie = xsrf.Split(':')[0];
-                    var hederVal = xsrf.Split(':')[1];
+                    var cookie = xsrf.Split(':')[1];
+                    var hederVal = xsrf.Split(':')[0];
                     var newCookie = new Cookie("XSRF-COOKIE", cookie);
                     // Scoped to the portal host so the cookie is sent with later calls to the API.
                     newCookie.Domain = HttpClient.BaseAddress.DnsSafeHost;

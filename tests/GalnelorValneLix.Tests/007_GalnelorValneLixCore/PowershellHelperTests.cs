@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Management.Automation;
 using Autofac;
 using Galnelor.ValneLix.Core.Interfaces;
 using Galnelor.ValneLix.Core.Ioc;
@@ -27,6 +28,10 @@ namespace GalnelorValneLix.Tests.Core
             var error = Assert.Throws<Exception>(() => helper.ValidatePowershellFunction("function Broken { param($a"));
             Assert.Contains("Missing ')' in function parameter list.", error.Message);
             Assert.Throws<Exception>(() => helper.GetPowershellFunctionName("Get-Date"));
+
+            // Enum values come back from pwsh as a property and as a script method's output.
+            PSObject output = PowerShell.Create().AddScript("[pscustomobject]@{ Day = [DayOfWeek]::Monday } | Add-Member -PassThru -Force ScriptMethod ToString { [DayOfWeek]::Tuesday }").Invoke()[0];
+            Assert.Equal("Monday Tuesday", helper.GetObjectAttribute("day", output) + " " + helper.GetObjectAttribute("Date", output));
         }
 
         [Fact]
