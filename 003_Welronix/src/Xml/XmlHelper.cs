@@ -172,7 +172,9 @@ namespace Welronix.Xml
 		public static uint GetAttributeAsUInt(XmlNode node, string name, uint def)
 		{
 			uint value;
-			return uint.TryParse(GetAttribute(node, name), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : def;
+			string s = GetAttribute(node, name);
+			bool hex = s != null && s.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
+			return uint.TryParse(hex ? s.Substring(2) : s, hex ? NumberStyles.AllowHexSpecifier : NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : def;
 		}
 
 		public static ulong GetAttributeAsULong(XmlNode node, string name, ulong def)
