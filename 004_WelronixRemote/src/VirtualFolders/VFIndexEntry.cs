@@ -25,8 +25,8 @@ namespace Welronix.Remote.VirtualFolders
             Created = created;
             Size = size;
             State = state;
-            // IdxCreated is always the construction time, so a clone gets a new value and Update
-            // leaves it unchanged.
+            // IdxCreated is the construction time; a clone keeps the original's and Update leaves
+            // it unchanged.
             IdxCreated = System.DateTime.Now;
             FileId = fileid;
             NodeAttributes = attributes;
@@ -46,7 +46,7 @@ namespace Welronix.Remote.VirtualFolders
 
         public object Clone()
         {
-            return new VFIndexEntry(LocalPath, ServerPath, Created, Size, Checksum, State, FileId, NodeAttributes);
+            return new VFIndexEntry(LocalPath, ServerPath, Created, Size, Checksum, State, FileId, NodeAttributes) { IdxCreated = IdxCreated };
         }
     }
 }
