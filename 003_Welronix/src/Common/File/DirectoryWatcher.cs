@@ -66,7 +66,8 @@ namespace Welronix.Common.File
 		private bool Pass(FileSystemEventArgs e)
 		{
 			LastEvent = DateTime.Now;
-			lock (disabled) return !disabled.Contains(Path.GetFullPath(e.FullPath));
+			string path = Path.GetFullPath(e.FullPath);
+			lock (disabled) return !disabled.Contains(path) && !disabled.Contains(Path.GetDirectoryName(path));
 		}
 	}
 }
