@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using GalnelorValneLix.Tests.Remote.Protocol;
 using Welronix.Checksum;
@@ -79,9 +80,18 @@ namespace GalnelorValneLix.Tests.Remote.Model
         public void FileSynchronizerFetchesServerFilesAndUploadsLocalOnes()
         {
             string location = Path.Combine(Path.GetTempPath(), "w-sync-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(location, "Docs"));
-            File.WriteAllText(Path.Combine(location, "Docs", "local.txt"), "mine");
-            var files = new Dictionary<string, byte[]> { { "root/Docs/server.txt", Encoding.UTF8.GetBytes("theirs") } };
+            string docs = Path.Combine(location, "Docs"), local = Path.Combine(docs, "local.txt");
+            Directory.CreateDirectory(docs);
+            File.WriteAllText(local, "mine");
+            File.WriteAllText(Path.Combine(docs, "same.txt"), "both");
+            // The large file takes long enough to write that the watcher reports it while the synchronizer writes it.
+            var files = new Dictionary<string, byte[]>
+            {
+                { "root/Docs/server.txt", Encoding.UTF8.GetBytes("theirs") },
+                { "root/Docs/large.bin", new byte[16 << 20] },
+                { "root/Docs/same.txt", Encoding.UTF8.GetBytes("both") },
+            };
+            var calls = new List<string>();
             Func<string, byte[], string> fileXml = (serverpath, data) =>
             {
                 RemoteFileInfo fi = RemoteFileInfo.New();
@@ -100,20 +110,20 @@ namespace GalnelorValneLix.Tests.Remote.Model
                 server.Handlers["getfilelist"] = m =>
                 {
                     string path = m.GetDataNode("/payload/path").Attributes["node"].Value, list = "";
-                    lock (files) foreach (var f in files) if (f.Key.StartsWith(path + "/")) list += fileXml(f.Key, new byte[0]);
+                    lock (files) foreach (var f in files) if (f.Key.StartsWith(path + "/")) list += fileXml(f.Key, f.Value);
                     return m.CreateReplyMessage("<path node=\"" + path + "\">" + list + "</path>", RemoteResult.Ok);
                 };
                 server.Handlers["getfile"] = m =>
                 {
                     string path = m.GetDataNode("/payload/path").Attributes["node"].Value;
-                    lock (files) return m.CreateReplyMessage(fileXml(path, files[path]), RemoteResult.Ok);
+                    lock (files) { calls.Add("get " + path); return m.CreateReplyMessage(fileXml(path, files[path]), RemoteResult.Ok); }
                 };
                 server.Handlers["addfile"] = m =>
                 {
                     XmlNode file = m.GetDataNode("/payload/path/file");
                     string path = m.GetDataNode("/payload/path").Attributes["node"].Value + "/" + file.Attributes["name"].Value;
                     byte[] data = Convert.FromBase64String(file.InnerText);
-                    lock (files) files[path] = data;
+                    lock (files) { calls.Add("add " + path); files[path] = data; }
                     return m.CreateReplyMessage(fileXml(path, data), RemoteResult.Ok);
                 };
                 RemoteResult r;
@@ -121,12 +131,20 @@ namespace GalnelorValneLix.Tests.Remote.Model
                 var sync = new FileSynchronizer(c, new Logger("sync", false, false), location, new[] { "root/Docs" }, false);
                 try
                 {
+                    DateTime started = DateTime.Now;
                     sync.Start();
                     Assert.True(ProtocolTests.WaitFor(() => { lock (files) return files.ContainsKey("root/Docs/local.txt"); }));
                     Assert.Equal("mine", Encoding.UTF8.GetString(files["root/Docs/local.txt"]));
-                    string fetched = Path.Combine(location, "Docs", "server.txt");
-                    Assert.True(ProtocolTests.WaitFor(() => File.Exists(fetched)));
-                    Assert.True(ProtocolTests.WaitFor(() => File.ReadAllText(fetched) == "theirs"));
+
+                    // The upload follows both downloads. The edit waits for the first full check (3 s after the last watcher
+                    // event, looked at each second) and for 5 s after indexing, before which changes count as the synchronizer's own.
+                    Thread.Sleep(new DateTime(Math.Max(started.AddSeconds(5.5).Ticks, DateTime.Now.AddSeconds(4.5).Ticks)) - DateTime.Now);
+                    File.WriteAllText(local, "edited");
+                    Assert.True(ProtocolTests.WaitFor(() => { lock (files) return Encoding.UTF8.GetString(files["root/Docs/local.txt"]) == "edited"; }));
+                    lock (files) calls.Sort(StringComparer.Ordinal);
+                    Assert.Equal(new[] { "add root/Docs/local.txt", "add root/Docs/local.txt", "get root/Docs/large.bin", "get root/Docs/server.txt" }, calls);
+                    Assert.Equal("theirs", File.ReadAllText(Path.Combine(docs, "server.txt")));
+                    Assert.Equal(Crc32.GetBytesCRC32(files["root/Docs/large.bin"]), Crc32.GetBytesCRC32(File.ReadAllBytes(Path.Combine(docs, "large.bin"))));
                 }
                 finally
                 {
