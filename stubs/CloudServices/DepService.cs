@@ -1,6 +1,7 @@
 // Part of the cloud services stand-in: Apple Device Enrollment Program (DEP) under /dep. Checks the
 // OAuth 1.0a (HMAC-SHA1) signature of the session request, hands out session tokens, pages through the
-// devices with cursors, reports changes since a cursor (sync), and keeps profiles and their assignments.
+// devices with cursors, reports changes since a cursor (sync), gives device details, disowns devices, and
+// keeps profiles and their assignments.
 // Errors are JSON strings such as "EXPIRED_CURSOR".
 using System;
 using System.Collections.Generic;
@@ -95,6 +96,11 @@ namespace CloudServices
                 case "POST devices/sync": SyncDevices(x, x.JsonBody()); break;
                 case "POST profile": DefineProfile(x, x.JsonBody()); break;
                 case "PUT profile/devices": AssignProfile(x, x.JsonBody()); break;
+                case "GET profile": FetchProfile(x, x.Query["profile_uuid"]); break;
+                case "POST devices": EachDevice(x, (serial, device) => device == null
+                    ? new JObject { { "response_status", "NOT_FOUND" } } : new JObject(device.Properties()) { { "response_status", "SUCCESS" } }); break;
+                case "POST devices/disown": EachDevice(x, (serial, device) => Disown(device)); break;
+                case "DELETE profile/devices": EachDevice(x, (serial, device) => RemoveProfile(device)); break;
                 default: x.Json(404, "NOT_FOUND"); break;
             }
         }
@@ -181,22 +187,72 @@ namespace CloudServices
 
         private JObject Assign(string uuid, JArray serials)
         {
-            JObject result = new JObject();
-            foreach (string serial in serials.Select(s => (string)s))
+            return Each(serials, (serial, device) =>
             {
-                JObject device = devices.FirstOrDefault(d => (string)d["serial_number"] == serial);
                 if (device == null)
-                {
-                    result[serial] = "NOT_ACCESSIBLE";
-                    continue;
-                }
+                    return "NOT_ACCESSIBLE";
                 device["profile_uuid"] = uuid;
                 device["profile_status"] = "assigned";
                 device["profile_assign_time"] = DateTime.UtcNow;
                 Changed(serial, "modified");
-                result[serial] = "SUCCESS";
-            }
-            return result;
+                return "SUCCESS";
+            });
+        }
+
+        /// <summary>
+        /// Answers {"devices":{serial: result}} for the serial numbers of the request body.
+        /// </summary>
+        private void EachDevice(Exchange x, Func<string, JObject, JToken> result)
+        {
+            JArray serials = x.JsonBody()["devices"] as JArray;
+            if (serials == null || serials.Count == 0)
+                x.Json(400, "DEVICE_ID_REQUIRED");
+            else
+                x.Json(new JObject { { "devices", Each(serials, result) } });
+        }
+
+        /// <summary>
+        /// result(serial, device) for each serial number, the device null where this server has none.
+        /// </summary>
+        private JObject Each(JArray serials, Func<string, JObject, JToken> result)
+        {
+            JObject results = new JObject();
+            foreach (string serial in serials.Select(s => (string)s))
+                results[serial] = result(serial, devices.FirstOrDefault(d => (string)d["serial_number"] == serial));
+            return results;
+        }
+
+        private string Disown(JObject device)
+        {
+            if (device == null)
+                return "NOT_ACCESSIBLE";
+            devices.Remove(device);
+            Changed((string)device["serial_number"], "deleted");
+            return "SUCCESS";
+        }
+
+        private string RemoveProfile(JObject device)
+        {
+            if (device == null || device["profile_uuid"] == null)
+                return device == null ? "NOT_ACCESSIBLE" : "FAILED";
+            device.Remove("profile_uuid");
+            device["profile_status"] = "removed";
+            Changed((string)device["serial_number"], "modified");
+            return "SUCCESS";
+        }
+
+        /// <summary>
+        /// The profile as defined, with the serial numbers of the devices it is assigned to.
+        /// </summary>
+        private void FetchProfile(Exchange x, string uuid)
+        {
+            JObject profile;
+            if (string.IsNullOrEmpty(uuid))
+                x.Json(400, "PROFILE_UUID_REQUIRED");
+            else if (!profiles.TryGetValue(uuid, out profile))
+                x.Json(400, "PROFILE_NOT_FOUND");
+            else
+                x.Json(new JObject(profile.Properties()) { { "devices", new JArray(devices.Where(d => (string)d["profile_uuid"] == uuid).Select(d => d["serial_number"])) } });
         }
 
         private void Changed(string serial, string opType)
