@@ -1,10 +1,12 @@
 // Part of the cloud services stand-in: Microsoft Store for Business under /wsb. The token endpoint
 // (client credentials) issues RS256 JWTs signed with the stand-in's certificate, which the OpenID
 // discovery document and key list publish; the V1 API checks those tokens and serves the inventory
-// (paged), product details, localized details and seats, and assigns seats within the seat capacity.
+// (paged, modifiedSince), product details, localized details, packages and offline licences, and the
+// seats of a product or a user; it assigns seats within the seat capacity and reclaims them.
 // Errors are JSON {"message": ...} with an HTTP error status.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -55,6 +57,12 @@ namespace CloudServices
                 Inventory(x);
                 return;
             }
+            if (p[1] == "Users" && p.Length == 4 && p[3] == "Seats")
+            {
+                string upn = Uri.UnescapeDataString(p[2]);
+                x.Json(Page(x, "seats", products.SelectMany(e => e["seats"].Cast<JObject>().Where(s => (string)s["assignedTo"] == upn).Select(s => Seat(e, s))).ToList(), s => s));
+                return;
+            }
             JObject product = p.Length >= 4 ? products.FirstOrDefault(e => (string)e["productId"] == p[2] && (string)e["skuId"] == p[3]) : null;
             if (product == null)
             {
@@ -67,7 +75,13 @@ namespace CloudServices
                 case "GET Products": x.Json(Details(product)); break;
                 case "GET Products/LocalizedDetails/*": Localized(x, product, p[5]); break;
                 case "GET Inventory/Seats": Seats(x, product); break;
-                case "POST Inventory/Seats/*": AssignSeat(x, product, Uri.UnescapeDataString(p[5])); break;
+                case "GET Inventory/Seats/*": SeatReply(x, product, ActiveSeat(product, Uri.UnescapeDataString(p[5])), 404, "No seat of " + p[5]); break;
+                case "POST Inventory/Seats/*": SeatReply(x, product, Assign(product, Uri.UnescapeDataString(p[5])), 409, "No seats available for product " + product["productId"]); break;
+                case "DELETE Inventory/Seats/*": SeatReply(x, product, Reclaim(product, Uri.UnescapeDataString(p[5])), 404, "No seat of " + p[5]); break;
+                case "POST Inventory/Seats": BulkSeats(x, product); break;
+                case "GET Products/Packages": x.Json(new JObject { { "packageSetId", product["productId"] + "/" + product["skuId"] }, { "productPackages", product["packages"] ?? new JArray() } }); break;
+                case "GET Products/Packages/*": Package(x, product, p[5], package => x.Json(package)); break;
+                case "POST Products/OfflineLicense/*": Package(x, product, p[5], package => OfflineLicense(x, product, claims, package)); break;
                 default: Error(x, 404, "Not found"); break;
             }
         }
@@ -94,7 +108,13 @@ namespace CloudServices
         private void Inventory(Exchange x)
         {
             string[] types = x.Query.GetValues("licenseTypes") ?? new[] { "online", "offline" };
-            x.Json(Page(x, "inventoryEntries", products.Where(e => types.Contains((string)e["licenseType"])).ToList(), Entry));
+            DateTime since = DateTime.MinValue;
+            if (x.Query["modifiedSince"] != null && !DateTime.TryParse(x.Query["modifiedSince"], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out since))
+            {
+                Error(x, 400, "Invalid modifiedSince");
+                return;
+            }
+            x.Json(Page(x, "inventoryEntries", products.Where(e => types.Contains((string)e["licenseType"]) && ((DateTime)e["lastModified"]).ToUniversalTime() >= since).ToList(), Entry));
         }
 
         /// <summary>
@@ -160,21 +180,91 @@ namespace CloudServices
             return result;
         }
 
-        private void AssignSeat(Exchange x, JObject product, string user)
+        private static JObject ActiveSeat(JObject product, string user)
+        {
+            return product["seats"].Cast<JObject>().FirstOrDefault(s => (string)s["assignedTo"] == user && (string)s["state"] == "active");
+        }
+
+        /// <summary>
+        /// The user's active seat, made while the seat capacity allows; null when no seat is left.
+        /// </summary>
+        private static JObject Assign(JObject product, string user)
         {
             JArray seats = (JArray)product["seats"];
-            JObject seat = seats.Cast<JObject>().FirstOrDefault(s => (string)s["assignedTo"] == user && (string)s["state"] == "active");
-            if (seat == null)
+            JObject seat = ActiveSeat(product, user);
+            if (seat == null && seats.Count(s => (string)s["state"] == "active") < (int)product["seatCapacity"])
             {
-                if (seats.Count(s => (string)s["state"] == "active") >= (int)product["seatCapacity"])
-                {
-                    Error(x, 409, "No seats available for product " + product["productId"]);
-                    return;
-                }
                 seat = new JObject { { "assignedTo", user }, { "dateAssigned", DateTime.UtcNow }, { "state", "active" } };
                 seats.Add(seat);
+                product["lastModified"] = DateTime.UtcNow;
             }
-            x.Json(Seat(product, seat));
+            return seat;
+        }
+
+        /// <summary>
+        /// The user's seat, revoked; null when the user has none.
+        /// </summary>
+        private static JObject Reclaim(JObject product, string user)
+        {
+            JObject seat = ActiveSeat(product, user);
+            if (seat != null)
+            {
+                seat["state"] = "revoked";
+                product["lastModified"] = DateTime.UtcNow;
+            }
+            return seat;
+        }
+
+        private static void SeatReply(Exchange x, JObject product, JObject seat, int status, string message)
+        {
+            if (seat == null)
+                Error(x, status, message);
+            else
+                x.Json(Seat(product, seat));
+        }
+
+        /// <summary>
+        /// Assigns or reclaims the seats of the users named by username; each one answers its seat or an error.
+        /// </summary>
+        private static void BulkSeats(Exchange x, JObject product)
+        {
+            string action = x.Query["seatAction"];
+            if (action != "assign" && action != "reclaim")
+            {
+                Error(x, 400, "seatAction must be assign or reclaim");
+                return;
+            }
+            x.Json(new JObject { { "seatDetails", new JArray((x.Query.GetValues("username") ?? new string[0]).Select(user =>
+            {
+                JObject seat = action == "assign" ? Assign(product, user) : Reclaim(product, user);
+                return seat != null ? Seat(product, seat) : new JObject { { "assignedTo", user }, { "message", action == "assign" ? "No seats available" : "No seat" } };
+            })) } });
+        }
+
+        private static void Package(Exchange x, JObject product, string packageId, Action<JObject> found)
+        {
+            JObject package = (product["packages"] ?? new JArray()).Cast<JObject>().FirstOrDefault(k => (string)k["packageId"] == packageId || (string)k["contentId"] == packageId);
+            if (package == null)
+                Error(x, 404, "No package " + packageId);
+            else
+                found(package);
+        }
+
+        /// <summary>
+        /// An offline licence of an offline product's package: a token signed with the stand-in's key,
+        /// naming the product, the content and the client that asked.
+        /// </summary>
+        private void OfflineLicense(Exchange x, JObject product, JObject claims, JObject package)
+        {
+            if ((string)product["licenseType"] != "offline")
+            {
+                Error(x, 400, "Product " + product["productId"] + " has no offline licences");
+                return;
+            }
+            string instance = Guid.NewGuid().ToString();
+            JObject license = new JObject { { "productKey", Key(product) }, { "contentId", package["contentId"] }, { "licenseInstanceId", instance }, { "requestorId", claims["appid"] } };
+            license["licenseBlob"] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(keys.SignJwt(new JObject { { "typ", "JWT" }, { "alg", "RS256" } }, (JObject)license.DeepClone())));
+            x.Json(license);
         }
 
         private static void Error(Exchange x, int status, string message)
