@@ -15,12 +15,14 @@ namespace Welronix.Remote.Google.AndroidEMM
         public const string DefaultTokenUri = "https://www.googleapis.com/oauth2/v4/token";
         public const string DefaultScope = "https://www.googleapis.com/auth/androidenterprise";
         public const string DefaultAndroidEMMUri = "https://www.googleapis.com/androidenterprise/v1/enterprises";
+        public const string DefaultPermissionsUri = "https://www.googleapis.com/androidenterprise/v1/permissions";
 
         protected internal AndroidEMMContext Context { get; private set; }
 
         public string TokenUri { get; set; } = DefaultTokenUri;
         public string Scope { get; set; } = DefaultScope;
         public string AndroidEMMUri { get; set; } = DefaultAndroidEMMUri;
+        public string PermissionsUri { get; set; } = DefaultPermissionsUri;
 
         public AndroidEMMManager(AndroidEMMContext context)
         {

@@ -95,5 +95,7 @@ namespace Welronix.Remote.Google.AndroidEMM
         /// Read on every request, so a change to the manager's URI affects requests built later.
         /// </summary>
         internal string Uri => Manager.AndroidEMMUri;
+
+        internal string PermissionsUri => Manager.PermissionsUri;
     }
 }

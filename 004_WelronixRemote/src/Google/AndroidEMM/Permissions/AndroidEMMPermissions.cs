@@ -25,7 +25,7 @@ namespace Welronix.Remote.Google.AndroidEMM.Permissions
             // Only the id is required; an empty or null language sends no query parameter.
             if (string.IsNullOrEmpty(permissionId)) throw new ArgumentException("A Permission Id must be provided");
             AndroidEMMRequest request = new AndroidEMMRequest(this.Session);
-            request.Uri =  "https://www.googleapis.com/androidenterprise/v1/permissions";
+            request.Uri = this.Session.PermissionsUri;
             // The id is passed as the resource parameter of the permissions URI, and no enterprise
             // id is set.
             request.ResourceParameters = permissionId;
@@ -39,7 +39,7 @@ namespace Welronix.Remote.Google.AndroidEMM.Permissions
         {
             if (string.IsNullOrEmpty(permissionId)) throw new ArgumentException("A Permission Id must be provided");
             AndroidEMMRequest request = new AndroidEMMRequest(this.Session);
-            request.Uri = "https://www.googleapis.com/androidenterprise/v1/permissions";
+            request.Uri = this.Session.PermissionsUri;
             request.ResourceParameters = permissionId;
             if (!string.IsNullOrEmpty(language)) request.QueryParameters.Add("language", language);
             return new Permission(await request.GetResponseAsync());
