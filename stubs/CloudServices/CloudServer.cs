@@ -119,6 +119,7 @@ namespace CloudServices
                 Console.WriteLine("WSB key discovery      " + server.Url + "wsb/openid-configuration");
                 Console.WriteLine("EMM TokenUri           " + server.Url + "emm/token");
                 Console.WriteLine("EMM AndroidEMMUri      " + server.SecureUrl + "emm/enterprises");
+                Console.WriteLine("EMM PermissionsUri     " + server.SecureUrl + "emm/permissions");
                 Console.WriteLine("TLS certificate SHA-1  " + server.Certificate.Thumbprint);
                 foreach (string enterpriseId in server.Emm.EnterpriseIds)
                     Console.WriteLine("EMM service account of " + enterpriseId + ": " + server.Emm.CreateServiceAccount(enterpriseId).ToString(Formatting.None));

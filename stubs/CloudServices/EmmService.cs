@@ -1,8 +1,10 @@
 // Part of the cloud services stand-in: Google Play EMM API (Android EMM) under /emm. It makes
 // enterprise service accounts (RSA key pairs, the private key handed out as PEM in the account's
-// service_account JSON), exchanges a signed JWT assertion for a bearer token at /emm/token, and under
-// /emm/enterprises/{id}/ serves products, approval, group licences and their users, and entitlements
-// over an in-memory enterprise. Errors use Google's {"error":{"code","message","errors":[...]}} form.
+// service_account JSON), exchanges a signed JWT assertion for a bearer token at /emm/token, serves
+// permissions under /emm/permissions/, and under /emm/enterprises/{id}/ serves products, approval, group
+// licences and their users, and users with their entitlements, devices, installs and managed configurations
+// over an in-memory enterprise. Only the group licences of the data file are bought: a paid product approved
+// here has none. Errors use Google's {"error":{"code","message","errors":[...]}} form.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,12 +23,31 @@ namespace CloudServices
             public string Id;
             public Dictionary<string, JObject> Users = new Dictionary<string, JObject>();
             public Dictionary<string, JObject> GroupLicenses = new Dictionary<string, JObject>();
-            // product id -> user ids entitled through the group licence
-            public Dictionary<string, List<string>> Entitled = new Dictionary<string, List<string>>();
+            // what users hold, by path under the enterprise: users/{id}/entitlements/{product},
+            // users/{id}/devices/{id}[/installs/{product}], users/{id}/managedConfigurationsForUser/{product}, ...
+            public Dictionary<string, JObject> Stored = new Dictionary<string, JObject>();
         }
+
+        // collection -> the kind of its list and the list's field
+        private static readonly Dictionary<string, string[]> Lists = new Dictionary<string, string[]>
+        {
+            { "devices", new[] { "devicesListResponse", "device" } },
+            { "installs", new[] { "installsListResponse", "install" } },
+            { "entitlements", new[] { "entitlementsListResponse", "entitlement" } },
+            { "managedConfigurationsForUser", new[] { "managedConfigurationsForUserListResponse", "managedConfigurationForUser" } },
+            { "managedConfigurationsForDevice", new[] { "managedConfigurationsForDeviceListResponse", "managedConfigurationForDevice" } }
+        };
+
+        // what a user or device has until it is set
+        private static readonly Dictionary<string, JObject> Defaults = new Dictionary<string, JObject>
+        {
+            { "state", new JObject { { "kind", "androidenterprise#deviceState" }, { "accountState", "enabled" } } },
+            { "availableProductSet", new JObject { { "kind", "androidenterprise#productSet" }, { "productId", new JArray() }, { "productSetBehavior", "whitelist" } } }
+        };
 
         private readonly string tokenUrl;
         private readonly Dictionary<string, JObject> catalogue = new Dictionary<string, JObject>();
+        private readonly Dictionary<string, JObject> permissions = new Dictionary<string, JObject>();
         private readonly Dictionary<string, Enterprise> enterprises = new Dictionary<string, Enterprise>();
         // client_email -> (enterprise id, public key)
         private readonly Dictionary<string, KeyValuePair<string, RSACryptoServiceProvider>> accounts = new Dictionary<string, KeyValuePair<string, RSACryptoServiceProvider>>();
@@ -45,16 +66,17 @@ namespace CloudServices
             this.tokenUrl = tokenUrl;
             foreach (JObject product in (JArray)data["products"])
                 catalogue[(string)product["productId"]] = product;
+            foreach (JObject permission in (JArray)data["permissions"] ?? new JArray())
+                permissions[(string)permission["permissionId"]] = permission;
             foreach (JObject e in (JArray)data["enterprises"])
             {
                 Enterprise enterprise = new Enterprise { Id = (string)e["id"] };
                 foreach (JObject user in (JArray)e["users"])
                     enterprise.Users[(string)user["id"]] = user;
                 foreach (JObject license in (JArray)e["groupLicenses"])
-                {
                     enterprise.GroupLicenses[(string)license["productId"]] = license;
-                    enterprise.Entitled[(string)license["productId"]] = new List<string>();
-                }
+                foreach (JObject device in (JArray)e["devices"] ?? new JArray())
+                    enterprise.Stored["users/" + device["userId"] + "/devices/" + device["androidId"]] = new JObject { { "kind", "androidenterprise#device" }, { "androidId", device["androidId"] }, { "managementType", device["managementType"] } };
                 enterprises[enterprise.Id] = enterprise;
             }
         }
@@ -98,6 +120,15 @@ namespace CloudServices
                 return;
             }
             string[] p = x.Path.Split('/');
+            if (p[0] == "permissions" && p.Length == 2)
+            {
+                JObject permission;
+                if (permissions.TryGetValue(p[1], out permission))
+                    x.Json(new JObject(permission.Properties()) { { "kind", "androidenterprise#permission" } });
+                else
+                    Error(x, 404, "notFound", "No permission with ID " + p[1]);
+                return;
+            }
             Enterprise enterprise;
             if (p[0] != "enterprises" || p.Length < 3 || !enterprises.TryGetValue(p[1], out enterprise))
             {
@@ -109,6 +140,12 @@ namespace CloudServices
                 Error(x, 403, "forbidden", "The service account is not authorised for enterprise " + enterprise.Id);
                 return;
             }
+            string path = string.Join("/", p.Skip(2));
+            if (p.Length > 3 && p[2] == "users" && (!enterprise.Users.ContainsKey(p[3]) || p.Length > 6 && !enterprise.Stored.ContainsKey(string.Join("/", p.Skip(2).Take(4)))))
+            {
+                Error(x, 404, "notFound", "No user or device at " + path);
+                return;
+            }
             string route = x.Method + " " + string.Join("/", p.Skip(2).Select((s, i) => i % 2 == 1 ? "*" : s));
             switch (route)
             {
@@ -116,11 +153,123 @@ namespace CloudServices
                 case "GET products/*": Product(x, p[3], json => x.Json(json)); break;
                 case "POST products/*/generateApprovalUrl": Product(x, p[3], json => x.Json(new JObject { { "kind", "androidenterprise#productsGenerateApprovalUrlResponse" }, { "url", "https://127.0.0.1/approve?productId=" + p[3] } })); break;
                 case "POST products/*/approve": Product(x, p[3], json => Approve(x, enterprise, p[3])); break;
+                case "POST products/*/unapprove": Product(x, p[3], json => Unapprove(x, enterprise, p[3])); break;
+                case "GET products/*/permissions": Product(x, p[3], json => x.Json(new JObject { { "kind", "androidenterprise#productPermissions" }, { "productId", p[3] },
+                    { "permission", new JArray((json["permissions"] ?? new JArray()).Select(id => new JObject { { "permissionId", id }, { "state", Approved(enterprise, p[3]) ? "accepted" : "required" } })) } })); break;
+                case "GET products/*/appRestrictionsSchema": Product(x, p[3], json => x.Json(new JObject { { "kind", "androidenterprise#appRestrictionsSchema" }, { "restrictions", json["appRestrictions"] ?? new JArray() } })); break;
+                case "GET groupLicenses": x.Json(List("groupLicensesListResponse", "groupLicense", enterprise.GroupLicenses.Values)); break;
                 case "GET groupLicenses/*": GroupLicense(x, enterprise, p[3], license => x.Json(license)); break;
-                case "GET groupLicenses/*/users": GroupLicense(x, enterprise, p[3], license => x.Json(new JObject { { "kind", "androidenterprise#groupLicenseUsersListResponse" }, { "user", new JArray(enterprise.Entitled[p[3]].Select(u => enterprise.Users[u])) } })); break;
-                case "PUT users/*/entitlements/*": Entitle(x, enterprise, p[3], p[5]); break;
-                default: Error(x, 404, "notFound", "Not found"); break;
+                case "GET groupLicenses/*/users": GroupLicense(x, enterprise, p[3], license => x.Json(List("groupLicenseUsersListResponse", "user",
+                    enterprise.Users.Where(u => enterprise.Stored.ContainsKey("users/" + u.Key + "/entitlements/" + p[3])).Select(u => u.Value)))); break;
+                case "GET users": x.Json(List("usersListResponse", "user", enterprise.Users.Values.Where(u => (string)u["primaryEmail"] == x.Query["email"]))); break;
+                case "POST users": InsertUser(x, enterprise, x.JsonBody()); break;
+                case "GET users/*": x.Json(enterprise.Users[p[3]]); break;
+                case "PUT users/*": enterprise.Users[p[3]]["displayName"] = x.JsonBody()["displayName"]; x.Json(enterprise.Users[p[3]]); break;
+                case "DELETE users/*": DeleteUser(x, enterprise, p[3]); break;
+                case "POST users/*/authenticationToken": x.Json(new JObject { { "kind", "androidenterprise#authenticationToken" }, { "token", Guid.NewGuid().ToString("N") } }); break;
+                case "POST users/*/token": x.Json(Store(enterprise, path, new JObject { { "kind", "androidenterprise#userToken" }, { "userId", p[3] }, { "token", Guid.NewGuid().ToString("N") } })); break;
+                case "PUT users/*/availableProductSet": x.Json(Store(enterprise, path, x.JsonBody())); break;
+                case "PUT users/*/devices/*/state": SetState(x, enterprise, path, (string)x.JsonBody()["accountState"]); break;
+                case "PUT users/*/entitlements/*":
+                    if (Entitle(x, enterprise, p[3], p[5]))
+                    {
+                        if (x.Query["install"] == "true")
+                            foreach (string device in enterprise.Stored.Keys.Where(k => k.StartsWith("users/" + p[3] + "/devices/") && k.Split('/').Length == 4).ToList())
+                                Store(enterprise, device + "/installs/" + p[5], Install(p[5]));
+                        x.Json(enterprise.Stored[path]);
+                    }
+                    break;
+                case "PUT users/*/devices/*/installs/*": Product(x, p[7], json => { if (Entitle(x, enterprise, p[3], p[7])) x.Json(Store(enterprise, path, Install(p[7]))); }); break;
+                case "PUT users/*/managedConfigurationsForUser/*":
+                case "PUT users/*/devices/*/managedConfigurationsForDevice/*":
+                    Product(x, p[p.Length - 1], json => x.Json(Store(enterprise, path, new JObject(x.JsonBody().Properties()) { ["kind"] = "androidenterprise#managedConfiguration", ["productId"] = p[p.Length - 1] }))); break;
+                default:
+                    if (p.Length > 4 && p[2] == "users" && (x.Method == "GET" || x.Method == "DELETE" && p[p.Length - 2] != "devices"))
+                        Stored(x, enterprise, p, path);
+                    else
+                        Error(x, 404, "notFound", "Not found");
+                    break;
             }
+        }
+
+        private static JObject List(string kind, string field, IEnumerable<JObject> items)
+        {
+            return new JObject { { "kind", "androidenterprise#" + kind }, { field, new JArray(items) } };
+        }
+
+        private static JObject Store(Enterprise enterprise, string path, JObject value)
+        {
+            enterprise.Stored[path] = value;
+            return value;
+        }
+
+        /// <summary>
+        /// Reads what is stored at the path (an item, what a user or device has until it is set, or the list of a
+        /// collection) or deletes it.
+        /// </summary>
+        private void Stored(Exchange x, Enterprise enterprise, string[] p, string path)
+        {
+            string[] list;
+            JObject item;
+            if (x.Method == "GET" && Lists.TryGetValue(p[p.Length - 1], out list))
+                x.Json(List(list[0], list[1], enterprise.Stored.Where(s => s.Key.StartsWith(path + "/") && s.Key.IndexOf('/', path.Length + 1) < 0).Select(s => s.Value)));
+            else if (x.Method == "GET" && (enterprise.Stored.TryGetValue(path, out item) || Defaults.TryGetValue(p[p.Length - 1], out item)))
+                x.Json(item);
+            else if (x.Method == "DELETE" && Remove(enterprise, path))
+                x.Reply(200, null, "");
+            else
+                Error(x, 404, "notFound", "Nothing at " + path);
+        }
+
+        /// <summary>
+        /// Removes what is stored at the path; a removed entitlement gives its licence back.
+        /// </summary>
+        private static bool Remove(Enterprise enterprise, string path)
+        {
+            string[] p = path.Split('/');
+            if (!enterprise.Stored.Remove(path))
+                return false;
+            if (p.Length == 4 && p[2] == "entitlements")
+                enterprise.GroupLicenses[p[3]]["numProvisioned"] = (int)enterprise.GroupLicenses[p[3]]["numProvisioned"] - 1;
+            return true;
+        }
+
+        /// <summary>
+        /// A new EMM-managed user; its accountIdentifier must be new to the enterprise.
+        /// </summary>
+        private void InsertUser(Exchange x, Enterprise enterprise, JObject user)
+        {
+            string account = (string)user["accountIdentifier"];
+            if (string.IsNullOrEmpty(account) || (string)user["managementType"] != "emmManaged" || enterprise.Users.Values.Any(u => (string)u["accountIdentifier"] == account))
+            {
+                Error(x, 400, "badRequest", "An EMM-managed user needs an accountIdentifier not yet in use");
+                return;
+            }
+            user["kind"] = "androidenterprise#user";
+            user["id"] = Guid.NewGuid().ToString("N");
+            enterprise.Users[(string)user["id"]] = user;
+            x.Json(user);
+        }
+
+        private void DeleteUser(Exchange x, Enterprise enterprise, string userId)
+        {
+            foreach (string path in enterprise.Stored.Keys.Where(k => k.StartsWith("users/" + userId + "/")).ToList())
+                Remove(enterprise, path);
+            enterprise.Users.Remove(userId);
+            x.Reply(200, null, "");
+        }
+
+        private void SetState(Exchange x, Enterprise enterprise, string path, string accountState)
+        {
+            if (accountState == "enabled" || accountState == "disabled")
+                x.Json(Store(enterprise, path, new JObject { { "kind", "androidenterprise#deviceState" }, { "accountState", accountState } }));
+            else
+                Error(x, 400, "badRequest", "accountState must be enabled or disabled");
+        }
+
+        private static JObject Install(string productId)
+        {
+            return new JObject { { "kind", "androidenterprise#install" }, { "productId", productId }, { "installState", "installPending" } };
         }
 
         private void Token(Exchange x)
@@ -167,7 +316,8 @@ namespace CloudServices
         }
 
         /// <summary>
-        /// Approval makes (or renews) the enterprise's free group licence of the product.
+        /// Approval makes (or renews) the enterprise's group licence of the product: free for a free product; for a
+        /// paid one a bulk purchase of nothing, as the account has bought only the licences of the data file.
         /// </summary>
         private void Approve(Exchange x, Enterprise enterprise, string productId)
         {
@@ -175,13 +325,25 @@ namespace CloudServices
             JObject license;
             if (!enterprise.GroupLicenses.TryGetValue(productId, out license))
             {
-                license = new JObject { { "kind", "androidenterprise#groupLicense" }, { "productId", productId }, { "acquisitionKind", "free" }, { "numPurchased", 0 }, { "numProvisioned", 0 } };
+                string kind = (string)catalogue[productId]["productPricing"] == "paid" ? "bulkPurchase" : "free";
+                license = new JObject { { "kind", "androidenterprise#groupLicense" }, { "productId", productId }, { "acquisitionKind", kind }, { "numPurchased", 0 }, { "numProvisioned", 0 } };
                 enterprise.GroupLicenses[productId] = license;
-                enterprise.Entitled[productId] = new List<string>();
             }
             license["approval"] = "approved";
             license["permissions"] = (string)body["approvedPermissions"] == "allPermissions" ? "allCurrentAndFutureApproved" : "currentApproved";
             x.Reply(200, null, "");
+        }
+
+        private void Unapprove(Exchange x, Enterprise enterprise, string productId)
+        {
+            if (enterprise.GroupLicenses.ContainsKey(productId))
+                enterprise.GroupLicenses[productId]["approval"] = "unapproved";
+            x.Reply(200, null, "");
+        }
+
+        private static bool Approved(Enterprise enterprise, string productId)
+        {
+            return enterprise.GroupLicenses.ContainsKey(productId) && (string)enterprise.GroupLicenses[productId]["approval"] == "approved";
         }
 
         private void GroupLicense(Exchange x, Enterprise enterprise, string productId, Action<JObject> found)
@@ -194,33 +356,23 @@ namespace CloudServices
         }
 
         /// <summary>
-        /// Entitles a user through the group licence; a bulk purchase must have a licence left.
+        /// Entitles a user through the approved group licence, unless entitled already; a bulk purchase must have a
+        /// licence left. Sends the error and answers false where it cannot.
         /// </summary>
-        private void Entitle(Exchange x, Enterprise enterprise, string userId, string productId)
+        private bool Entitle(Exchange x, Enterprise enterprise, string userId, string productId)
         {
-            JObject license;
-            if (!enterprise.Users.ContainsKey(userId))
-            {
-                Error(x, 404, "notFound", "No user with ID " + userId);
-                return;
-            }
-            if (!enterprise.GroupLicenses.TryGetValue(productId, out license) || (string)license["approval"] != "approved")
-            {
+            JObject license = Approved(enterprise, productId) ? enterprise.GroupLicenses[productId] : null;
+            string path = "users/" + userId + "/entitlements/" + productId;
+            if (license == null)
                 Error(x, 400, "productNotApproved", "The product is not approved");
-                return;
-            }
-            List<string> entitled = enterprise.Entitled[productId];
-            if (!entitled.Contains(userId))
+            else if (!enterprise.Stored.ContainsKey(path) && (string)license["acquisitionKind"] == "bulkPurchase" && (int)license["numProvisioned"] >= (int)license["numPurchased"])
+                Error(x, 400, "insufficientLicenses", "No licences left for product " + productId);
+            else if (!enterprise.Stored.ContainsKey(path))
             {
-                if ((string)license["acquisitionKind"] == "bulkPurchase" && (int)license["numProvisioned"] >= (int)license["numPurchased"])
-                {
-                    Error(x, 400, "insufficientLicenses", "No licences left for product " + productId);
-                    return;
-                }
-                entitled.Add(userId);
+                Store(enterprise, path, new JObject { { "kind", "androidenterprise#entitlement" }, { "productId", productId }, { "reason", "groupLicense" } });
                 license["numProvisioned"] = (int)license["numProvisioned"] + 1;
             }
-            x.Json(new JObject { { "kind", "androidenterprise#entitlement" }, { "productId", productId }, { "reason", "groupLicense" } });
+            return license != null && enterprise.Stored.ContainsKey(path);
         }
 
         private static void Error(Exchange x, int code, string reason, string message)
