@@ -11,6 +11,7 @@ using Welronix.Remote.Apple.Vpp;
 using Welronix.Remote.Google.AndroidEMM;
 using Welronix.Remote.Google.AndroidEMM.Entitlements;
 using Welronix.Remote.Google.AndroidEMM.Products;
+using Welronix.Remote.Google.AndroidEMM.Users;
 using Welronix.Remote.Microsoft.Store;
 using Xunit;
 
@@ -86,6 +87,9 @@ namespace GalnelorValneLix.Tests.Remote.Cloud
             Assert.Equal(new[] { false, false, true }, result.Associations.Select(a => a.HasError));
             Assert.Equal(0, session.GetAssets(true).Single().AvailableCount);
 
+            VppUser registered = session.RegisterUser("staff-7", "eva@example.org");
+            Assert.Equal(new[] { registered.UserId + ":eva@example.org:Registered" }, session.GetUsers().Users.Select(u => u.UserId + ":" + u.Email + ":" + u.Status));
+
             VppException error = Assert.Throws<VppException>(() => manager.EstablishSession("not-a-token"));
             Assert.Equal(VppErrorCode.InvalidAuthenticationToken, error.VppError.ErrorCode);
         }
@@ -126,6 +130,13 @@ namespace GalnelorValneLix.Tests.Remote.Cloud
             Assert.Equal(new[] { "u100", "u200" }, free.LicensedUsers.Users.Select(u => u.Id).OrderBy(id => id));
             AndroidEMMEntitlementsResult paid = session.Extras.CreateProductEntitlementsAsync(enterprise, "app:com.example.maps", new List<string> { "u100", "u200" }, false).Result;
             Assert.Equal(EntitlementResult.NotEnoughLicenses, paid.Result);
+
+            User eva = session.Users.Insert(enterprise, UserManagementType.EMMManaged, UserAccountType.UserAccount, "eva", "Eva");
+            Assert.Equal("eva:Eva", session.Users.Get(enterprise, eva.Id).AccountIdentifier + ":" + session.Users.Get(enterprise, eva.Id).DisplayName);
+
+            session.Products.Approve(enterprise, "com.example.scan", ApprovedPermissions.CurrentPermissionsOnly);
+            AndroidEMMException unpaid = Assert.Throws<AndroidEMMException>(() => session.Entitlements.Update(enterprise, eva.Id, "com.example.scan"));
+            Assert.Equal("insufficientLicenses", unpaid.Error.FirstError.Reason);
 
             AndroidEMMException missing = Assert.Throws<AndroidEMMException>(() => session.Products.Get(enterprise, "com.example.none"));
             Assert.Equal(HttpStatusCode.NotFound, missing.Error.StatusCode);
