@@ -171,10 +171,7 @@ namespace Welronix.Xml
 
 		public static uint GetAttributeAsUInt(XmlNode node, string name, uint def)
 		{
-			uint value;
-			string s = GetAttribute(node, name);
-			bool hex = s != null && s.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
-			return uint.TryParse(hex ? s.Substring(2) : s, hex ? NumberStyles.AllowHexSpecifier : NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : def;
+			return Welronix.Util.NumericUtil.ParseUInt32(GetAttribute(node, name), def, true);
 		}
 
 		public static ulong GetAttributeAsULong(XmlNode node, string name, ulong def)
