@@ -538,6 +538,7 @@ namespace Welronix.Remote.VirtualFolders
 					else {
 						entry.State = VFIndexEntryState.Send;
 						entry.Checksum = crc32;
+						entry.ServerPath = serverpath;
 					}
 
 					idx.Set(entry);

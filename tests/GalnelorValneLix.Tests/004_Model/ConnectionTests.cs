@@ -123,7 +123,13 @@ namespace GalnelorValneLix.Tests.Remote.Model
                     XmlNode file = m.GetDataNode("/payload/path/file");
                     string path = m.GetDataNode("/payload/path").Attributes["node"].Value + "/" + file.Attributes["name"].Value;
                     byte[] data = Convert.FromBase64String(file.InnerText);
-                    lock (files) { calls.Add("add " + path); files[path] = data; }
+                    string overwrite = file.Attributes["overwrite"].Value;
+                    lock (files)
+                    {
+                        calls.Add("add " + path + " " + overwrite);
+                        if (files.ContainsKey(path) && overwrite != "True") return m.CreateReplyMessage("", RemoteResult.Exists);
+                        files[path] = data;
+                    }
                     return m.CreateReplyMessage(fileXml(path, data), RemoteResult.Ok);
                 };
                 RemoteResult r;
@@ -141,8 +147,10 @@ namespace GalnelorValneLix.Tests.Remote.Model
                     Thread.Sleep(new DateTime(Math.Max(started.AddSeconds(5.5).Ticks, DateTime.Now.AddSeconds(4.5).Ticks)) - DateTime.Now);
                     File.WriteAllText(local, "edited");
                     Assert.True(ProtocolTests.WaitFor(() => { lock (files) return Encoding.UTF8.GetString(files["root/Docs/local.txt"]) == "edited"; }));
+                    // The local-only file goes up as new, its edit as an overwrite of the server copy.
+                    lock (files) Assert.Equal(new[] { "add root/Docs/local.txt False", "add root/Docs/local.txt True" }, calls.FindAll(x => x.StartsWith("add ")));
                     lock (files) calls.Sort(StringComparer.Ordinal);
-                    Assert.Equal(new[] { "add root/Docs/local.txt", "add root/Docs/local.txt", "get root/Docs/large.bin", "get root/Docs/server.txt" }, calls);
+                    Assert.Equal(new[] { "add root/Docs/local.txt False", "add root/Docs/local.txt True", "get root/Docs/large.bin", "get root/Docs/server.txt" }, calls);
                     Assert.Equal("theirs", File.ReadAllText(Path.Combine(docs, "server.txt")));
                     Assert.Equal(Crc32.GetBytesCRC32(files["root/Docs/large.bin"]), Crc32.GetBytesCRC32(File.ReadAllBytes(Path.Combine(docs, "large.bin"))));
                 }
