@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Text;
 
 namespace RunCommand
 {
@@ -13,7 +14,7 @@ namespace RunCommand
             {
                 if (!String.IsNullOrEmpty(args[i]))
                 {
-                    m_arg += args[i] + " ";
+                    m_arg += QuoteArgument(args[i]) + " ";
                 }
             }
 
@@ -24,6 +25,31 @@ namespace RunCommand
             p.Start();
             p.WaitForExit();
             Console.WriteLine(p.ExitCode);
+        }
+
+        private static string QuoteArgument(string arg)
+        {
+            if (arg.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+                return arg;
+            StringBuilder sb = new StringBuilder("\"");
+            int backslashes = 0;
+            foreach (char c in arg)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+                if (c == '"')
+                    sb.Append('\\', backslashes * 2 + 1);
+                else
+                    sb.Append('\\', backslashes);
+                backslashes = 0;
+                sb.Append(c);
+            }
+            sb.Append('\\', backslashes * 2);
+            sb.Append('"');
+            return sb.ToString();
         }
     }
 }
