@@ -262,7 +262,7 @@ namespace Welronix.Archive
 		{
 			/// <summary>
 			/// The size field is only 32 bits, so a file length larger than UInt32.MaxValue cannot
-			/// be represented and is truncated in GetFileNodeHeader.
+			/// be represented and is rejected in GetFileNodeHeader.
 			/// </summary>
 			public UInt32 size;
 			public UInt32 attributes;
@@ -367,9 +367,9 @@ namespace Welronix.Archive
 			UInt32 attributes = 0;
 
 			fileHeader.checksum = 0;
-			// This cast wraps any length of 4 GiB or more. For example, a size of 0x1_0000_0010 is
-			// stored as 0x10.
-			fileHeader.size = (UInt32)size;
+			// The size field holds only 32 bits, so a length of 4 GiB or more throws an
+			// OverflowException instead of being stored wrapped.
+			fileHeader.size = checked((UInt32)size);
 			fileHeader.modifiedDateLo = (UInt32)(modifiedDate & 0xFFFFFFFF);
 			fileHeader.modifiedDateHi = (UInt32)((modifiedDate >> 32) & 0xFFFFFFFF);
 
