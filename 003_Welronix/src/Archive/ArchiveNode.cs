@@ -179,7 +179,7 @@ namespace Welronix.Archive
 			foreach (String part in pathParts)
 			{
 				if (children == null)
-					break;
+					return null;
 
 				if ((node = children.FindNode(part, NodeType.Any, false)) == null)
 					break;
