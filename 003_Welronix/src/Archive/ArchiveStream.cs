@@ -161,9 +161,8 @@ namespace Welronix.Archive
 			else
 				seekFrom = System.IO.SeekOrigin.End;
 
-			// When a lock is set, offsets are relative to lockOffset for every origin, including
-			// Current and End.
-			if (this.lockOffset > 0)
+			// When a lock is set, offsets from Begin are relative to lockOffset.
+			if (this.lockOffset > 0 && seekFrom == System.IO.SeekOrigin.Begin)
 			{
 				offset = this.lockOffset + offset;
 			}
