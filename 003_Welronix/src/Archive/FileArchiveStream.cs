@@ -86,7 +86,14 @@ namespace Welronix.Archive
 			if (duplicate)
 			{
 				// Create a new stream with an independent seek position
-				this.stream = new FileStream(archiveStream.fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
+				try
+				{
+					this.stream = new FileStream(archiveStream.fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+				}
+				catch (Exception e)
+				{
+					throw new WelronixArchiveException(e);
+				}
 			}
 			else
 				this.stream = archiveStream.stream;
