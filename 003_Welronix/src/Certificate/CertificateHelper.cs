@@ -71,7 +71,7 @@ namespace Welronix.Certificate
 
         public static string GenerateCert(string hostAddress, string certFolder, string makeCertPath)
         {
-            string fullCertPath = certFolder + "\\" + hostAddress.Replace('.', '_') + ".cer";
+            string fullCertPath = certFolder + "\\" + hostAddress.Replace("\"", string.Empty).Replace("\\", string.Empty).Replace('.', '_') + ".cer";
             // Quotes and backslashes are removed so the host cannot end the quoted -n argument
             // early.
             string safeHostAddress = hostAddress.Replace("\"", string.Empty).Replace("\\", string.Empty);
