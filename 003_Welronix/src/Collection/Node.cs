@@ -140,6 +140,7 @@ namespace Welronix.Collection
 			// Pointing to itself leaves a valid one-node ring.
 			Prev = this; 
 			Next = this;
+			Parent = null;
 		}
 
 		/// <summary>
@@ -147,10 +148,17 @@ namespace Welronix.Collection
 		/// </summary>
 		public int CountNodes()
 		{
+			int count = 1;
 			if (Child != null)
-				return (Child.CountNodes() + 1);
-			else
-				return 1;
+			{
+				Node<T> iter = Child;
+				do
+				{
+					count += iter.CountNodes();
+					iter = iter.Next;
+				} while (iter != Child);
+			}
+			return count;
 		}
 
 		/// <summary>
@@ -225,7 +233,7 @@ namespace Welronix.Collection
 				if (checkThis && comparer.Equals(iter.data))
 					return iter;
 				if (level > 0 && iter.HasChild())
-					node = iter.ChildNode.FindNode(comparer, true, true, --level);
+					node = iter.ChildNode.FindNode(comparer, true, true, level - 1);
 				if (node != null || !checkSiblings || !iter.HasParent() || iter.IsLastChild())
 					break;
 				iter = iter.NextNode;
@@ -273,7 +281,7 @@ namespace Welronix.Collection
 				if (checkThis && comparer.Equals(iter.data))
 					result.Add(iter);
 				if (level > 0 && iter.HasChild())
-					iter.ChildNode.FindNodes(comparer, true, true, --level, result);
+					iter.ChildNode.FindNodes(comparer, true, true, level - 1, result);
 				if (!checkSiblings || !iter.HasParent() || iter.IsLastChild())
 					break;
 				iter = iter.NextNode;
