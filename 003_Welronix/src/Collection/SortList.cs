@@ -123,7 +123,11 @@ namespace Welronix.Collection
             if (first != null)
                 clone.first = (Link<T>)first.Clone();
             if (last != null)
-                clone.last = last;
+            {
+                clone.last = clone.first;
+                while (clone.last.Next != null)
+                    clone.last = clone.last.Next;
+            }
             // The clone starts with the same Version as the source.
             clone.version = version;
             return clone;
@@ -476,12 +480,12 @@ namespace Welronix.Collection
             if (count > 0)
             {
                 retValue = new T[count];
-                Link<T> link = first;
+                Link<T> link = desc ? last : first;
                 int i = 0;
                 while (link != null)
                 {
                     retValue[i] = link.Data;
-                    link = link.Next;
+                    link = desc ? link.Previous : link.Next;
                     i++;
                 }
             }
