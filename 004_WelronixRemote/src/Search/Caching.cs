@@ -103,7 +103,7 @@ namespace Welronix.Remote.Search
                 return;
             }
 
-            var totalCachedItemsCount = _cache.Sum(x => x.Value.Count);
+            var totalCachedItemsCount = _cache.List().Sum(x => x.Count);
             Log.Info("EntitySearch.CheckTotalSize", "Cache size={0} items. Allowed amount={1}".FormatWith(totalCachedItemsCount, MaxCacheItemsCount));
             if (totalCachedItemsCount < MaxCacheItemsCount)
             {
@@ -116,7 +116,7 @@ namespace Welronix.Remote.Search
             while (totalCachedItemsCount >= MaxCacheItemsCount)
             {
                 _cache.RemoveOldest();
-                totalCachedItemsCount = _cache.Sum(x => x.Value.Count);
+                totalCachedItemsCount = _cache.List().Sum(x => x.Count);
                 Log.Info("EntitySearch.CheckTotalSize", "Shrinking... Current size {0} itmes.".FormatWith(totalCachedItemsCount));
             }
         }

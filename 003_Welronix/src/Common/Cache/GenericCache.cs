@@ -233,17 +233,20 @@ namespace Welronix.Common.Cache
         /// </summary>
         public void ClearOutdated(TimeSpan olderThan)
         {
-            var rm = _cache.Where(x => DateTime.UtcNow.Subtract(olderThan) > x.Value.LastAccessTime).Select(x => x.Key).ToList();
-
             using (new WriterLock(CacheLock))
+            {
+                var rm = _cache.Where(x => DateTime.UtcNow.Subtract(olderThan) > x.Value.LastAccessTime).Select(x => x.Key).ToList();
                 rm.ForEach(x => _cache.Remove(x));
+            }
         }
 
         public void RemoveOldest()
         {
             // The entry with the earliest stamp is chosen. An empty cache yields the default pair,
             // which the check below skips.
-            var oldest = _cache.OrderBy(x => x.Value.LastAccessTime).FirstOrDefault();
+            KeyValuePair<TKey, ValueWrapper> oldest;
+            using (new ReaderLock(CacheLock))
+                oldest = _cache.OrderBy(x => x.Value.LastAccessTime).FirstOrDefault();
             if(!oldest.Equals(default(KeyValuePair<TKey, ValueWrapper>)))
                 Remove(oldest.Key);
         }
