@@ -53,6 +53,7 @@ namespace Welronix.Log
 			if (checkLogThread == null)
 			{
 				checkLogThread = new Thread(new ThreadStart(CheckLog));
+				checkLogThread.IsBackground = true;
 				checkLogThread.Start();
 			}
 
@@ -61,6 +62,7 @@ namespace Welronix.Log
 				// need to start a thread and watch key changes
 				keyWatcher = new Thread(RegKeyWatch);
 				keyWatcher.Name = "LogManager Registry Key Watcher";
+				keyWatcher.IsBackground = true;
 				keyWatcher.Start();
 			}
 		}
