@@ -252,10 +252,11 @@ namespace Welronix.Log
 
 		private static string GetCallingMethod()
 		{
-			// Frame 3 skips this method, the Write or LogRow call chain and the public overload,
-			// naming the overload's caller; it only holds while the public overloads call this the
-			// same way.
-			StackFrame frame = new StackTrace().GetFrame(3);
+			// Frame 2 skips this method and the public overload, naming the overload's caller; it
+			// only holds while the public overloads call this the same way.
+			StackFrame frame = new StackTrace().GetFrame(2);
+			if (frame == null || frame.GetMethod() == null)
+				return "";
 			Type type = frame.GetMethod().ReflectedType;
 			if (type != null)
 				return type.Name + "." + frame.GetMethod().Name;
