@@ -17,6 +17,10 @@ namespace Welronix.Net
         /// This is null after Close, and CheckDisposed treats null as disposed.
         /// </summary>
         protected Socket socket = null;
+        /// <summary>
+        /// The socket released by Close, kept so equality and the hash code stay the same.
+        /// </summary>
+        private Socket closedSocket = null;
         protected string lastReadError = null;
         protected int receiveBufferSize = 0;
         protected int sendBufferSize = 0;
@@ -160,6 +164,7 @@ namespace Welronix.Net
             }
             if (socket != null)
             {
+                closedSocket = socket;
                 socket.Close();
                 socket = null;
             }
@@ -378,12 +383,13 @@ namespace Welronix.Net
             if (obj == null) return false;
             NoBlockSocket s = obj as NoBlockSocket;
             if (s == null) return false;
-            return socket.Equals(s.socket);
+            return Identity == null ? ReferenceEquals(this, s) : Identity.Equals(s.Identity);
         }
         public override int GetHashCode()
         {
-            return socket.GetHashCode();
+            return Identity == null ? base.GetHashCode() : Identity.GetHashCode();
         }
+        private Socket Identity => socket ?? closedSocket;
         #endregion
     }
 }
