@@ -294,7 +294,7 @@ namespace Welronix.Net
 
 		/// <summary>
 		/// A stored caller callback is invoked once and then cleared, leaving EndConnect to the
-		/// caller. Without one, EndConnect is called here so the handshake still runs.
+		/// caller. Without one, the caller's own EndConnect call runs the handshake.
 		/// </summary>
 		private void InternalConnectCallback(IAsyncResult ar)
 		{
@@ -302,8 +302,6 @@ namespace Welronix.Net
 				clientAsyncCallback(ar);
 				clientAsyncCallback = null;
 			}
-			else
-				EndConnect(ar);
 		}
 
 		/// <summary>
@@ -439,6 +437,8 @@ namespace Welronix.Net
 							if (msg != null)
 								throw new ProxyException(msg, buffer[1]);
 						}
+						else
+							throw new ProxyException("Disconnected from proxy server");
 					
 						break;
 
@@ -542,8 +542,8 @@ namespace Welronix.Net
 						realSize = (int)stream2.Position;
 						this.SendExact(stream2.GetBuffer(), realSize);
 
-						buffer = new byte[realSize];
-						if ( ReceiveExact(buffer, realSize) ) {
+						buffer = new byte[262];
+						if ( ReceiveExact(buffer, 4) ) {
 							string msg = null;
 
 							switch ( buffer[1] ) {
@@ -581,7 +581,17 @@ namespace Welronix.Net
 
 							if ( msg != null )
 								throw new ProxyException(msg, buffer[1]);
+
+							// The bound address and port follow; their length depends on ATYP.
+							int restSize = buffer[3] == SOCKS5_ADDR_IPV6 ? 18 : 6;
+							if ( buffer[3] == SOCKS5_ADDR_DOMAIN )
+								restSize = ReceiveExact(buffer, 1) ? buffer[0] + 2 : 0;
+							connected = restSize > 0 && ReceiveExact(buffer, restSize);
+							if ( !connected )
+								throw new ProxyException("Disconnected from proxy server");
 						}
+						else
+							throw new ProxyException("Disconnected from proxy server");
 					
 						break;
 
