@@ -75,7 +75,7 @@ namespace Welronix.Net {
                     foreach (Socket s in testReadSockets) {
                         SocketInfo info = GetSocketInfo(s);
                         if (info != null) {
-                            MTStartRead(info, s);
+                            if (!info.Busy) MTStartRead(info, s);
                             hasactivity = true;
                         } else {
                             log.Debug("SocketSelector.Poll", "Failed to find SocketInfo, process=testread socket=" + s);
@@ -88,7 +88,7 @@ namespace Welronix.Net {
                     foreach (Socket s in testWriteSockets) {
                         SocketInfo info = GetSocketInfo(s);
                         if (info != null) {
-                            MTStartWrite(info, s);
+                            if (!info.Busy) MTStartWrite(info, s);
                             hasactivity = true;
                         } else {
                             log.Debug("SocketSelector.Poll", "Failed to find SocketInfo, process=testwrite socket=" + s);
