@@ -42,7 +42,7 @@ namespace Welronix.RSet
 		
 		public override string ToString()
 		{
-			return Convert.ToBase64String(this.value);
+			return Convert.ToBase64String(this.value ?? new byte[0]);
 		}
 		
 		public override string XmlNodeName
