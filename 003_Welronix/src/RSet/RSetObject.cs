@@ -275,8 +275,8 @@ namespace Welronix.RSet
 					// Internal recursive methodto parse out the next Set object
 					InternalNextObject(null, out rSet);
 					
-					// If there is an empty Set, it means the previous Set was the last in the json string.
-					if( rSet != null && rSet.Count > 0 )
+					// If there is an empty Set that did not close a top-level element ({} before ']' or ','), it means the previous Set was the last in the json string.
+					if( rSet != null && (rSet.Count > 0 || (stopParsing && this.lastEncountered != '}')) )
 					{
 						// All RSet objects must be contained in an Set. 
 						// RSet json strings must start with a '[' that declares an array.
@@ -539,6 +539,12 @@ namespace Welronix.RSet
 					char[] expectedStack;
 					int c;
 					
+					while(System.Array.IndexOf(ignoreChars, (char) reader.Peek()) >= 0)
+					{
+						reader.Read();
+						readPosition++;
+					}
+					
 					if((c = reader.Peek()) == -1)
 					{
 						this.lastEncountered = -1;
@@ -659,6 +665,11 @@ namespace Welronix.RSet
 									throw new InvalidDataException("Unexpected EOF while unescaping character");
 								}
 							}
+							else if( c == 'n' ) c = '\n';
+							else if( c == 't' ) c = '\t';
+							else if( c == 'r' ) c = '\r';
+							else if( c == 'b' ) c = '\b';
+							else if( c == 'f' ) c = '\f';
 						}
 						
 						// Repeated string concatenation; long strings cost quadratic time.
