@@ -11,8 +11,7 @@ namespace Welronix.RSet
 		public const string Name = "real";
 		
 		/// <summary>
-		/// Stored as a double, but ToString and Clone go through float, so precision is lost on
-		/// output and on copy.
+		/// Stored as a double; ToString and Clone keep full double precision.
 		/// </summary>
 		private double value;
 		
@@ -62,9 +61,8 @@ namespace Welronix.RSet
 		
 		public override string ToString()
 		{
-			// Rounds to float precision: 0.1d prints as "0.1", while 1.23456789012 prints as
-			// "1.234568".
-			return Convert.ToString( (float) this, CultureInfo.InvariantCulture );
+			// Round-trip format, so the printed text parses back to the same double.
+			return this.value.ToString( "R", CultureInfo.InvariantCulture );
 		}
 		
 		public override string XmlNodeName
@@ -86,8 +84,8 @@ namespace Welronix.RSet
 
 		public override object Clone()
 		{
-			// The copy is float-rounded and is not bit-equal to the source double.
-			return new Real( (float) this );
+			// The copy holds the same double as the source.
+			return new Real( this.value );
 		}
 	}
 }
