@@ -89,7 +89,7 @@ namespace Welronix.SyncML.Commands
         public override string Name { get { return "Alert"; } }
 
         /// <summary>
-        /// An empty Data or NoResp element throws. The base pass then reads CmdID and Items from
+        /// An empty Data element throws; an empty NoResp reads as "". The base pass then reads CmdID and Items from
         /// the same children.
         /// </summary>
         public override SyncMLObject FromXml(XmlNode xmlNode)
@@ -108,7 +108,7 @@ namespace Welronix.SyncML.Commands
                         this.Data = (SyncMLAlertCode)dataValue;
                         break;
                     case SyncMLTag.NoResp:
-                        this.NoResp = node.FirstChild.Value;
+                        this.NoResp = node.FirstChild == null ? string.Empty : node.FirstChild.Value;
                         break;
                 }
             }

@@ -60,7 +60,7 @@ namespace Welronix.SyncML.Commands
         public override string Name { get { return "Replace"; } }
 
         /// <summary>
-        /// An empty Cred, NoResp, MoreData or Meta element throws. The base pass then reads CmdID
+        /// An empty Cred or Meta element throws; an empty NoResp or MoreData reads as "". The base pass then reads CmdID
         /// and Items.
         /// </summary>
         public override SyncMLObject FromXml(XmlNode xmlNode)
@@ -71,8 +71,8 @@ namespace Welronix.SyncML.Commands
                 switch (tag)
                 {
                     case SyncMLTag.Cred: this.Cred = (Cred)new Cred().FromXml(node); break;
-                    case SyncMLTag.NoResp: this.NoResp = node.FirstChild.Value; break;
-                    case SyncMLTag.MoreData: this.MoreData = node.FirstChild.Value; break;
+                    case SyncMLTag.NoResp: this.NoResp = node.FirstChild == null ? string.Empty : node.FirstChild.Value; break;
+                    case SyncMLTag.MoreData: this.MoreData = node.FirstChild == null ? string.Empty : node.FirstChild.Value; break;
                     case SyncMLTag.Meta: this.Meta = (Meta)new Meta().FromXml(node); break;
                 }
             }
