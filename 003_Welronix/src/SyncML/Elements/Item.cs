@@ -43,16 +43,16 @@ namespace Welronix.SyncML.Elements
                           Source = (Source)new Source().FromXml(node); // intended cast error
                           break;
                     case SyncMLTag.SourceParent:
-                          // SourceParent reuses Source, so it is written with the Source element
-                          // name.
+                          // SourceParent reuses Source and is written under the SourceParent
+                          // element name.
                           SourceParent = (Source)new Source().FromXml(node); // intended cast error
                           break;
                     case SyncMLTag.Target:
                           Target = (Target)new Target().FromXml(node); // intended cast error
                           break;
                     case SyncMLTag.TargetParent:
-                          // TargetParent reuses Target, so it is written with the Target element
-                          // name.
+                          // TargetParent reuses Target and is written under the TargetParent
+                          // element name.
                           TargetParent = (Target)new Target().FromXml(node); // intended cast error
                           break;
                     case SyncMLTag.Meta:
@@ -76,7 +76,7 @@ namespace Welronix.SyncML.Elements
 
             if (SourceParent != null)
             {
-                SourceParent.ToXml(xmlItem);
+                WriteAs(SourceParent, xmlItem, ns, SyncMLTag.SourceParent);
             }
 
             if (Target != null)
@@ -86,7 +86,7 @@ namespace Welronix.SyncML.Elements
 
             if (TargetParent != null)
             {
-                TargetParent.ToXml(xmlItem);
+                WriteAs(TargetParent, xmlItem, ns, SyncMLTag.TargetParent);
             }
 
             if (Meta != null)
@@ -100,6 +100,18 @@ namespace Welronix.SyncML.Elements
             }
 
             return xmlItem;
+        }
+
+        private XmlNode WriteAs(SyncMLObject obj, XmlNode xmlItem, String ns, SyncMLTag tag)
+        {
+            XmlNode written = obj.ToXml(xmlItem);
+            XmlNode renamed = AppendElement(xmlItem, ns, SyncMLMapper.StringFromTag(tag));
+            while (written.HasChildNodes)
+            {
+                renamed.AppendChild(written.FirstChild);
+            }
+            xmlItem.RemoveChild(written);
+            return renamed;
         }
     }
 }
