@@ -199,12 +199,14 @@ namespace Welronix.Util
 			for (int i = 0; i < c.Length; i++)
 			{
 				ch = c[i];
-				// Only the low 8 bits of the char are used, written as two escaped bytes. For
+				// A non-ASCII char is written as its escaped UTF-8 bytes. For
 				// example, 'é' (0xE9) gives "%C3%A9".
 				if (ch > 127)
 				{
-					buff.Append(String.Format("%{0:X2}", 0xC0 | ((ch >> 6) & 0x3)));
-					buff.Append(String.Format("%{0:X2}", 0x80 | (ch & 0x3F)));
+					int n = (char.IsHighSurrogate(ch) && i + 1 < c.Length) ? 2 : 1;
+					foreach (byte b in Encoding.UTF8.GetBytes(c, i, n))
+						buff.Append(String.Format("%{0:X2}", b));
+					i += n - 1;
 				}
 				else
 					buff.Append(ch);
@@ -328,7 +330,7 @@ namespace Welronix.Util
 					case TypeCode.Int64:
 						return Codec.ByteArrayFromUInt64((ulong)(Int64)valueType);
 					// Primitives with no case here, such as bool, float, double and IntPtr, return
-					// null. A struct field of one of these types then makes Array.Copy throw.
+					// null. A struct field of one of these types is left out of the buffer.
 					default:
 						return null;
 				}
@@ -352,6 +354,9 @@ namespace Welronix.Util
 				// Each field is serialized recursively, and its bytes are added to the end of the
 				// buffer in field order.
 				byte[] current = Codec.ByteArrayFromValueType((ValueType)info.GetValue(valueType));
+				
+				if(current == null)
+					continue;
 				
 				if(rBuf == null)
 				{
@@ -391,9 +396,9 @@ namespace Welronix.Util
 			// A default instance is created first so that each field's runtime type can be read.
 			// The type must have a parameterless constructor and live in its declaring assembly.
 			val = (ValueType)type.Assembly.CreateInstance(type.FullName);
-			// The marshalled size includes padding, so this check can reject a buffer that is
+			// The packed size is used, so this check accepts a buffer that is
 			// exactly the packed length made by ByteArrayFromValueType.
-			dataSize = Marshal.SizeOf(val);
+			dataSize = PackedSize(val);
 			
 			if(dataSize > buffer.Length)
 				throw new ArgumentOutOfRangeException("Buffer to small to fit value type");
@@ -456,9 +461,9 @@ namespace Welronix.Util
 				}
 				else
 				{
-					// A nested struct uses its marshalled size, which can be larger than its
-					// packed size, so later fields can be read out of line.
-					dataSize = Marshal.SizeOf(fieldType);
+					// A nested struct uses its packed size, the same number of bytes the
+					// writer emits for it.
+					dataSize = PackedSize(fieldVal);
 					
 					if(fieldVal.GetType() == typeof(System.Guid))
 					{
@@ -484,6 +489,12 @@ namespace Welronix.Util
 			}
 
 			return val;
+		}
+
+		private static int PackedSize(ValueType value)
+		{
+			byte[] packed = Codec.ByteArrayFromValueType(value);
+			return (packed == null) ? 0 : packed.Length;
 		}
 
 		/// <summary>
