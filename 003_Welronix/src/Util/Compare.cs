@@ -24,17 +24,27 @@ namespace Welronix.Util
 		
 			for(int i = 0; i < list1.Count; i++)
 			{
-				// In unordered mode the test only checks membership, so duplicate counts are not
-				// compared. For example, [a,a,b] equals [a,b,b]. A null element throws in ordered
-				// mode.
+				// In unordered mode each element must occur equally often in both lists. A null
+				// element throws in ordered mode.
 				if( ( compareSequence && !list1[i].Equals(list2[i]) )
 					||
-					( !compareSequence && !list1.Contains(list2[i]) )
+					( !compareSequence && CountOf(list1, list2[i]) != CountOf(list2, list2[i]) )
 				)
 					return false;
 			}
 		
 			return true;
+		}
+		
+		private static int CountOf<T>(IList<T> list, T item)
+		{
+			int n = 0;
+			foreach(T x in list)
+			{
+				if(EqualityComparer<T>.Default.Equals(x, item))
+					n++;
+			}
+			return n;
 		}
 		
 		/// <summary>
@@ -122,16 +132,20 @@ namespace Welronix.Util
     		{
     			long hash1 = 0;
     			long hash2 = 0;
+    			int[] hashes1 = new int[a1.Length];
+    			int[] hashes2 = new int[a2.Length];
     			
     			for(int i = 0; i < a1.Length; ++i)
     			{
-    				// The hashes are summed, so order does not matter, but collisions can give a
-    				// false true. A null element throws.
-    				hash1 += a1[i].GetHashCode();
-    				hash2 += a2[i].GetHashCode();
+    				// Order does not matter; each hash code must occur equally often in both
+    				// arrays. A null element throws.
+    				hashes1[i] = a1[i].GetHashCode();
+    				hashes2[i] = a2[i].GetHashCode();
+    				hash1 += hashes1[i];
+    				hash2 += hashes2[i];
     			}
     			
-    			if(hash1 == hash2)
+    			if(hash1 == hash2 && ListEquals(hashes1, hashes2, false))
     				equals = true;
     		}
     		
@@ -160,7 +174,7 @@ namespace Welronix.Util
     				hash2 += a2[i].GetHashCode();
     			}
     			
-    			if(hash1 == hash2)
+    			if(hash1 == hash2 && ListEquals(a1, a2, false))
     				equals = true;
     		}
     		
