@@ -111,7 +111,7 @@ namespace Welronix.Util
 					return this.GetNextDailyExecution(timeOfDay, this.execWeekDays);					
 					
 				case ExecuteType.Monthly:
-					// dayOfMonth is passed, but GetNextMonthlyExecution only uses today's date.
+					// The configured day of the month is passed on to GetNextMonthlyExecution.
 					return this.GetNextMonthlyExecution(timeOfDay, this.ExecutionMonthlyDay);
 				
 				default:
@@ -133,8 +133,8 @@ namespace Welronix.Util
 				return new DateTime(0);
 			
 			DateTime nDay = System.DateTime.Now;
-			int day = (int)nDay.DayOfWeek;
-			int nDaysAfter = 0;
+			int nDaysAfter = this.execTime.CompareTo(timeOfDay) < 0 ? 1 : 0;
+			int day = ((int)nDay.DayOfWeek + nDaysAfter) % 7;
 			
 			do
 			{
@@ -142,7 +142,7 @@ namespace Welronix.Util
 				// weekday names exactly.
 				Days curDay = (Days)Enum.Parse(typeof(Days), ((DayOfWeek)day).ToString());
 				
-				// Starting from today, this finds how many days away the first allowed weekday is,
+				// Starting from today, or tomorrow once today's time has passed, this finds how many days away the first allowed weekday is,
 				// wrapping from Saturday (6) to Sunday (0).
 				if((validDays & curDay) > 0)
 					break;
@@ -176,15 +176,22 @@ namespace Welronix.Util
 		private DateTime GetNextMonthlyExecution(TimeSpan timeOfDay, int dayOfMonth)
 		{
 			DateTime now = System.DateTime.Now;
+			if(dayOfMonth < 1)
+				dayOfMonth = now.Day;
 			
 			DateTime ret = new DateTime(now.Year, now.Month, 
-				now.Day, this.execTime.Hours, this.execTime.Minutes, 
+				Math.Min(dayOfMonth, DateTime.DaysInMonth(now.Year, now.Month)), this.execTime.Hours, this.execTime.Minutes, 
 				this.execTime.Seconds);
 
-			// Only the time of day is compared, so the result keeps today's day number. AddMonths
-			// clamps it, so the 31st becomes the 30th.
-			if(this.execTime.CompareTo(timeOfDay) < 0)
-				ret = ret.AddMonths(1);
+			// Once this month's day, or its time on that day, has passed, next month's day is used.
+			// A day beyond the month's length becomes the month's last day.
+			if(ret.Day < now.Day || (ret.Day == now.Day && this.execTime.CompareTo(timeOfDay) < 0))
+			{
+				DateTime next = now.AddMonths(1);
+				ret = new DateTime(next.Year, next.Month, 
+					Math.Min(dayOfMonth, DateTime.DaysInMonth(next.Year, next.Month)), this.execTime.Hours, this.execTime.Minutes, 
+					this.execTime.Seconds);
+			}
 			
 			return ret;
 		}
