@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 
@@ -23,15 +24,24 @@ namespace Welronix.Util
 			{
 				// Only processes with a main window are searched. Reading Modules from processes
 				// that are protected, or from a different bitness, can throw.
-				if (process.MainWindowHandle != new IntPtr(0) && !process.HasExited)
+				try
 				{
-					foreach(ProcessModule mod in process.Modules)
+					if (process.MainWindowHandle != new IntPtr(0) && !process.HasExited)
 					{
-						// Only the file name is compared, so a module with the same name loaded
-						// from another folder also matches.
-						if(mod.ModuleName == loaded)
-							return process.ProcessName;
+						foreach(ProcessModule mod in process.Modules)
+						{
+							// Only the file name is compared, so a module with the same name loaded
+							// from another folder also matches.
+							if(mod.ModuleName == loaded)
+								return process.ProcessName;
+						}
 					}
+				}
+				catch (Win32Exception)
+				{
+				}
+				catch (InvalidOperationException)
+				{
 				}
 			}
 			
