@@ -33,7 +33,7 @@ namespace Welronix.Util
             String procName = name.IndexOf('.') >= 0 ? Path.GetFileNameWithoutExtension(name) : name;
             int killed = 0;
             foreach (var proc in System.Diagnostics.Process.GetProcesses())
-                if (proc.ProcessName.StartsWith(procName))
+                if (String.Equals(proc.ProcessName, procName))
                     try
                     {
                         proc.Kill();
