@@ -105,7 +105,7 @@ namespace Welronix.Util
             {
                 lock (this)
                 {
-                    RegistryKey software = Registry.LocalMachine.OpenSubKey("SOFTWARE", RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    RegistryKey software = Registry.LocalMachine.OpenSubKey("SOFTWARE", readOnly ? RegistryKeyPermissionCheck.ReadSubTree : RegistryKeyPermissionCheck.ReadWriteSubTree);
                     RegistryKey ourkey;
                     if (readOnly)
                         ourkey = software.OpenSubKey(SystemName, RegistryKeyPermissionCheck.Default);
