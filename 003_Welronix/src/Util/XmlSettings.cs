@@ -30,8 +30,8 @@ namespace Welronix.Util
 		}
 		
 		/// <summary>
-		/// Defaults to 2 for new documents; overwritten only when an existing file is read, so the
-		/// layout follows whatever the file declared.
+		/// Defaults to 2 for new documents; every instance reads it from the settings element, so
+		/// the layout follows whatever the file declared.
 		/// </summary>
 		int version = 2;
 
@@ -104,6 +104,8 @@ namespace Welronix.Util
 							XmlHelper.AppendAttribute(doc, rootNode, "version", version.ToString());
 						}
 					}
+
+					version = Int32.Parse(XmlHelper.GetAttribute(rootNode, "version", "1"));
 
 					// In read-only mode a missing application key throws rather than being
 					// created.
@@ -220,7 +222,7 @@ namespace Welronix.Util
 			finally
 			{
 				//Cleanup
-				needWrite = false;
+				if (memOnly) needWrite = false;
 			}
 		}
 
@@ -229,9 +231,9 @@ namespace Welronix.Util
 			// Save to disk
 			if (doc != null)
 			{
-				// Locks the document rather than sLock, so a save from the timer can run while a
-				// setter holds sLock and edits the tree.
-				lock(doc)
+				// Locks sLock, the same lock the setters hold, so a save never sees the tree
+				// while it is being edited.
+				lock(sLock)
 				{
 					string xml = doc.OuterXml;
 
@@ -429,6 +431,8 @@ namespace Welronix.Util
 			{
 				lock (sLock)
 				{
+					version = Int32.Parse(XmlHelper.GetAttribute(app.ParentNode, "version", "1"));
+
 					// Must have sub-key
 					if (sub != null)
 						currentNode = GetNode(current,sub,readOnly,SNodeType.Key);
@@ -495,14 +499,17 @@ namespace Welronix.Util
 
 		public override void DeleteSubKey(string name)
 		{
-			// Passing readOnly=true makes a missing key throw instead of returning null.
-			XmlNode node = GetNode(currentNode, name, true, SNodeType.Key);
-
-			if (node != null)
+			lock (sLock)
 			{
-				// Remove node
-				currentNode.RemoveChild(node);
-				needWrite = true;
+				// Passing readOnly=true makes a missing key throw instead of returning null.
+				XmlNode node = GetNode(currentNode, name, true, SNodeType.Key);
+
+				if (node != null)
+				{
+					// Remove node
+					currentNode.RemoveChild(node);
+					needWrite = true;
+				}
 			}
 		}
 
@@ -630,19 +637,22 @@ namespace Welronix.Util
 		/// </summary>
 		public override void DeleteValue(string name)
 		{
-			// Get node
-			XmlNode node = version == 2 ? currentNode.SelectSingleNode(NodeNameXPath(name)) : currentNode.SelectSingleNode(name);
-
-			if (node != null)
+			lock (sLock)
 			{
-				SNodeType nt = GetNodeType(node);
-					
-				// Keys are left alone here; they are removed with DeleteSubKey.
-				if (nt != SNodeType.Key)
+				// Get node
+				XmlNode node = version == 2 ? currentNode.SelectSingleNode(NodeNameXPath(name)) : currentNode.SelectSingleNode(name);
+
+				if (node != null)
 				{
-					// Ok remove it
-					currentNode.RemoveChild(node);
-					needWrite = true;
+					SNodeType nt = GetNodeType(node);
+						
+					// Keys are left alone here; they are removed with DeleteSubKey.
+					if (nt != SNodeType.Key)
+					{
+						// Ok remove it
+						currentNode.RemoveChild(node);
+						needWrite = true;
+					}
 				}
 			}
 		}
