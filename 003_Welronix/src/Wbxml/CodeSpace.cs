@@ -151,6 +151,7 @@ namespace Welronix.Wbxml
                 // page as this may not be setup yet
                 if (value != FIRST_CODEPAGE)
                 {
+                    InternalInitialize();
                     ValidateCodePageRange(value);
                 }
 
