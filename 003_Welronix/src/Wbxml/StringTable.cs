@@ -36,7 +36,7 @@ namespace Welronix.Wbxml
 
                     this.stringTableIndexDictionary.Add(index, encoding.GetString(str, 0, pos));
 
-                    index += pos;
+                    index = i + 1;
                     pos = 0;
                 }
             }
@@ -46,6 +46,7 @@ namespace Welronix.Wbxml
         public void Clear()
         {
             this.stringTableIndexDictionary.Clear();
+            this.Length = 0;
         }
 
         public void AddString(string value)
@@ -54,11 +55,8 @@ namespace Welronix.Wbxml
             {
                 int index = this.Length;
 
-                if (index > 0)
-                    index--;
-
                 this.stringTableIndexDictionary.Add(index, value);
-                this.Length += value.Length;
+                this.Length += value.Length + 1;
             }
         }
 

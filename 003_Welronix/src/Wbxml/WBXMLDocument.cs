@@ -346,8 +346,8 @@ namespace Welronix.Wbxml
             // Write string table
             if (this.StringTable.Length > 0)
             {
-                WriteIntAsMultiByte(this.StringTable.Length, bufferedStream);
                 byte[] table = this.StringTable.GetStringTable(this.Encoding);
+                WriteIntAsMultiByte(table.Length, bufferedStream);
                 bufferedStream.Write(table, 0, table.Length);
             }
             else
