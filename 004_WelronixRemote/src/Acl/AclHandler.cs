@@ -30,7 +30,8 @@ namespace Welronix.Remote.Acl
     {
       try
       {
-        // Reloads from settings. A failure partway leaves only the items added before it.
+        // Reloads from settings. A failure partway through a list leaves only the items of that list
+        // added before it; a white list failure does not stop the black list from loading.
         Log(log, LogType.Trace, "AclHandler.ReadSettings", "Reading acl settings");
 
         // Cleared first, so a reload replaces the list and does not merge with it. Lists added by
@@ -39,7 +40,14 @@ namespace Welronix.Remote.Acl
 
         // White entries are read before black ones. Checks run in this order, and all of them must
         // pass, so the order changes only which item denies first.
-        ReadAclSettings(_acl, "WhiteList", typeof(AclWhitelistItem), settings, log);
+        try
+        {
+          ReadAclSettings(_acl, "WhiteList", typeof(AclWhitelistItem), settings, log);
+        }
+        catch(Exception ex)
+        {
+          Log(log, LogType.Fatal, "AclHandler.ReadSettings", ex.ToString());
+        }
         ReadAclSettings(_acl, "BlackList", typeof(AclBlacklistItem), settings, log);
       }
       catch(Exception ex)
@@ -68,8 +76,8 @@ namespace Welronix.Remote.Acl
             AclItem item = Activator.CreateInstance(itemType) as AclItem;
 
             item.Name = aclName;
-            // Parsed case-insensitively. An unknown name throws, which ends the whole reload in
-            // ReadSettings.
+            // Parsed case-insensitively. An unknown name throws, which ends the reading of this
+            // list in ReadSettings.
             item.HostType = (HostType)Enum.Parse(typeof(HostType), hostAliases.GetString("HostType", HostType.RT.ToString(), true), true);
 
             string hosts = hostAliases.GetString("Hosts", "", true);
