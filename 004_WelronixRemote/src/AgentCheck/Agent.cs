@@ -84,7 +84,7 @@ namespace Welronix.Remote.AgentCheck {
 			try {
 				AgentStatus status = cb.OnAgentCheck();
 				// ASCII, e.g. "80%\n" when the status formats as 80.
-				byte[] buffer = Encoding.ASCII.GetBytes(String.Format("{0}%\n", status));
+				byte[] buffer = Encoding.ASCII.GetBytes(String.Format("{0:D}%\n", status));
 				socket.Send(buffer);
 			} catch (Exception ex) {
 				log.Exception("Agent.ProcessConnection", ex.ToString());
