@@ -144,6 +144,7 @@ namespace Welronix.Remote.Apple.Dep
 				// With no HTTP response, such as a timeout or a failed connection, the exception
 				// is wrapped with Error Unknown.
 				HttpWebResponse errorResponse = webex.Response as HttpWebResponse;
+				httpWebResponse = errorResponse;
 				if ( errorResponse == null )
 					throw new DepException( webex );
 				DepError depError = DepError.Unknown;
