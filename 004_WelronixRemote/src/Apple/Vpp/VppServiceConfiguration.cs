@@ -444,7 +444,8 @@ namespace Welronix.Remote.Apple.Vpp
       {
         rwLock.EnterWriteLock();
         // Clearing first means a failure part-way through (non-zero status, duplicate key) leaves
-        // the cache partly filled, with LastFetched not updated.
+        // the cache partly filled, with LastFetched reset so the next lookup fetches again.
+        LastFetched = DateTime.MinValue;
         vppServices.Clear();
         vppErrorCodes.Clear();
 
