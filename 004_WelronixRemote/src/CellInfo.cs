@@ -66,6 +66,7 @@ namespace Welronix.Remote
             this.cid = c.cid;
             this.mcc = c.mcc;
             this.mnc = c.mnc;
+            this.lac = c.lac;
             this.longitude = c.longitude;
             this.latitude = c.latitude;
             this.name = c.name;
