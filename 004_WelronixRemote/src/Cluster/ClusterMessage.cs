@@ -118,9 +118,9 @@ namespace Welronix.Remote.Cluster
         XmlHelper.AppendAttribute(doc, root, "mid", this.MessageId);
         XmlHelper.AppendAttribute(doc, root, "created", Created);
         XmlHelper.AppendAttribute(doc, root, "domain", StringUtil.NotNull(this.Domain));
-        // Throws NullReferenceException if InfoType is null, which can happen for messages built
-        // through the constructor.
-        XmlHelper.AppendAttribute(doc, root, "infotype", this.InfoType.ToString());
+        // InfoType can be null for messages built through the constructor; it is written as an
+        // empty string then.
+        XmlHelper.AppendAttribute(doc, root, "infotype", StringUtil.NotNull(this.InfoType));
         XmlHelper.AppendElementInnerText(doc, root, "message", StringUtil.NotNull(this.Message));
       }
       return root;
