@@ -866,7 +866,10 @@ namespace Welronix.Remote
         {
             if (this._updateThread != null)
             {
-                this._updateThread.Abort();
+                if (this._updateThread != Thread.CurrentThread)
+                {
+                    this._updateThread.Abort();
+                }
                 this._updateThread = null;
             }
             // Cleared before Disconnected goes out: listeners check IsLoggedIn() when they get it.
@@ -2166,6 +2169,23 @@ namespace Welronix.Remote
                             else
                             {
                                 this.log.Error("Connection.HandleProxySocketMessage", "Received server ProxySocket data but failed to find local socket, id=" + sid);
+                            }
+                        }
+                        break;
+                    }
+                case "closeproxysocket":
+                    {
+                        XmlDocument doc = new XmlDocument();
+                        doc.LoadXml(msg.Data);
+                        XmlNode node = doc.DocumentElement.SelectSingleNode("/payload/socket");
+                        long sid = XmlHelper.GetAttributeAsLong(node, "id", 0);
+                        lock (_proxySockets)
+                        {
+                            Pair<IWelronixProxySocketCallback, WelronixProxySocket> ps;
+                            if (_proxySockets.TryGetValue(sid, out ps))
+                            {
+                                ps.Second.Close();
+                                _proxySockets.Remove(sid);
                             }
                         }
                         break;
