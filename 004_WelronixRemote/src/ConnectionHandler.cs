@@ -99,6 +99,8 @@ namespace Welronix.Remote
                     soUdp.ReceiveFrom(buffer, ref endpTmp);
                     string strBuff = Encoding.ASCII.GetString(buffer);
               
+                    try
+                    {
                     if (cb != null)
                     {
                         var data = strBuff.Split(sep);
@@ -120,7 +122,7 @@ namespace Welronix.Remote
                                         int clustersize = 0, hostsize = 0;
                                         string clusterhash = null;
                                 
-                                        if (useCluster && data.Length > 3 && StringUtil.HasContent(data[3]))
+                                        if (useCluster && data.Length > 6 && StringUtil.HasContent(data[3]))
                                         {
                                             clusterhash = data[3];
                                             var shashes = data[4];
@@ -146,6 +148,11 @@ namespace Welronix.Remote
                                 }
                             }
                         }
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        if (log != null) log.Error(GetType().Name + ".Listen", "Invalid heartbeat message=" + strBuff + " error=" + ex.Message);
                     }
                     
                 } // end while listening
