@@ -38,7 +38,7 @@ namespace Welronix.Remote.Data
         }
 
         /// <summary>
-        /// Period and resolution are set here, but XmlWrite stores only the period.
+        /// Period and resolution are set here, and XmlWrite stores both.
         /// </summary>
         public DataView(string domain, DataViewType vt, string path,
             ViewPeriod period, ViewResolution resolution)
@@ -104,7 +104,7 @@ namespace Welronix.Remote.Data
             XmlHelper.AppendAttribute(doc, xml, "viewtype", vt.ToString());
             XmlHelper.AppendAttribute(doc, xml, "domain", domain);
             XmlHelper.AppendAttribute(doc, xml, "path", path);
-            // Resolution is not written, so after a read it keeps its default value.
+            XmlHelper.AppendAttribute(doc, xml, "resolution", resolution.ToString());
             XmlHelper.AppendAttribute(doc, xml, "period", period.ToString());
 
             XmlNode xmldata = XmlHelper.AppendElement(doc, xml, "data");
@@ -129,10 +129,12 @@ namespace Welronix.Remote.Data
                 created = long.Parse(XmlHelper.GetAttribute(node, "created"));
                 domain = XmlHelper.GetAttribute(node, "domain");
                 path = XmlHelper.GetAttribute(node, "path");
-                // Period falls back to ViewPeriod.None when absent; the other attributes have no
-                // default.
+                // Period falls back to ViewPeriod.None and resolution to its default value when
+                // absent; the other attributes have no default.
                 period = (ViewPeriod)Enum.Parse(typeof(ViewPeriod),
                     XmlHelper.GetAttribute(node, "period", ViewPeriod.None.ToString()));
+                resolution = (ViewResolution)Enum.Parse(typeof(ViewResolution),
+                    XmlHelper.GetAttribute(node, "resolution", default(ViewResolution).ToString()));
 
                 data.Clear();
                 // Only statistics nested under a "data" child element are read, mirroring the
