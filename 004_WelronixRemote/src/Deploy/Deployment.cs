@@ -304,7 +304,7 @@ namespace Welronix.Remote.Deploy
         }
 
         /// <summary>
-        /// Unlike the overload that takes an object, this does not rebuild profiles. Removing
+        /// Like the overload that takes an object, this rebuilds profiles. Removing
         /// inside the foreach is allowed only because the loop exits at once with break.
         /// </summary>
         public void RemoveSource(string sourceId)
@@ -320,6 +320,7 @@ namespace Welronix.Remote.Deploy
                     }
                 }
             }
+            ReadProfiles();
         }
 
         public void UpdateSource(DeploymentSource source)
