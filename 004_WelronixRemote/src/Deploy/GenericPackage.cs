@@ -444,9 +444,8 @@ namespace Welronix.Remote.Deploy
       Pair<PackageBase, DateTime> item;
       lock (cache)
       {
-        // The profile id is lowercased here but not in CachePackage, so an entry stored with
-        // uppercase letters is never found. A null profileId throws.
-        cache.TryGetValue(GetCacheKey(profileId.ToLower(), engineVersion), out item);
+        // The key is built the same way as in CachePackage, so the profile id matches in any case.
+        cache.TryGetValue(GetCacheKey(profileId, engineVersion), out item);
       }
       if(item == null)
         return null;
@@ -492,11 +491,11 @@ namespace Welronix.Remote.Deploy
 
     /// <summary>
     /// The key holds only whether engineVersion has content, not its value, e.g. "id#p1#True"; all
-    /// non-empty versions share one entry.
+    /// non-empty versions share one entry. The profile id is lowercased.
     /// </summary>
     private string GetCacheKey(string profileId, string engineVersion)
     {
-      return string.Format("{0}#{1}#{2}", id, profileId,StringUtil.HasContent(engineVersion));
+      return string.Format("{0}#{1}#{2}", id, StringUtil.NotNull(profileId).ToLower(),StringUtil.HasContent(engineVersion));
     }
 
     #endregion
