@@ -407,10 +407,9 @@ namespace Welronix.Remote.Deploy
         protected bool ProcessParameters(System.Xml.XmlNode node, IDevice device, IUser user)
         {
             bool retn = false;
-            // For an element, InnerText is the joined text of every descendant, so a '$' anywhere
-            // below can cause the whole subtree text to be replaced at this level before the
-            // children are visited.
-            if (node.InnerText != null && node.InnerText.Length > 0)
+            // Only nodes without children have their text expanded here; element text is reached
+            // through its text and CDATA child nodes below.
+            if (!node.HasChildNodes && node.InnerText != null && node.InnerText.Length > 0)
             {
                 if (node.InnerText[0] == '$' || node.InnerText.Contains("[$"))
                 {
