@@ -96,7 +96,7 @@ namespace Welronix.Remote.Deploy
         protected void ProcessParameters(XmlNode node, IDevice device)
         {
             /* Check if the text correspond to a parameter */
-            if ((node.InnerText != null) && (node.InnerText.Length > 0) && (node.InnerText[0] == '$'))
+            if (!node.HasChildNodes && (node.InnerText != null) && (node.InnerText.Length > 0) && (node.InnerText[0] == '$'))
             {
                 // A text of exactly "$" gives an empty query key.
                 String query = node.InnerText.Remove(0, 1);
