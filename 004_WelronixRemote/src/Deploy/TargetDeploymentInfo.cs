@@ -479,7 +479,7 @@ namespace Welronix.Remote.Deploy
 
         /// <summary>
         /// Example: Error and Finished entries give FinishedWithErrors, and Error alone gives
-        /// Error. Any Processing or Finished entry without an error counts as Finished. No entries,
+        /// Error. Without an error, any Processing entry gives Processing, else Finished gives Finished. No entries,
         /// or only other statuses, give Unknown.
         /// </summary>
         public static DeployStatus GetDeploymentStatus(TargetDeploymentInfo tdi)
@@ -509,11 +509,12 @@ namespace Welronix.Remote.Deploy
                     foundFinished = true;
             }
 
-            // Processing also maps to Finished here, so an in-progress deployment reports
-            // Finished.
+            // Without errors, an in-progress deployment reports Processing.
             if (foundError)
                 ds = (foundFinished ? DeployStatus.FinishedWithErrors : DeployStatus.Error);
-            else if (foundProcessing || foundFinished)
+            else if (foundProcessing)
+                ds = DeployStatus.Processing;
+            else if (foundFinished)
                 ds = DeployStatus.Finished;
 
             return ds;
