@@ -32,6 +32,7 @@ namespace Welronix.Remote.Device
             this.publisher = publisher;
             this.executable = executable;
             this.created = created;
+            checksum = GetChecksum();
         }
 
         public ApplicationMaster(XmlNode node)
@@ -52,17 +53,17 @@ namespace Welronix.Remote.Device
         }
 
         /// <summary>
-        /// Only recomputed by the Origin setter and XmlRead. The parameterised constructor leaves
-        /// it at zero, and setting Publisher does not refresh it.
+        /// Recomputed by the parameterised constructor, the Origin and Publisher setters and
+        /// XmlRead.
         /// </summary>
         public uint Checksum { get { return checksum; } }
         public override int GetHashCode()
         {
-            return String.Format("{0}#{1}#{2}#{3}#{4}", id.ToString(), StringUtil.NotNull(profileId), StringUtil.NotNull(publisher), StringUtil.NotNull(origin), StringUtil.NotNull(executable)).GetHashCode();
+            return checksum.GetHashCode();
         }
         /// <summary>
-        /// Equality is by checksum only, which is case-insensitive, while GetHashCode is
-        /// case-sensitive. Two equal instances differing in case can hash differently.
+        /// Equality is by checksum only, which is case-insensitive, and GetHashCode derives
+        /// from the same checksum.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -75,7 +76,7 @@ namespace Welronix.Remote.Device
 
         public string ProfileId { get { return profileId; } }
 
-        public string Publisher { get { return publisher; } set { publisher = value; } }
+        public string Publisher { get { return publisher; } set { publisher = value; checksum = GetChecksum(); } }
 
         public string Executable { get { return executable; } }
 
@@ -103,16 +104,16 @@ namespace Welronix.Remote.Device
         public string XmlNodeName { get { return XMLNODENAME; } }
         public bool XmlRead(XmlNode node)
         {
-            if (node.Name.ToLower().Equals(XMLNODENAME))
+            if (node.Name.ToLower().Equals(XMLNODENAME.ToLower()))
             {
                 this.publisher = XmlHelper.GetAttribute(node, "publisher", "");
                 this.profileId = XmlHelper.GetAttribute(node, "pid", "");
                 this.executable = XmlHelper.GetAttribute(node, "executable", "");
                 this.origin = XmlHelper.GetAttribute(node, "origin", "");
                 this.created = XmlHelper.GetAttributeAsLong(node, "created", 0);
-                // The parsed id is stored only in a local, so the id field stays zero after
-                // reading. That zero also feeds into the checksum computed next.
-                int _id = XmlHelper.GetAttributeAsInt(node, "id", 0);
+                // The parsed id is stored in the id field, which also feeds into the checksum
+                // computed next.
+                this.id = XmlHelper.GetAttributeAsInt(node, "id", 0);
 
                 // Must run after all fields are read, since the checksum covers them.
                 checksum = GetChecksum();

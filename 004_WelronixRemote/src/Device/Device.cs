@@ -241,12 +241,11 @@ namespace Welronix.Remote.Device
 		}
 
 		/// <summary>
-		/// The hash takes the same three fields as the checksum but keeps their case, so equal
-		/// objects that differ only in case can hash differently.
+		/// The hash is the checksum that Equals compares, so equal objects hash alike.
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return string.Format("{0}#{1}#{2}", this.Id.NotNull(), version.NotNull(), profileId.NotNull()).GetHashCode();
+			return checksum.GetHashCode();
 		}
 		
 		public override bool Equals(object obj) 
