@@ -1084,9 +1084,9 @@ namespace Welronix.Remote.Device
                     adapters.Add(a);
                 }
             }
-            // This check runs outside the lock and even for adapters rejected above. Only an
+            // This check runs outside the lock and even for non-null adapters rejected above. Only an
             // adapter named wifi, in any case, refreshes the cached wifi MAC.
-            if (a.Name.NotNull().Equals("wifi", StringComparison.CurrentCultureIgnoreCase))
+            if (a != null && a.Name.NotNull().Equals("wifi", StringComparison.CurrentCultureIgnoreCase))
             {
                 this.wifimacaddress = a.Mac.NotNull();
             }
