@@ -92,9 +92,8 @@ namespace Welronix.Remote.Device
         }
 
         /// <summary>
-        /// Case-insensitive for the address fields, but case-sensitive for name. GetHashCode uses
-        /// ordinal string hashes, so adapters differing only in address case are equal but may hash
-        /// differently.
+        /// Case-insensitive for the address fields, but case-sensitive for name. GetHashCode hashes
+        /// the address fields case-insensitively, so equal adapters hash alike.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -118,7 +117,8 @@ namespace Welronix.Remote.Device
 
         public override int GetHashCode()
         {
-            return StringUtil.NotNull(name).GetHashCode() + StringUtil.NotNull(mac).GetHashCode() + StringUtil.NotNull(ipv4).GetHashCode() + StringUtil.NotNull(subnet).GetHashCode() + StringUtil.NotNull(gateway).GetHashCode() + StringUtil.NotNull(dns).GetHashCode();
+            StringComparer ci = StringComparer.OrdinalIgnoreCase;
+            return StringUtil.NotNull(name).GetHashCode() + ci.GetHashCode(StringUtil.NotNull(mac)) + ci.GetHashCode(StringUtil.NotNull(ipv4)) + ci.GetHashCode(StringUtil.NotNull(subnet)) + ci.GetHashCode(StringUtil.NotNull(gateway)) + ci.GetHashCode(StringUtil.NotNull(dns));
         }
 
         /// <summary>
