@@ -131,9 +131,9 @@ namespace Welronix.Remote.Device
 
         public override bool Equals(object obj)
         {
-            // If obj is not a DeviceBattery, bat is null and the comparison throws.
+            // If obj is not a DeviceBattery, bat is null and the batteries are not equal.
             DeviceBattery bat = obj as DeviceBattery;
-            if (this.percent == bat.percent && this.status == bat.status)
+            if (bat != null && this.percent == bat.percent && this.status == bat.status)
             {
                 return true;
             }
@@ -142,9 +142,8 @@ namespace Welronix.Remote.Device
 
         public override int GetHashCode()
         {
-            // Includes updated, which Equals ignores, so equal batteries can have different hash
-            // codes.
-            return percent.GetHashCode() + status.GetHashCode() + updated.GetHashCode();
+            // Uses the same two fields as Equals, so equal batteries hash alike.
+            return percent.GetHashCode() + status.GetHashCode();
         }
 
         /// <summary>
