@@ -137,8 +137,10 @@ namespace Welronix.Remote.Device
 
         public override bool Equals(object obj)
         {
-            // A hard cast, so a non-DeviceMemory argument throws.
-            DeviceMemory h = (DeviceMemory)obj;
+            // A null or non-DeviceMemory argument is never equal.
+            DeviceMemory h = obj as DeviceMemory;
+            if (h == null)
+                return false;
 
             return Equals(h.RamSize, h.RomSize, h.PageSize);
         }
