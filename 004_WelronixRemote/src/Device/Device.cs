@@ -252,7 +252,8 @@ namespace Welronix.Remote.Device
 		{
 			// Equality compares only the checksum, so two applications with the same id, version
 			// and profile id are equal even if name, size or dates differ.
-			return (obj as DeviceApplication).Checksum == this.Checksum;
+			DeviceApplication app = obj as DeviceApplication;
+			return app != null && app.Checksum == this.Checksum;
 		}
 		
 		public int StorageId { get { return storageId; } set { storageId = value; } }

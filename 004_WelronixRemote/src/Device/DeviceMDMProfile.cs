@@ -380,11 +380,10 @@ namespace Welronix.Remote.Device
 
         public override bool Equals(object obj)
         {
-            // A hard cast, so passing a non-profile object throws InvalidCastException, and
-            // passing null throws NullReferenceException.
-            DeviceMDMProfile dm = (DeviceMDMProfile)obj;
+            // A null or non-profile argument is never equal.
+            DeviceMDMProfile dm = obj as DeviceMDMProfile;
 
-            return Checksum == dm.Checksum;
+            return dm != null && Checksum == dm.Checksum;
         }
 
         public override int GetHashCode()

@@ -281,9 +281,10 @@ namespace Welronix.Remote.Device
 		#region Equality
 		public override bool Equals( object obj )
 		{
-			// The cast throws InvalidCastException for a non-DeviceModel and a null argument makes
-			// the next line throw, so Equals never returns false for those.
-			DeviceModel dev = (DeviceModel)obj;
+			// A null argument or a non-DeviceModel is never equal to this instance.
+			DeviceModel dev = obj as DeviceModel;
+			if ( dev == null )
+				return false;
 			return Equals( dev.Name, dev.Manufacturer );
 		}
 
@@ -315,11 +316,9 @@ namespace Welronix.Remote.Device
 
 		public override int GetHashCode()
 		{
-			// The hash covers display name, screen and ids as well, so two models Equals calls
-			// equal can still hash differently.
-			return (int)Welronix.Checksum.Crc32.GetStringCRC32( name + displayName + manufacturer 
-				+ screenWidth.ToString() + screenHeight.ToString() + screenBpp.ToString()
-				+ productImageId + deviceProdileId, Encoding.UTF8 );
+			// The hash covers only name and manufacturer, compared the same way Equals does.
+			return StringComparer.CurrentCultureIgnoreCase.GetHashCode( name ?? "" )
+				^ StringComparer.CurrentCultureIgnoreCase.GetHashCode( manufacturer ?? "" );
 		}
 
 		#endregion

@@ -397,20 +397,20 @@ namespace Welronix.Remote.Session
         }
 
         /// <summary>
-        /// Equality uses only sessionId, imei and userAgent. obj is cast directly, so passing a
-        /// non-DeviceSession throws instead of returning false. A null sessionId or imei on this
-        /// instance, or a null userAgent, also throws.
+        /// Equality uses only sessionId, imei and userAgent; a null or non-DeviceSession obj is
+        /// never equal. A null sessionId or imei on this instance, or a null userAgent, throws.
         /// </summary>
         public override bool Equals(Object obj)
         {
             bool ret = false;
             lock (classLock) {
-                DeviceSession d = (DeviceSession)obj;
+                DeviceSession d = obj as DeviceSession;
 
                 //NOTE: this equals method should be sync'ed with the GetHashCode, at least in terms of
                 //the fields that might be used in our code.
 
-                if (sessionId.Equals(d.sessionId) &&
+                if (d != null &&
+                    sessionId.Equals(d.sessionId) &&
                     imei.Equals(d.imei) &&
                     userAgent.Equals(d.userAgent))
                 {
