@@ -399,7 +399,7 @@ namespace Welronix.Remote
 
         /// <summary>
         /// Reads the spec form, whose attribute names differ from XmlRead. The default name is the
-        /// filename up to its first dot, so a filename without a dot makes Substring throw.
+        /// filename up to its first dot, or the whole filename when it has no dot.
         /// </summary>
         public bool XmlReadFromSpec(XmlNode node)
         {
@@ -413,7 +413,10 @@ namespace Welronix.Remote
                 this.description = XmlHelper.GetAttribute(node, "description");
                 this.filename = XmlHelper.GetAttribute(node, "filename");
                 this.priority = XmlHelper.GetAttributeAsInt(node, "priority", this.priority);
-                this.name = XmlHelper.GetAttribute(node, "name", this.filename.Substring(0, this.filename.IndexOf('.')));
+                string defaultName = this.filename;
+                if (defaultName != null && defaultName.IndexOf('.') >= 0)
+                    defaultName = defaultName.Substring(0, defaultName.IndexOf('.'));
+                this.name = XmlHelper.GetAttribute(node, "name", defaultName);
 
                 XmlNode devnode = node.SelectSingleNode("device");
                 if (devnode != null)
