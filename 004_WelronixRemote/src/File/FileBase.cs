@@ -62,17 +62,16 @@ namespace Welronix.Remote.File
 
     public static FileAttribute RemoveFileAttribute(FileAttribute flags, FileAttribute remove)
     {
-      // XOR clears the bits only because of the presence check above. With a multi-bit mask and
-      // only some bits set, the XOR would set the missing ones.
+      // Clears every bit of the mask that is set; bits that are not set stay clear.
       if (HasFileAttribute(flags, remove))
-        return flags ^= remove;
+        return flags & ~remove;
 
       return flags;
     }
 
     public static FileAttribute AddFileAttribute(FileAttribute flags, FileAttribute add)
     {
-      if (!HasFileAttribute(flags, add))
+      if ((flags & add) != add)
         return flags | add;
 
       return flags;
