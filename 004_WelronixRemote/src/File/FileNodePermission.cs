@@ -162,12 +162,12 @@ namespace Welronix.Remote.File
     }
 
     /// <summary>
-    /// The hash is based on the exact-case value while equality ignores case, so equal objects with
-    /// differently cased values can hash differently.
+    /// The hash ignores the case of the value in the same way as equality, so equal objects hash
+    /// alike.
     /// </summary>
     public override int GetHashCode()
     {
-      return (int)Crc32.GetStringCRC32(string.Format("{0}#{1}", Value.NotNull(), NodeType), System.Text.Encoding.UTF8);
+      return StringComparer.CurrentCultureIgnoreCase.GetHashCode(Value.NotNull()) ^ NodeType.GetHashCode();
     }
 
     public bool Equals(FileNodePermission other)
