@@ -88,9 +88,11 @@ namespace Welronix.Remote.Format
           {
             if (firstDigit && c == '0')
               continue;
-            firstDigit = false;
             if (Char.IsDigit(c))
+            {
+              firstDigit = false;
               sb.Append(c);
+            }
           }
           valid = true;
         }
