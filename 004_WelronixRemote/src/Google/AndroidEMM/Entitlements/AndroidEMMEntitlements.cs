@@ -203,16 +203,14 @@ namespace Welronix.Remote.Google.AndroidEMM.Entitlements {
 			if (string.IsNullOrEmpty(entitlementId)) {
 				throw new ArgumentException("An entitlement id must be provided");
 			}
-			// Errors from the DELETE request are swallowed, so this method never reports a failed
-			// delete. Delete, the synchronous version, lets them propagate.
+			// Errors from the DELETE request propagate to the caller, as they do in Delete, the
+			// synchronous version.
 			AndroidEMMRequest request = new AndroidEMMRequest(Session) {
 				Method = AndroidEMMRequestMethod.DELETE,
 				EnterpriseId = enterpriseId,
 				ResourceParameters = string.Format("users/{0}/entitlements/{1}", userId, AndroidEMMUtil.FormatProductId(entitlementId))
 			};
-			try {
-				await request.GetResponseAsync();
-			} catch (Exception) { }
+			await request.GetResponseAsync();
 		}
 
 		/// <summary>
