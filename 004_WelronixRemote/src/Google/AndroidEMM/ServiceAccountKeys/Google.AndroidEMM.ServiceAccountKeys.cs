@@ -100,8 +100,8 @@ namespace Welronix.Remote.Google.AndroidEMM.ServiceAccountKeys
 
             string response = request.GetResponse();
 
-            // Parse errors, a missing array and a key of the wrong kind are all rethrown wrapped
-            // in an AndroidEMMException.
+            // Parse errors, a key field that is not an array and a key of the wrong kind are all
+            // rethrown wrapped in an AndroidEMMException.
             try
             {
                 JObject jsonObject = JObject.Parse(response);
@@ -117,10 +117,13 @@ namespace Welronix.Remote.Google.AndroidEMM.ServiceAccountKeys
 
                     return serviceAccountKeyList.ToArray();
                 }
+                else if (jsonObject["serviceAccountKey"] == null)
+                {
+                    // As in UsersList, a missing key array means there are no keys.
+                    return new ServiceAccountKey[0];
+                }
                 else
                 {
-                    // Unlike UsersList, a missing key array is an error here and not an empty
-                    // result.
                     throw new Exception("Mandatory key 'serviceAccountKey' is missing in response");
                 }
             }
