@@ -46,16 +46,16 @@ namespace Welronix.Remote.Helpers
                     }
                 }
 
-                // Each decrypted character is appended to the secure string; any failure returns
-                // whatever was appended so far, often an empty secure string.
+                // Each decrypted character is appended to the secure string; any failure disposes
+                // the partial secure string and rethrows.
                 new DpapiProtectedConfigurationProvider().Decrypt(doc2.ChildNodes[1]).InnerText.ToCharArray().ToList().ForEach(c => sstrData.AppendChar(c));
                 return sstrData;
             }
             catch (Exception)
             {
+                sstrData.Dispose();
+                throw;
             }
-
-            return sstrData;
         }
 
         public static string ConvertToUnSecureString(SecureString secstrPassword)
