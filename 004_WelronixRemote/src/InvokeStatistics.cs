@@ -35,6 +35,7 @@ namespace Welronix.Remote {
             invokes.Value = 0;
             min.Value = 0;
             max.Value = 0;
+            tot.Value = 0;
         }
 
         /// <summary>
