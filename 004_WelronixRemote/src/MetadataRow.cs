@@ -66,18 +66,16 @@ namespace Welronix.Remote
         public override bool Equals(object obj)
         {
             bool ret = false;
-            // Casts without a type check and compares value with Equals, so a non-row argument or
-            // a null value throws.
-            MetadataRow row = (MetadataRow)obj;
-            // Equality ignores id while the hash includes it, so two equal rows with different ids
-            // can hash differently.
-            if (metadataId.Value == row.metadataId.Value && key.Equals(row.key) && value.Equals(row.value)) ret = true;
+            // Only another row can be equal; a null key or value compares as a value.
+            MetadataRow row = obj as MetadataRow;
+            // Equality ignores id, and the hash uses the same fields as equality.
+            if (row != null && metadataId.Value == row.metadataId.Value && string.Equals(key, row.key) && string.Equals(value, row.value)) ret = true;
             return ret;
         }
 
         public override int GetHashCode()
         {
-            return id.Value.GetHashCode() + metadataId.Value.GetHashCode() + key.GetHashCode() + value.GetHashCode();
+            return metadataId.Value.GetHashCode() + (key == null ? 0 : key.GetHashCode()) + (value == null ? 0 : value.GetHashCode());
         }
 
         public long Id { get { return id.Value; } set { id.Value = value; } }
