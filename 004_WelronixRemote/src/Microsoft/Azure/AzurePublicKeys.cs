@@ -59,8 +59,10 @@ namespace Welronix.Remote.Microsoft.Azure {
       }
 
       // Return any cached version of the certificate
-      if (signingCertificates.ContainsKey(certificateThumbprint)) {
-        return (signingCertificates[certificateThumbprint]);
+      lock (signingCertificates) {
+        if (signingCertificates.ContainsKey(certificateThumbprint)) {
+          return (signingCertificates[certificateThumbprint]);
+        }
       }
 
       X509Certificate2 x509Certificate = null;
@@ -100,7 +102,9 @@ namespace Welronix.Remote.Microsoft.Azure {
       if (x509Certificate != null) {
         // Only a certificate that was found is cached, so a null result is retried on the next
         // call.
-        signingCertificates.Add(certificateThumbprint, x509Certificate);
+        lock (signingCertificates) {
+          signingCertificates[certificateThumbprint] = x509Certificate;
+        }
       }
       // Null means no source produced a match; callers must treat that as an unverified signature.
       return (x509Certificate);
