@@ -162,7 +162,7 @@ namespace Welronix.Remote.Multicast
         }
 
         /// <summary>
-        /// Drops membership using Any even when a specific interface was joined. Every error is
+        /// Drops membership on the interface that was joined. Every error is
         /// swallowed, so Close can always be called.
         /// </summary>
         public void Close()
@@ -171,7 +171,12 @@ namespace Welronix.Remote.Multicast
             {
                 if (listener != null)
                 {
-                    listener.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.DropMembership, new MulticastOption(MulticastAddress, IPAddress.Any));
+                    try
+                    {
+                        listener.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.DropMembership, BindMembership ? new MulticastOption(MulticastAddress, LocalAddress == null ? IPAddress.Any : LocalAddress) : new MulticastOption(MulticastAddress));
+                    }
+                    catch (SocketException)
+                    { }
                     listener.Close();
                     listener = null;
                 }
