@@ -61,7 +61,7 @@ namespace Welronix.Remote
 
         public void AddFlag(DomainFlag f)
         {
-            if (!HasFlag(f))
+            if ((this.Flags & f) != f)
             {
                 this.Flags |= f;
             }
@@ -81,7 +81,7 @@ namespace Welronix.Remote
         {
             if (HasFlag(f))
             {
-                this.Flags ^= f;
+                this.Flags &= ~f;
             }
         }
 

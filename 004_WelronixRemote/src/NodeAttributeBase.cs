@@ -21,7 +21,7 @@ namespace Welronix.Remote
 
         public void AddNodeAttribute(NodeAttribute attrib)
         {
-            if (!HasNodeAttribute(attrib)) nodeAttribute |= attrib;
+            if ((nodeAttribute & attrib) != attrib) nodeAttribute |= attrib;
         }
 
         public void SetNodeAttribute(NodeAttribute attrib)
@@ -31,23 +31,22 @@ namespace Welronix.Remote
 
         public void RemoveNodeAttribute(NodeAttribute attrib)
         {
-            // XOR after an any-bit test: for a multi-bit attrib only partly set, the unset bits
-            // get switched on.
-            if (HasNodeAttribute(attrib)) nodeAttribute ^= attrib;
+            // Clears every bit of attrib that is currently set.
+            if (HasNodeAttribute(attrib)) nodeAttribute &= ~attrib;
         }
 
         public static NodeAttribute AddNodeAttribute(NodeAttribute original, NodeAttribute add)
         {
             NodeAttribute ret = original;
-            // Adds nothing if any bit of add is already present.
-            if ((ret & add) <= 0) ret |= add;
+            // Adds nothing if every bit of add is already present.
+            if ((ret & add) != add) ret |= add;
             return ret;
         }
 
         public static NodeAttribute RemoveNodeAttribute(NodeAttribute original, NodeAttribute remove)
         {
             NodeAttribute ret = original;
-            if ((ret & remove) > 0) ret ^= remove;
+            if ((ret & remove) > 0) ret &= ~remove;
             return ret;
         }
 

@@ -48,7 +48,7 @@ namespace Welronix.Remote
         }
         protected void AddStatus(ClientStatus status)
         {
-            if (!this.HasStatus(status))
+            if ((this.status & status) != status)
                 this.status |= status;
         }
         protected void SetStatus(ClientStatus status)
@@ -58,7 +58,7 @@ namespace Welronix.Remote
         protected void RemoveStatus(ClientStatus status)
         {
             if(this.HasStatus(status))
-                this.status ^= status;
+                this.status &= ~status;
         }
         public override void OnActivity(RTActivity act, int size, int processedSize, int totalsize)
         {

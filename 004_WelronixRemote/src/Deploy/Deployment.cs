@@ -102,16 +102,14 @@ namespace Welronix.Remote.Deploy
 
         public void AddDeploymentFlag(DeploymentFlag f)
         {
-            if (!this.HasDeploymentFlag(f))
+            if ((this.flags & f) != f)
                 this.flags = this.flags | f;
         }
 
         public void RemoveDeploymentFlag(DeploymentFlag f)
         {
-            // XOR clears only the bits that are set. For a combined mask with only some bits set,
-            // it also turns on the bits that were clear.
             if (this.HasDeploymentFlag(f))
-                this.flags = this.flags ^ f;
+                this.flags = this.flags & ~f;
         }
         #endregion
         public long StartTime

@@ -331,7 +331,7 @@ namespace Welronix.Remote.Deploy
 
         public void AddFlag(TargetFlag f)
         {
-            if (!HasFlag(f))
+            if ((targetFlags & f) != f)
                 targetFlags |= f;
         }
 
@@ -350,10 +350,8 @@ namespace Welronix.Remote.Deploy
 
         public void RemoveFlag(TargetFlag f)
         {
-            // XOR is only reached after HasFlag succeeds. With a multi-bit f that is only partly
-            // set, it turns the missing bits on instead of clearing them.
             if (HasFlag(f))
-                targetFlags ^= f;
+                targetFlags &= ~f;
         }
 
         public long Created

@@ -151,7 +151,7 @@ namespace Welronix.Remote.Deploy
 
     public void AddFlag(PackageFlag f)
     {
-      if (!HasFlag(f))
+      if ((Flags & f) != f)
       {
         Flags |= f;
       }
@@ -163,15 +163,11 @@ namespace Welronix.Remote.Deploy
       else
         this.RemoveFlag(f);
     }
-    /// <summary>
-    /// The XOR only runs after HasFlag, so an unset flag is never switched on. With a combined mask
-    /// that is only partly set, the set bits are cleared and the unset ones get set.
-    /// </summary>
     public void RemoveFlag(PackageFlag f)
     {
       if (HasFlag(f))
       {
-        Flags ^= f;
+        Flags &= ~f;
       }
     }
 

@@ -385,7 +385,7 @@ namespace Welronix.Remote.Device
 
 		public void AddStatus(DeviceStatus s)
 		{
-			if (!HasStatus(s))
+			if ((status & s) != s)
 			{
 				status |= s;
 				UpdateConnectivity();
@@ -414,10 +414,8 @@ namespace Welronix.Remote.Device
 		{
 			if (HasStatus(s))
 			{
-				// XOR clears the bits here only because HasStatus matched them. With a multi-bit
-				// mask that matches partly, XOR would set the bits that were clear, since
-				// HasStatus tests for any overlap.
-				status ^= s;
+				// Clears every bit of s; bits of s that were clear stay clear.
+				status &= ~s;
 				UpdateConnectivity();
 			}
 		}
@@ -428,23 +426,19 @@ namespace Welronix.Remote.Device
 		public static DeviceStatus AddStatus(DeviceStatus original, DeviceStatus add)
 		{
 			DeviceStatus newStatus = original;
-			if (!HasStatus(original, add))
+			if ((original & add) != add)
 			{
 				newStatus |= add;
 			}
 			return newStatus;
 		}
 
-		/// <summary>
-		/// Same partial-overlap caveat as the instance RemoveStatus: the XOR can set bits of a
-		/// multi-bit mask that were clear.
-		/// </summary>
 		public static DeviceStatus RemoveStatus(DeviceStatus original, DeviceStatus remove)
 		{
 			DeviceStatus newStatus = original;
 			if (HasStatus(original, remove))
 			{
-				newStatus ^= remove;
+				newStatus &= ~remove;
 			}
 			return newStatus;
 		}
@@ -478,7 +472,7 @@ namespace Welronix.Remote.Device
 
 		public void AddUpdate(DeviceUpdate u)
 		{
-			if (!HasUpdate(u))
+			if ((update & u) != u)
 			{
 				update |= u;
 			}
@@ -488,9 +482,7 @@ namespace Welronix.Remote.Device
 		{
 			if (HasUpdate(u))
 			{
-				// XOR runs only after HasUpdate matched, and HasUpdate tests for any overlap, so
-				// the same multi-bit caveat applies.
-				update ^= u;
+				update &= ~u;
 			}
 		}
 		#endregion // DeviceUpdate

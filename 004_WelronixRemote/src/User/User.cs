@@ -156,7 +156,7 @@ namespace Welronix.Remote.User
 			return false;
 		}
 		public void AddStatus( UserStatus status ) {
-			if( !HasStatus( status ) )
+			if( ( this.status & status ) != status )
 				this.status |= status;
 		}
 		public void SetStatus( UserStatus status ) {
@@ -164,7 +164,7 @@ namespace Welronix.Remote.User
 		}
 		public void RemoveStatus( UserStatus status ) {
 			if( HasStatus( status ) )
-				this.status ^= status;
+				this.status &= ~status;
 		}
 		public UserStatus Status {
 			get {
