@@ -35,7 +35,13 @@ namespace Welronix.Remote.Notifications
                 }
             }
         }
-        protected readonly List<Pair<NotificationAction, bool>> _actions = new List<Pair<NotificationAction, bool>>();
+        protected List<Pair<NotificationAction, bool>> _actions = new List<Pair<NotificationAction, bool>>();
+
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            _actions = new List<Pair<NotificationAction, bool>>();
+        }
 
         public bool IsActionDefined(NotificationAction a)
         {
