@@ -215,20 +215,23 @@ namespace Welronix.Remote.OAuth {
 				// the body is JSON.
 				HttpWebResponse webResp = (HttpWebResponse)wex.Response;
 				if (webResp == null) throw new OAuthException(wex);
-				string errMsg = "Access token request failed: " + webResp.StatusDescription;
-				if (webResp.ContentType.Equals("application/json")) {
-					string json = new StreamReader(webResp.GetResponseStream(), Encoding.UTF8).ReadToEnd();
-					if (!string.IsNullOrEmpty(json)) {
-						JObject jsonResponse = JObject.Parse(json);
-						JToken jsonToken = null;
-						string errType = "";
-						string errDesc = "";
-						if ((jsonToken = jsonResponse["error"]) != null) errType = (string)jsonToken;
-						if ((jsonToken = jsonResponse["error_description"]) != null) errDesc = (string)jsonToken;
-						errMsg = errMsg + " (" + errType + ": " + errDesc + ")";
+				using (webResp) {
+					string errMsg = "Access token request failed: " + webResp.StatusDescription;
+					if (webResp.ContentType.Equals("application/json")) {
+						string json;
+						using (StreamReader r = new StreamReader(webResp.GetResponseStream(), Encoding.UTF8)) json = r.ReadToEnd();
+						if (!string.IsNullOrEmpty(json)) {
+							JObject jsonResponse = JObject.Parse(json);
+							JToken jsonToken = null;
+							string errType = "";
+							string errDesc = "";
+							if ((jsonToken = jsonResponse["error"]) != null) errType = (string)jsonToken;
+							if ((jsonToken = jsonResponse["error_description"]) != null) errDesc = (string)jsonToken;
+							errMsg = errMsg + " (" + errType + ": " + errDesc + ")";
+						}
 					}
+					throw new OAuthException(errMsg);
 				}
-				throw new OAuthException(errMsg);
 			} catch (Exception ex) {
 				throw new OAuthException(ex);
 			} finally {

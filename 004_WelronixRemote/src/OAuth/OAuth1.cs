@@ -59,8 +59,10 @@ namespace Welronix.Remote.OAuth {
 			} catch (WebException wex) {
 				HttpWebResponse webResp = (HttpWebResponse)wex.Response;
 				if (webResp == null) throw new OAuthException(wex);
-				string body = new StreamReader(webResp.GetResponseStream(), Encoding.UTF8).ReadToEnd();
-				throw new OAuthException("Session request failed: " + webResp.StatusDescription + (string.IsNullOrEmpty(body) ? "" : " (" + body + ")"));
+				using (webResp) {
+					string body = new StreamReader(webResp.GetResponseStream(), Encoding.UTF8).ReadToEnd();
+					throw new OAuthException("Session request failed: " + webResp.StatusDescription + (string.IsNullOrEmpty(body) ? "" : " (" + body + ")"));
+				}
 			} catch (OAuthException) {
 				throw;
 			} catch (Exception ex) {

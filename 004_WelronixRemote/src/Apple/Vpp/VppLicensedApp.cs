@@ -493,7 +493,9 @@ namespace Welronix.Remote.Apple.Vpp
                     throw new VppException(ex);
 
                 string httpError = "iTunes store lookup request failed: " + httpResponse.StatusDescription;
-                string httpResult = new StreamReader(httpResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd();
+                string httpResult;
+                using (httpResponse)
+                    httpResult = new StreamReader(httpResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd();
                 if (!String.IsNullOrEmpty(httpResult))
                 {
                     httpError += " (" + httpResult + ")";

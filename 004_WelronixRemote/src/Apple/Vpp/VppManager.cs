@@ -126,7 +126,9 @@ namespace Welronix.Remote.Apple.Vpp
         if (httpWebResponse == null)
           throw new VppException(webException);
         string exceptionMessage = "VPP request failed: " + httpWebResponse.StatusDescription;
-        string message = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd();
+        string message;
+        using (httpWebResponse)
+          message = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd();
         if (!string.IsNullOrEmpty(message))
           exceptionMessage += " (" + message + ")";
         throw new VppException(exceptionMessage);

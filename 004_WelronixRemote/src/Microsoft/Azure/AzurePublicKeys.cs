@@ -160,10 +160,11 @@ namespace Welronix.Remote.Microsoft.Azure {
         }
         throw new Exception("Failed to download public signing certificate - " + httpResponse.StatusCode + ": " + httpResponse.StatusDescription);
       } catch (WebException webEx) {
-        HttpWebResponse webResponse = webEx.Response as HttpWebResponse;
-        // HTTP errors are rethrown as plain exceptions carrying the server status text when a
-        // response exists, or the transport message when it does not.
-        throw (new Exception("Public signing certificate request failed: " + (webResponse != null ? webResponse.StatusDescription : webEx.Message)));
+        using (HttpWebResponse webResponse = webEx.Response as HttpWebResponse) {
+          // HTTP errors are rethrown as plain exceptions carrying the server status text when a
+          // response exists, or the transport message when it does not.
+          throw (new Exception("Public signing certificate request failed: " + (webResponse != null ? webResponse.StatusDescription : webEx.Message)));
+        }
       } finally {
         // The response is closed on every path, including the early return of the body.
         if (httpResponse != null) {
