@@ -34,7 +34,11 @@ namespace Welronix.Remote
         protected PluginStatistics(SerializationInfo info, StreamingContext context)
         {
             created = info.GetDateTime("created");
-            // name is not part of the serialized data, so it is null after binary deserialization.
+            // Data written before "name" was stored has no such entry; the name then stays null.
+            foreach (SerializationEntry e in info)
+            {
+                if (e.Name == "name") name = (string)e.Value;
+            }
             stat = (List<Pair<string, Pair<InvokeStatistics, InvokeStatistics>>>)info.GetValue("stat", typeof(List<Pair<string, Pair<InvokeStatistics, InvokeStatistics>>>));
         }
 
@@ -42,18 +46,18 @@ namespace Welronix.Remote
         public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             info.AddValue("created", created);
+            info.AddValue("name", name);
             info.AddValue("stat", stat, typeof(List<Pair<string, Pair<InvokeStatistics, InvokeStatistics>>>));
         }
 
         public Pair<InvokeStatistics, InvokeStatistics> Get(string method)
         {
-            // Lookup lowercases the method, while Add stores the name unchanged, so names added
-            // with capitals are never found.
+            // Lookup lowercases both the method and the stored name, so matching ignores case.
             string m = method.ToLower();
             Pair<InvokeStatistics, InvokeStatistics> ret = null;
             foreach(Pair<string, Pair<InvokeStatistics, InvokeStatistics>> p in stat)
             {
-                if (p.First.Equals(m))
+                if (p.First.ToLower().Equals(m))
                 {
                     ret = p.Second;
                     break;
