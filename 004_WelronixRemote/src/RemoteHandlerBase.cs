@@ -272,7 +272,7 @@ namespace Welronix.Remote
 			{
 				try
 				{
-					if (message.Type == MessageType.Response)
+					if ((message.Type & MessageType.Response) == MessageType.Response)
 					{
 						Pair<IMessageCallback, IMessage> pair;
 						bool found = false;
