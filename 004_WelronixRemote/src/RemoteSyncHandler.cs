@@ -73,8 +73,16 @@ namespace Welronix.Remote
                     dict.Add(id, obj);
                 }
                 // This returns after msWait milliseconds even when no reply came; Message is then
-                // null. Only handleMessage removes an entry from the dictionary.
+                // null. The entry is removed here once the wait ends, if it is still this one.
                 obj.Wait(msWait);
+                lock (dict)
+                {
+                    RemoteSyncObject current;
+                    if (dict.TryGetValue(id, out current) && current == obj)
+                    {
+                        dict.Remove(id);
+                    }
+                }
 
                 return obj.Message;
             }
