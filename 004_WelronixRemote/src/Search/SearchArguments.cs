@@ -24,10 +24,10 @@ namespace Welronix.Remote.Search
             // Fields and types are sorted so order does not change the key; the query keeps its
             // order, and a null SearchQuery throws in string.Join.
             return
-                "sf={0}-et={1}-limit={2}-q={3}".FormatWith(
+                "sf={0}-et={1}-limit={2}-q={3}-all={4}".FormatWith(
                     sfs == null ? null : sfs.OrderBy(x => x).Aggregate((i, j) => i + "-" + j),
                     ets == null ? null : ets.OrderBy(x => x).Aggregate((i, j) => i + "-" + j), Limit,
-                    string.Join("-", SearchQuery));
+                    string.Join("-", SearchQuery), SearchThroughEverything);
 
         }
 
