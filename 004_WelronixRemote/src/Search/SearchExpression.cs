@@ -124,7 +124,7 @@ namespace Welronix.Remote.Search
 
                         case ExpressionToken.And:
                             // If current is empty, we can change this expression to and (last)
-                            if (current.ChildExpressions.Count < 2)
+                            if (current.ChildExpressions.Count < 2 || current.Operator == Operator.And)
                             {
                                 current.Operator = Operator.And;
                             }
@@ -185,14 +185,20 @@ namespace Welronix.Remote.Search
                 switch (currentChar)
                 {
                     case LightQuoteSymbol:
+                        if (stringValue.Length > 0)
+                            break;
                         _currentIndex++;
                         return ExpressionToken.LightQuote;
 
                     case StrongQuoteSymbol:
+                        if (stringValue.Length > 0)
+                            break;
                         _currentIndex++;
                         return ExpressionToken.StrongQuote;
 
                     case ArgumentPrefix:
+                        if (stringValue.Length > 0)
+                            break;
                         _currentIndex++;
                         return ExpressionToken.ArgumentPrefix;
 
@@ -224,6 +230,8 @@ namespace Welronix.Remote.Search
 
                     // A '!' acts as "not"; the value after it is read by ReadValue.
                     case NegationSymbol:
+                        if (stringValue.Length > 0)
+                            break;
                         _currentIndex++;
                         return ExpressionToken.Not;
                 }
@@ -283,7 +291,7 @@ namespace Welronix.Remote.Search
             catch (Exception)
             {
             }
-            _currentIndex += indexOfEndArgument;
+            _currentIndex += indexOfEndArgument - argument.Length;
             return new Tuple<EntityType, String>(EntityType.Unknown, String.Empty);
         }
 
