@@ -95,9 +95,9 @@ namespace Welronix.Remote.Service
         public override void OnXmlRead(XmlNode node)
         {
             AutoInstallApps = XmlHelper.GetElementInnerTextAsBool(node, "autoinstallapps", AutoInstallApps);
-            // The fallback is passed uninverted, so with the element missing a false
-            // DisableSignatureValidation reads back as true.
-            DisableSignatureValidation = !XmlHelper.GetElementInnerTextAsBool(node, "signaturevalidation", DisableSignatureValidation);
+            // The fallback is passed inverted, so with the element missing the current
+            // DisableSignatureValidation value is kept.
+            DisableSignatureValidation = !XmlHelper.GetElementInnerTextAsBool(node, "signaturevalidation", !DisableSignatureValidation);
             ServiceStatus = (WindowsStoreServiceStatus)System.Enum.Parse(typeof(WindowsStoreServiceStatus), XmlHelper.GetElementInnerText(node, "wsbservicestatus", WindowsStoreServiceStatus.NotConfigured.ToString()));
             Language = XmlHelper.GetElementInnerText(node, "language", "");
         }
