@@ -715,7 +715,7 @@ namespace Welronix.Remote.Session
                     }
                 }
 
-                XmlNodeList xcounters = node.SelectNodes("counters/counter");
+                XmlNodeList xcounters = node.SelectNodes("counters/*");
                 if (xcounters != null && xcounters.Count > 0)
                 {
                     lock (counters)
