@@ -158,7 +158,7 @@ namespace Welronix.Remote.Statistics
 				if ((device.Supports & DeviceSupport.iOSClient) != 0 ||
 					(device.Supports & DeviceSupport.AndroidStock) != 0)
 				{
-					if (device.DeviceSecurity.Rooted == 1)
+					if (device.DeviceSecurity != null && device.DeviceSecurity.Rooted == 1)
 						this.DevicesTamperedCount++;
 				}
 				if (device.Status.HasFlag(DeviceStatus.Checkout))
