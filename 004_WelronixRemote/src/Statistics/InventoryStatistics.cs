@@ -424,7 +424,7 @@ namespace Welronix.Remote.Statistics
         {
             // Despite the name, no division is done: most counters take the largest value seen,
             // while the unregistered, poor, bad, never-synced and poor-sync counts take the
-            // smallest non-zero one.
+            // smallest one.
             InventoryStatistics total = new InventoryStatistics();
             int c = 0;
             foreach (InventoryStatistics stat in collection)
@@ -432,20 +432,19 @@ namespace Welronix.Remote.Statistics
                 total.Devices = Math.Max(stat.Devices, total.Devices);
                 total.DevicesOnline = Math.Max(stat.DevicesOnline, total.DevicesOnline);
                 total.DevicesReg = Math.Max(stat.DevicesReg, total.DevicesReg);
-                // Zero doubles as "not yet set", so a record with 0 is replaced by the next one,
-                // e.g. 0, 5, 3 gives 3. A minimum of zero can only survive if every later record
-                // is also 0.
-                total.DevicesUnReg = total.DevicesUnReg == 0 ? stat.DevicesUnReg : Math.Min(stat.DevicesUnReg, total.DevicesUnReg);
+                // The first record seeds the minimum; later records are compared against it,
+                // e.g. 0, 5, 3 gives 0.
+                total.DevicesUnReg = c == 0 ? stat.DevicesUnReg : Math.Min(stat.DevicesUnReg, total.DevicesUnReg);
                 total.DevicesOk = Math.Max(stat.DevicesOk, total.DevicesOk);
-                total.DevicesPoor = total.DevicesPoor == 0 ? stat.DevicesPoor : Math.Min(stat.DevicesPoor, total.DevicesPoor);
-                total.DevicesBad = total.DevicesBad == 0 ? stat.DevicesBad : Math.Min(stat.DevicesBad, total.DevicesBad);
+                total.DevicesPoor = c == 0 ? stat.DevicesPoor : Math.Min(stat.DevicesPoor, total.DevicesPoor);
+                total.DevicesBad = c == 0 ? stat.DevicesBad : Math.Min(stat.DevicesBad, total.DevicesBad);
                 total.DevicesOffline = Math.Max(stat.DevicesOffline, total.DevicesOffline);
 
                 total.DevicesSyncActive = Math.Max(stat.DevicesSyncActive, total.DevicesSyncActive);
                 total.DevicesSyncDisabled = Math.Max(stat.DevicesSyncDisabled, total.DevicesSyncDisabled);
-                total.DevicesSyncNever = total.DevicesSyncNever == 0 ? stat.DevicesSyncNever : Math.Min(stat.DevicesSyncNever, total.DevicesSyncNever);
+                total.DevicesSyncNever = c == 0 ? stat.DevicesSyncNever : Math.Min(stat.DevicesSyncNever, total.DevicesSyncNever);
                 total.DevicesSyncOk = Math.Max(stat.DevicesSyncOk, total.DevicesSyncOk);
-                total.DevicesSyncPoor = total.DevicesSyncPoor == 0 ? stat.DevicesSyncPoor : Math.Min(stat.DevicesSyncPoor, total.DevicesSyncPoor);
+                total.DevicesSyncPoor = c == 0 ? stat.DevicesSyncPoor : Math.Min(stat.DevicesSyncPoor, total.DevicesSyncPoor);
 
                 total.Users = Math.Max(stat.Users, total.Users);
                 total.Created = Math.Max(stat.Created, total.Created);
