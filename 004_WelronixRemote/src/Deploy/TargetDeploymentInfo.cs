@@ -88,7 +88,7 @@ namespace Welronix.Remote.Deploy
             deploymentName = tdi.deploymentName;
             status = tdi.status;
             statusInfo = tdi.statusInfo;
-            time = tdi.time;
+            time.Value = tdi.time.Value;
 
             foreach (TargetPackageInfo tpi in tdi.packageInfo)
             {

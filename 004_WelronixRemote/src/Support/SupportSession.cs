@@ -408,7 +408,7 @@ namespace Welronix.Remote.Support
 		public void Update(SupportSession s)
 		{
             this.options = s.options;
-            this.sessionEnd = s.sessionEnd;
+            this.sessionEnd.Value = s.sessionEnd.Value;
             this.notes = s.notes;
 		}
 		
