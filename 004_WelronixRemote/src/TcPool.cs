@@ -88,6 +88,7 @@ namespace Welronix.Remote
       NumThreads = numThreads;
       MaxThreads = numThreads;
       InitializePool(numThreads, defaultthreadname);    
+      Start();
       return this;
     }
     private void InitializePool(int num, string name = null)
