@@ -323,9 +323,9 @@ namespace Welronix.Remote.User
             {
                 id = XmlHelper.GetAttribute(node, "id");
                 provider = XmlHelper.GetAttribute(node, "provider");
-                // Written as "Identity" but read as "identity". Attribute lookup in XML is
-                // case-sensitive, so this pair must be kept in step.
-                identity = XmlHelper.GetAttribute(node, "identity", "");
+                // Written as "Identity"; read as "Identity", falling back to "identity". Attribute
+                // lookup in XML is case-sensitive, so this pair must be kept in step.
+                identity = XmlHelper.GetAttribute(node, "Identity", XmlHelper.GetAttribute(node, "identity", ""));
                 userId = XmlHelper.GetAttribute(node, "userid", "");
                 username = XmlHelper.GetAttribute(node, "username");
                 displayname = XmlHelper.GetAttribute(node, "displayname");
