@@ -221,6 +221,7 @@ namespace Welronix.Remote.User
 					}
 				}
 			}
+			ClearCache();
 		}
 		public void RemoveRole( string role ) {
 			this.RemoveRole( role, null );
@@ -259,13 +260,17 @@ namespace Welronix.Remote.User
 
 		#region Privileges
 		public void AddPrivilege( string privilege ) {
+			bool added = false;
 			lock ( privilegeList ) {
 				if ( !privilegeList.Contains( privilege ) ) {
 					privilegeList.Add( privilege );
-					lock ( privCache ) {
-						if ( privCache.ContainsKey( privilege ) )
-							privCache[privilege] = true;
-					}
+					added = true;
+				}
+			}
+			if ( added ) {
+				lock ( privCache ) {
+					if ( privCache.ContainsKey( privilege ) )
+						privCache[privilege] = true;
 				}
 			}
 		}
