@@ -103,6 +103,7 @@ namespace Welronix.Remote.User
 			UserPrivilege a = new UserPrivilege( this.name, this.description );
 			a.loadState = this.loadState;
 			a.storageId = this.storageId;
+			a.readOnly = this.readOnly;
 			return a;
 		}
 		#endregion
