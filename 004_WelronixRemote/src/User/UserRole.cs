@@ -192,14 +192,14 @@ namespace Welronix.Remote.User
         }
 
         /// <summary>
-        /// The duplicate check is case-sensitive, but HasPrivilege and RemovePrivilege ignore case.
-        /// As a result "Admin" and "admin" can both be stored.
+        /// The duplicate check ignores case, like HasPrivilege and RemovePrivilege.
+        /// As a result "Admin" and "admin" are not both stored.
         /// </summary>
         public void AddPrivilege(string privilege)
         {
             lock (privilegeList)
             {
-                if (!privilegeList.Contains(privilege))
+                if (!HasPrivilege(privilege))
                 {
                     privilegeList.Add(privilege);
                 }
@@ -311,9 +311,8 @@ namespace Welronix.Remote.User
             XmlHelper.AppendAttribute(doc, xml, "loadstate",
                 (wt == XmlWriteType.Full ? LoadState.Full : LoadState.Info).ToString());
 
-            // Privilege elements are written only for Minimal and Config. A Full write is marked
-            // full but carries no privileges.
-            if (wt == XmlWriteType.Minimal || wt == XmlWriteType.Config)
+            // Privilege elements are written for Minimal, Config and Full.
+            if (wt == XmlWriteType.Minimal || wt == XmlWriteType.Config || wt == XmlWriteType.Full)
             {
                 lock (privilegeList)
                 {
