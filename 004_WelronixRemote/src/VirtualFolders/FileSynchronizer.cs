@@ -155,8 +155,8 @@ namespace Welronix.Remote.VirtualFolders
 
 			var flist = this.GetServerFiles(this.GetServerPath(path));
 
-			// Null means the server answered with a non-Ok result. Only then is the index
-			// disabled; a failed request still returns a list.
+			// Null means the server answered with a non-Ok result or the request failed. Only
+			// then is the index disabled.
 			if (flist != null) {
 				this.ProcessIndex(idx, path, flist);
 			} else {
@@ -331,20 +331,20 @@ namespace Welronix.Remote.VirtualFolders
 
 		private void AddCheckPath(String checkpath)
 		{
-			// Paths are lowercased so the prefix tests below ignore case. A path under an already
+			// The prefix tests below ignore case. A path under an already
 			// listed one is dropped, and a listed path under the new one is replaced by it. For
 			// example, with "c:\a" listed, "c:\a\b" is ignored. With "c:\a\b" listed, adding
 			// "c:\a" replaces it.
-			var path = checkpath.ToLower();
+			var path = checkpath;
 
 			lock (this.checkPaths) {
 				for (int i = 0; i < this.checkPaths.Count; i++)
 				{
 					String p = this.checkPaths[i];
 
-					if (path.StartsWith(p)) return;
+					if (path.StartsWith(p, StringComparison.CurrentCultureIgnoreCase)) return;
 
-					if (p.StartsWith(path)) {
+					if (p.StartsWith(path, StringComparison.CurrentCultureIgnoreCase)) {
 						this.checkPaths[i] = path;
 						return;
 					}
@@ -479,7 +479,7 @@ namespace Welronix.Remote.VirtualFolders
 					this.connection.MessageHandler.SendGetFileList(this.connection.SyncHandler, serverPath, true, false));
 
 				// A null response is turned into a timeout. It is caught below, so the caller gets
-				// the list collected so far, which is usually empty, not null.
+				// null.
 				if (msg == null) throw new TimeoutException("SendGetFileList server timeout");
 
 				var xd = new XmlDocument();
@@ -495,13 +495,14 @@ namespace Welronix.Remote.VirtualFolders
 					}
 				} else {
 					this.log.Error("FileSynchronizer.GetServerFiles", "Failed retrieving filelist, path=" + serverPath + " result=" + result);
-					// Null is returned only here, so callers can tell a server failure from an
-					// empty folder.
+					// Null is returned here and on a failed request, so callers can tell a server
+					// failure from an empty folder.
 					return null;
 				}
 
 			} catch (Exception e) {
 				this.log.Exception("FileSynchronizer.GetServerFiles", e);
+				return null;
 			}
 
 			return ret;
@@ -612,6 +613,7 @@ namespace Welronix.Remote.VirtualFolders
 
 							} else {
 								this.log.Info("FileSynchronizer.UpdateFromServer", "Updating file, serverpath=" + serverpath + " localpath=" + localpath);
+								if (System.IO.File.Exists(localpath)) System.IO.File.SetAttributes(localpath, System.IO.File.GetAttributes(localpath) & ~FileAttributes.ReadOnly);
 								SafeFileStreamHelper.WriteFile(localpath, data, TimeSpan.FromSeconds(30));
 
 								this.SetAttributes(localpath, fi);
