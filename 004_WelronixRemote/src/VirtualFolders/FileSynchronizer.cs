@@ -331,10 +331,10 @@ namespace Welronix.Remote.VirtualFolders
 
 		private void AddCheckPath(String checkpath)
 		{
-			// The prefix tests below ignore case. A path under an already
+			// The tests below ignore case and match whole folders. A path under an already
 			// listed one is dropped, and a listed path under the new one is replaced by it. For
-			// example, with "c:\a" listed, "c:\a\b" is ignored. With "c:\a\b" listed, adding
-			// "c:\a" replaces it.
+			// example, with "c:\a" listed, "c:\a\b" is ignored but "c:\ab" is added. With
+			// "c:\a\b" listed, adding "c:\a" replaces it.
 			var path = checkpath;
 
 			lock (this.checkPaths) {
@@ -342,9 +342,9 @@ namespace Welronix.Remote.VirtualFolders
 				{
 					String p = this.checkPaths[i];
 
-					if (path.StartsWith(p, StringComparison.CurrentCultureIgnoreCase)) return;
+					if (IsInsideFolder(path, p)) return;
 
-					if (p.StartsWith(path, StringComparison.CurrentCultureIgnoreCase)) {
+					if (IsInsideFolder(p, path)) {
 						this.checkPaths[i] = path;
 						return;
 					}

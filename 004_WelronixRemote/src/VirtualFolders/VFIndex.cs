@@ -109,12 +109,15 @@ namespace Welronix.Remote.VirtualFolders
           // Keys are collected first because removing from a Dictionary while enumerating its keys
           // throws.
           List<String>  entriesToRemove   = new List<String>();
+          String        folderPrefix      = path.EndsWith( Path.DirectorySeparatorChar.ToString() ) || path.EndsWith( Path.AltDirectorySeparatorChar.ToString() )
+                                              ? path : path + Path.DirectorySeparatorChar;
           foreach ( String localPath in index.Keys )
           {
             // Keys are lower-cased but the comparison still ignores case, so a path in any casing
-            // matches. A plain prefix also matches siblings, e.g. "c:\data\a" removes
-            // "c:\data\ab\x.txt".
-            if ( localPath.StartsWith( path, StringComparison.CurrentCultureIgnoreCase ) )
+            // matches. The prefix ends in a separator, so siblings such as "c:\data\ab\x.txt"
+            // are kept when "c:\data\a" is cleared.
+            if ( localPath.StartsWith( folderPrefix, StringComparison.CurrentCultureIgnoreCase ) ||
+                 localPath.Equals( path, StringComparison.CurrentCultureIgnoreCase ) )
             {
               entriesToRemove.Add( localPath );
               continue;
