@@ -46,7 +46,7 @@ namespace Welronix.Remote {
         public void AddWelronixFlag(WelronixAttributeFlag flag) {
             // Setting a bit that is already set changes nothing either way. The check only skips
             // the write.
-            if (!HasWelronixFlag(flag)) {
+            if ((flags & flag) != flag) {
                 flags |= flag;
             }
         }
@@ -65,10 +65,10 @@ namespace Welronix.Remote {
         /// </summary>
         /// <param name="flag">The flag</param>
         public void RemoveNodeAttribute(WelronixAttributeFlag flag) {
-            // The guard means the XOR only clears bits. A single-bit flag that is not set is left
-            // alone instead of being switched on.
+            // The mask only clears bits. A flag that is not set is left alone instead of being
+            // switched on.
             if (HasWelronixFlag(flag)) {
-				flags ^= flag; // XOR operator for removing flag
+				flags &= ~flag; // AND with complement for removing flag
             }
         }
 	}
