@@ -527,7 +527,8 @@ namespace Welronix.Remote
                 cmd.AddObject("ct", (int)ct);
                 cmd.AddObject("domain", domain);
                 cmd.AddObject("user", user);
-                this.log.Debug("WelronixClient.SendLogin", "Using Encryptin: " + useEncryption.ToString());
+                if (this.log != null)
+                    this.log.Debug("WelronixClient.SendLogin", "Using Encryptin: " + useEncryption.ToString());
                 if (useEncryption)
                 {
                     // With useEncryption set, the stored key is decrypted before sending, so both
