@@ -339,7 +339,7 @@ namespace Welronix.Remote.Work
         }
 
         /// <summary>
-        /// An empty action falls back to the current status text, not the current action.
+        /// An empty action falls back to the current action.
         /// </summary>
         public void SetStatus(string action, EWorkStatus s, string t)
         {
@@ -347,7 +347,7 @@ namespace Welronix.Remote.Work
             {
                 if (!StringUtil.HasContent(action))
                 {
-                    action = this.currentStatus.Text;
+                    action = this.currentStatus.Action;
                 }
 
                 long ts = DateTime.Now.ToFileTime();
