@@ -75,7 +75,7 @@ namespace Galnelor.ValneLix.AuthorizationModule
             //
             // Treat an empty requested resource as default.aspx.
             //
-            string resource = Path.GetFileName(HttpContext.Current.Request.Url.AbsolutePath).ToLower();
+            string resource = Path.GetFileName(HttpContext.Current.Request.FilePath).ToLower();
             if (string.IsNullOrWhiteSpace(resource))
             {
                 resource = DefaultPage;
@@ -286,7 +286,7 @@ namespace Galnelor.ValneLix.AuthorizationModule
             //
             try
             {
-                this.storeName = (string)roleManager.ElementInformation.Properties["storeName"].Value;
+                this.storeName = roleManager.Parameters["storeName"];
                 if (string.IsNullOrWhiteSpace(storeName))
                 {
                     storeName = DefaultValneLixAzmanStore;
@@ -304,7 +304,7 @@ namespace Galnelor.ValneLix.AuthorizationModule
             }
             try
             {
-                this.applicationName = (string)roleManager.ElementInformation.Properties["applicationName"].Value;
+                this.applicationName = roleManager.Parameters["applicationName"];
                 if (string.IsNullOrWhiteSpace(applicationName))
                 {
                     applicationName = DefaultValneLixAzmanApplication;
@@ -323,7 +323,7 @@ namespace Galnelor.ValneLix.AuthorizationModule
             try
             {
                 Boolean tmpBool = false;
-                if (!Boolean.TryParse((string)roleManager.ElementInformation.Properties["UseWCFCacheService"].Value, out tmpBool))
+                if (!Boolean.TryParse(roleManager.Parameters["UseWCFCacheService"], out tmpBool))
                 {
                     UseWCFCacheService = false;
                 }
@@ -348,7 +348,7 @@ namespace Galnelor.ValneLix.AuthorizationModule
             string connectionStringName = String.Empty;
             try
             {
-                connectionStringName = (string)roleManager.ElementInformation.Properties["connectionStringName"].Value;
+                connectionStringName = roleManager.Parameters["connectionStringName"];
                 if (string.IsNullOrWhiteSpace(connectionStringName))
                 {
                     connectionStringName = DefaultConnectionStringName;
