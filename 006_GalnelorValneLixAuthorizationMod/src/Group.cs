@@ -280,7 +280,7 @@ namespace Galnelor.ValneLix.AuthorizationModule
         public void CreateOrUpdate(IApLogger logger, bool allowAnonymousUpdateOfAdministrators = false, bool isAdding = false)
         {
             // Ensure that the group we are adding doesn't already exist
-            if(this.Exists && isAdding)
+            if(isAdding && (this.Exists || Group.GetGroup(this.Name).Exists))
                 throw new GroupExistsException("Group with the name '" + this.Name + "' already exists.");
 
             // Get the group
