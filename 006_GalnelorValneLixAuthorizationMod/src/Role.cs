@@ -322,7 +322,7 @@ namespace Galnelor.ValneLix.AuthorizationModule
                                 Regex rx = new Regex("^" + String.Format(RoleFormat.Replace("_{0}_", "_[0-9]+_").Replace("_{1}_", "_[0-9]+_"), type, type) + "$");
                                 roles = (app.GetItems(ItemType.Operation).Where(g => 
                                     rx.IsMatch(g.Name)).Select(g => 
-                                    new Role { Name = g.Name, OriginalName = g.Name, Exists = true })).ToList();
+                                    new Role { Name = g.Name, OriginalName = g.Name, Exists = true, _members = null })).ToList();
                             }
                         }
                     }
