@@ -170,10 +170,10 @@ namespace Galnelor.ValneLix.Core.Handlers
                     VariableName = activityParameter.VariableName,
                 };
                 
-                // This overwrites the display name set above. The supplied display name is kept
-                // only when it is non-empty; otherwise the display name becomes Value, which may
-                // already be encrypted.
-                parameter.ValueDisplayName = !string.IsNullOrEmpty(suppliedParameterSettings?.ValueDisplayName) ? suppliedParameterSettings.ValueDisplayName : parameter.Value;
+                // The display name set above, encrypted when required, is kept only when the
+                // supplied display name is non-empty; otherwise the display name becomes Value,
+                // which may already be encrypted.
+                parameter.ValueDisplayName = !string.IsNullOrEmpty(suppliedParameterSettings?.ValueDisplayName) ? parameter.ValueDisplayName : parameter.Value;
 
                 // A supplied Required setting overrides the parameter's own flag.
                 if ((suppliedParameterSettings?.Required ?? parameter.Required) == true)
