@@ -24,6 +24,8 @@ namespace System.Management.Automation
 
         public PSDataStreams Streams { get; } = new PSDataStreams();
 
+        public bool HadErrors => Streams.Error.Count > 0;
+
         public static PowerShell Create()
         {
             return new PowerShell();

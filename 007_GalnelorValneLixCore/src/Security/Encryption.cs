@@ -28,6 +28,10 @@ namespace Galnelor.ValneLix.Core.Security
                 var powerShellScript = $"(New-Object System.Management.Automation.PsCredential(\"dummy\", ('{CodeGeneration.EscapeSingleQuotedStringContent(value)}' | ConvertTo-SecureString))).GetNetworkCredential().Password";
                 powerShellInstance.AddScript(powerShellScript);
                 var powerShellOutput = powerShellInstance.Invoke();
+                if (powerShellInstance.HadErrors)
+                {
+                    throw new InvalidOperationException("The value could not be decrypted.", powerShellInstance.Streams.Error.FirstOrDefault()?.Exception);
+                }
                 // If the script produces no output the input is returned as is.
                 return powerShellOutput.Any() ? (powerShellOutput.First()).ToString() : value;
             }
