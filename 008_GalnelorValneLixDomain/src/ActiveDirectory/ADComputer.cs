@@ -426,11 +426,11 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
         static string OU = "";
 
         /// <summary>
-        /// Hashes distinguishedName and throws when it is null.
+        /// Hashes cn, as Equals(object) and == compare it; a null cn hashes to 0.
         /// </summary>
         public override int GetHashCode()
         {
-            return (distinguishedName).GetHashCode();
+            return cn == null ? 0 : cn.GetHashCode();
         }
     }
 

@@ -492,14 +492,14 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
 
         public bool Equals(ADGroup other)
         {
-            // This overload and GetHashCode use distinguishedName, while Equals(object) and == use
+            // This overload uses distinguishedName, while Equals(object), == and GetHashCode use
             // cn.
             return distinguishedName == other.distinguishedName;
         }
 
         public override int GetHashCode()
         {
-            return distinguishedName.GetHashCode();
+            return cn == null ? 0 : cn.GetHashCode();
         }
     }
 }

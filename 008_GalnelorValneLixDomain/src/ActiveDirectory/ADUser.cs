@@ -570,7 +570,8 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
         #region Overrides
         public override int GetHashCode()
         {
-            return this.distinguishedName.GetHashCode();
+            // sAMAccountName, as Equals(object) and == compare it.
+            return this.sAMAccountName == null ? 0 : this.sAMAccountName.GetHashCode();
         }
         #endregion Overrides
     }
