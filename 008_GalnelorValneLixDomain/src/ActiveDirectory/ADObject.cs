@@ -112,10 +112,12 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
 
         public static string GetCNfromDN(string distinguishedName)
         {
-            // The CN is read up to the first comma. For "CN=Jan,OU=Staff,DC=x", begin is 3 and
+            // The CN is read up to the first unescaped comma. For "CN=Jan,OU=Staff,DC=x", begin is 3 and
             // eind is 6, which gives "Jan".
             int begin = distinguishedName.IndexOf("CN=") + 3;
-            int eind = distinguishedName.IndexOf(',');
+            int eind = distinguishedName.IndexOf(',', begin);
+            while (eind > begin && distinguishedName[eind - 1] == '\\')
+                eind = distinguishedName.IndexOf(',', eind + 1);
             return distinguishedName.Substring(begin, eind - begin);
         }
 
