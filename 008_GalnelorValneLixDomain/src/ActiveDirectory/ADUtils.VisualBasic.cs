@@ -49,24 +49,24 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
             using (DirectoryEntry directoryEntry = (string.IsNullOrEmpty(searchRootDN)) ? new DirectoryEntry() : new DirectoryEntry("LDAP://" + searchRootDN))
             {
                 // The search runs with the given scope and loads only the listed attributes.
-                DirectorySearcher searcher = new DirectorySearcher(directoryEntry, searchFilter, propertiesToLoadArr, scope);
-
+                using (DirectorySearcher searcher = new DirectorySearcher(directoryEntry, searchFilter, propertiesToLoadArr, scope))
                 // Find all with given filter
-                SearchResultCollection src = searcher.FindAll();
-
-                // Create a list for the return
-                List<SearchResult> tempResults = new List<SearchResult>();
-
-                // Add SearchResult to list
-                foreach (SearchResult sr in src)
+                using (SearchResultCollection src = searcher.FindAll())
                 {
-                    // Results are copied into a list so callers get a plain List instead of the
-                    // native collection.
-                    tempResults.Add(sr);
-                }
+                    // Create a list for the return
+                    List<SearchResult> tempResults = new List<SearchResult>();
 
-                // Return list with SearchResults
-                return tempResults;
+                    // Add SearchResult to list
+                    foreach (SearchResult sr in src)
+                    {
+                        // Results are copied into a list so callers get a plain List instead of the
+                        // native collection.
+                        tempResults.Add(sr);
+                    }
+
+                    // Return list with SearchResults
+                    return tempResults;
+                }
 
             }
         }
@@ -84,22 +84,22 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
             // Create Directory entry - whole domain/forest
             using (DirectoryEntry directoryEntry = new DirectoryEntry(""))
             {
-                DirectorySearcher searcher = new DirectorySearcher(directoryEntry, searchFilter, propertiesToLoadArr, scope);
-
+                using (DirectorySearcher searcher = new DirectorySearcher(directoryEntry, searchFilter, propertiesToLoadArr, scope))
                 // Find all with given filter
-                SearchResultCollection src = searcher.FindAll();
-
-                // Create a list for the return
-                List<SearchResult> tempResults = new List<SearchResult>();
-
-                // Add SearchResult to list
-                foreach (SearchResult sr in src)
+                using (SearchResultCollection src = searcher.FindAll())
                 {
-                    tempResults.Add(sr);
-                }
+                    // Create a list for the return
+                    List<SearchResult> tempResults = new List<SearchResult>();
 
-                // Return list with SearchResults
-                return tempResults;
+                    // Add SearchResult to list
+                    foreach (SearchResult sr in src)
+                    {
+                        tempResults.Add(sr);
+                    }
+
+                    // Return list with SearchResults
+                    return tempResults;
+                }
 
             }
         }
