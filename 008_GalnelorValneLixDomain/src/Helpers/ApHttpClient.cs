@@ -12,10 +12,10 @@ namespace Galnelor.ValneLix.Domain.Helpers
     /// </summary>
     public class ApHttpClient : IDisposable {
         /// <summary>
-        /// Static, so every instance shares and replaces one client, and disposing any instance
-        /// disposes the client for all.
+        /// Held per instance, so disposing one instance leaves the clients of other instances
+        /// usable.
         /// </summary>
-        private static HttpClient HttpClient { get; set; }
+        private HttpClient HttpClient { get; set; }
         /// <summary>
         /// Initializes a new instance of the <see cref="ApHttpClient"/> class.
         /// </summary>
