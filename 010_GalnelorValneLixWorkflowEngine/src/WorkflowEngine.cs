@@ -592,12 +592,6 @@ namespace Galnelor.ValneLix.WorkflowEngine
                 if ((method == "PUT" || method == "POST") && postData != null ||
                          method == "DELETE")
                 {
-                    using (var stream = new StreamWriter(request.GetRequestStream()))
-                    {
-                        stream.Write(postData);
-                        stream.Flush();
-                    }
-
                     // The token is fetched once and cached in _apToken for the life of the
                     // process; it is expected as "token:cookie", and a value without a colon makes
                     // parts[1] throw, which the outer catch turns into a null result.
@@ -617,6 +611,12 @@ namespace Galnelor.ValneLix.WorkflowEngine
                         "/",
                         request.RequestUri.Host));
                     request.Headers.Add("X-XSRF-TOKEN", token.XSRFToken);
+
+                    using (var stream = new StreamWriter(request.GetRequestStream()))
+                    {
+                        stream.Write(postData);
+                        stream.Flush();
+                    }
                 }
 
                 var response = (HttpWebResponse)request.GetResponse();
@@ -702,7 +702,7 @@ namespace Galnelor.ValneLix.WorkflowEngine
         {
             if (string.IsNullOrEmpty(_apToken))
             {
-                _apToken = InvokeWebRequestObject<string>($"{Client.BaseAddress}/api/session/tokens");
+                _apToken = InvokeWebRequestObject<string>($"{Client.BaseAddress}api/session/tokens");
             }
             // If the tokens call failed, _apToken is null and Split throws; because it stays
             // empty, the next write attempt fetches it again.

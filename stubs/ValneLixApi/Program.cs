@@ -59,7 +59,7 @@ namespace ValneLixApi
             string body;
             using (var reader = new StreamReader(request.InputStream))
                 body = reader.ReadToEnd();
-            // The engine asks for the tokens at "//api/session/tokens".
+            // Slashes at either end are dropped, so "//api/session/tokens" is "/api/session/tokens".
             string path = request.Url.AbsolutePath.Trim('/');
             string method = request.HttpMethod;
             int status = 200;
