@@ -19,6 +19,12 @@ namespace GalnelorValneLix.Tests.RunCommand
         }
 
         [Fact]
+        public void PassesAnArgumentWithSpacesAsOneArgument()
+        {
+            Assert.Equal("a  b c\n0\n", Run("/bin/echo \"a  b\" c"));
+        }
+
+        [Fact]
         public void PrintsTheChildsNonZeroExitCode()
         {
             Assert.Equal("1\n", Run("/bin/false"));
