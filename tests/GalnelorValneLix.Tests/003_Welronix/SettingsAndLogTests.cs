@@ -63,6 +63,7 @@ namespace GalnelorValneLix.Tests.Welronix
                 logger.Info("Job.Run", "started");
                 logger.Debug("Job.Run", "hidden");
                 logger.Error("Job.Run", "failed");
+                logger.Warning("slow");
                 Assert.Equal(1, logger.ErrorCount);
             }
             finally
@@ -72,9 +73,10 @@ namespace GalnelorValneLix.Tests.Welronix
             }
 
             string[] lines = File.ReadAllLines(Directory.GetFiles(logDir, "unit_*.log").Single());
-            Assert.Equal(2, lines.Length);
+            Assert.Equal(3, lines.Length);
             Assert.EndsWith("Info Job.Run started", lines[0]);
             Assert.EndsWith("Error Job.Run failed", lines[1]);
+            Assert.EndsWith("Warning SettingsAndLogTests.LoggerWritesToItsFileAndTheConsole slow", lines[2]);
             Assert.Contains("Error: failed", console.ToString());
         }
     }
