@@ -47,6 +47,22 @@ namespace GalnelorValneLix.Tests.Welronix
         }
 
         [Fact]
+        public void WbxmlStringTableIsWrittenAndReadAtByteOffsets()
+        {
+            var doc = new WBXMLDocument();
+            doc.LoadXml(Request("<Final/>"));
+            doc.StringTable.AddString("Z\u00fcrich");
+            doc.StringTable.AddString("DM/1.2");
+            var wbxml = new MemoryStream();
+            doc.SaveWBXML(wbxml, new SyncMLCodeSpace());
+
+            var back = new WBXMLDocument();
+            back.LoadWBXML(new MemoryStream(wbxml.ToArray()), new SyncMLCodeSpace());
+            Assert.Equal("DM/1.2", back.StringTable.GetStringByIndex(8));
+            Assert.Equal(doc.DocumentElement.InnerText, back.DocumentElement.InnerText);
+        }
+
+        [Fact]
         public void SyncMLRequestIsParsedAndAnswered()
         {
             SyncMLPackage request = Parse(Request(

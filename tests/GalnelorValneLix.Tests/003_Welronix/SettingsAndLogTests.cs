@@ -43,6 +43,16 @@ namespace GalnelorValneLix.Tests.Welronix
         }
 
         [Fact]
+        public void XmlSettingsReadAVersion1File()
+        {
+            File.WriteAllText(Path.Combine(dir, "Settings.xml"), "<welronix><settings version='1'><App ntype='Key'>" +
+                "<Server ntype='Key'><Host ntype='StrValue'>10.0.0.1</Host></Server></App></settings></welronix>");
+            Settings s = XmlSettings.NewFromFile("Settings.xml", dir, "App", true);
+            Assert.Equal("10.0.0.1", s["Server"].GetString("Host"));
+            Assert.Equal("10.0.0.1", new XmlSettings("App", true)["Server"].GetString("Host"));
+        }
+
+        [Fact]
         public void LoggerWritesToItsFileAndTheConsole()
         {
             Settings log = XmlSettings.NewFromFile("Settings.xml", dir, "Log", false);
