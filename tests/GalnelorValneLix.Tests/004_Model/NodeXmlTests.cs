@@ -1,8 +1,10 @@
+using System.Collections.Generic;
 using System.Xml;
 using Welronix.Collection;
 using Welronix.Remote;
 using Welronix.Remote.Deploy;
 using Welronix.Remote.Device;
+using Welronix.Remote.File;
 using Welronix.Remote.User;
 using Welronix.Xml;
 using Xunit;
@@ -77,6 +79,28 @@ namespace GalnelorValneLix.Tests.Remote.Model
             Assert.Equal("Lund", again.Metadata["site"]);
             Assert.Equal(device.GPSInfo.XmlWrite(doc, XmlWriteType.Full).OuterXml, again.GPSInfo.XmlWrite(doc, XmlWriteType.Full).OuterXml);
             Assert.Equal(device.CellInfo, again.CellInfo);
+        }
+
+        [Fact]
+        public void AttributeMasksAreAddedAndRemovedWhole()
+        {
+            var device = new Device("D1") { NodeAttributes = NodeAttribute.ReadOnly };
+            device.AddNodeAttribute(NodeAttribute.ReadOnly | NodeAttribute.Hidden);
+            Assert.Equal(NodeAttribute.ReadOnly | NodeAttribute.Hidden, device.NodeAttributes);
+            device.NodeAttributes = NodeAttribute.ReadOnly;
+            device.RemoveNodeAttribute(NodeAttribute.ReadOnly | NodeAttribute.Hidden);
+            Assert.Equal(NodeAttribute.None, device.NodeAttributes);
+            Assert.Equal(FileAttribute.None, FileBase.RemoveFileAttribute(FileAttribute.Sync, FileAttribute.Sync | FileAttribute.Share));
+        }
+
+        [Fact]
+        public void ApplicationMasterIsReadBackFromXml()
+        {
+            var master = new ApplicationMaster(5, "store", "P1", "Acme", "mail.exe", 42);
+            var read = new ApplicationMaster(master.XmlWrite(new XmlDocument(), XmlWriteType.Full));
+            Assert.Equal(5, read.Id);
+            Assert.Equal(master, read);
+            Assert.Contains(new ApplicationMaster(5, "STORE", "p1", "ACME", "Mail.exe", 0), new HashSet<ApplicationMaster> { read });
         }
 
         [Fact]
