@@ -50,6 +50,41 @@ namespace GalnelorValneLix.Tests.Welronix
         }
 
         [Fact]
+        public void ProxySocketConnectsThroughASocks5ProxyByDomainName()
+        {
+            var proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            Task<string> server = Task.Run(() =>
+            {
+                using (Socket s = proxy.AcceptSocket())
+                {
+                    var buf = new byte[1024];
+                    s.Receive(buf);
+                    s.Send(new byte[] { 5, 0 });
+                    s.Receive(buf);
+                    string domain = Encoding.ASCII.GetString(buf, 5, buf[4]);
+                    s.Send(new byte[] { 5, 0, 0, 1, 127, 0, 0, 1, 0x24, 0xE3 });
+                    int n = s.Receive(buf);
+                    s.Send(Encoding.ASCII.GetBytes("echo:" + Encoding.ASCII.GetString(buf, 0, n)));
+                    return domain;
+                }
+            });
+
+            var socket = new ProxySocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp,
+                new ProxyInfo("127.0.0.1", ((IPEndPoint)proxy.LocalEndpoint).Port, ProxyType.Socks5) { Domain = "sdm.example" });
+            socket.ReceiveTimeout = 5000;
+            socket.Connect(new IPEndPoint(IPAddress.Loopback, 9443));
+            socket.Send(Encoding.ASCII.GetBytes("ping"));
+            var reply = new byte[64];
+            int read = socket.Receive(reply);
+            socket.Close();
+            proxy.Stop();
+
+            Assert.Equal("echo:ping", Encoding.ASCII.GetString(reply, 0, read));
+            Assert.Equal("sdm.example", server.Result);
+        }
+
+        [Fact]
         public void ProxyRefusalIsReportedWithItsStatus()
         {
             var proxy = new TcpListener(IPAddress.Loopback, 0);
