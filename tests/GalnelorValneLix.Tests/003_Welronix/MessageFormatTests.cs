@@ -93,6 +93,19 @@ namespace GalnelorValneLix.Tests.Welronix
         }
 
         [Fact]
+        public void SyncMLCommandsWithAnEmptyNoRespAreParsed()
+        {
+            SyncMLPackage request = Parse(Request(
+                "<Alert><CmdID>2</CmdID><NoResp/><Data>1201</Data></Alert>" +
+                "<Replace><CmdID>3</CmdID><NoResp/><Item><Source><LocURI>./DevInfo/Lang</LocURI></Source><Data>en</Data></Item></Replace><Final/>"));
+
+            var replace = (Replace)request.FindCommand(SyncMLTag.Replace);
+            Assert.Equal("", replace.NoResp);
+            Assert.Equal("en", replace.Items[0].Data);
+            Assert.Equal("", ((Alert)request.FindCommand(SyncMLTag.Alert)).NoResp);
+        }
+
+        [Fact]
         public void SyncMLBodyWithAnUnmappedCommandIsRefused()
         {
             Assert.ThrowsAny<System.Exception>(() => Parse(Request("<Bogus><CmdID>2</CmdID></Bogus>")));
