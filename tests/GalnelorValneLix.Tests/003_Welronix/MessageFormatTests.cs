@@ -125,6 +125,7 @@ namespace GalnelorValneLix.Tests.Welronix
             inner.Add("list", list);
             inner.Add("blob", new Data(new byte[] { 1, 2, 3 }));
             var set = new RSet();
+            set.Add("empty", new Set());
             set.Add("bookmark", inner);
 
             var fromXml = new RSet();
