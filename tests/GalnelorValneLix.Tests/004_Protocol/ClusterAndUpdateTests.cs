@@ -37,7 +37,7 @@ namespace GalnelorValneLix.Tests.Remote.Protocol
             {
                 Assert.True(ProtocolTests.WaitFor(() =>
                 {
-                    foreach (string beat in new[] { "welronix#srv2#127.0.0.1:11001#c2#d9#1#1", "welronix#srv1#127.0.0.1:11000#c1#acme,beta#3#4" })
+                    foreach (string beat in new[] { "welronix#srv3#127.0.0.1:11002#c1", "welronix#srv2#127.0.0.1:11001#c2#d9#1#1", "welronix#srv1#127.0.0.1:11000#c1#acme,beta#3#4" })
                         sender.Send(Encoding.ASCII.GetBytes(beat), beat.Length, "127.0.0.1", udp);
                     return beats.Count > 0;
                 }));
