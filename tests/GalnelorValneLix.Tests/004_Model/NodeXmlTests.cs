@@ -138,5 +138,16 @@ namespace GalnelorValneLix.Tests.Remote.Model
             }
             Assert.Null(new Deployment(Parse("<deployment id=\"X2\" name=\"n\" " + Base + "><sources/><targets/></deployment>")).Profiles);
         }
+
+        [Fact]
+        public void PolicyFillsItsPlaceholdersFromTheDeviceMetadata()
+        {
+            var device = new Device("D1");
+            device.Metadata["site"] = "Lund";
+            var policy = Policy.New("acme");
+            policy.Data = "<wifi><ssid>$site</ssid><band>5GHz</band></wifi>";
+            XmlNode sent = policy.XmlWriteToTarget(new XmlDocument(), device, null);
+            Assert.Equal("<wifi><ssid>Lund</ssid><band>5GHz</band></wifi>", sent.InnerXml);
+        }
     }
 }
