@@ -63,6 +63,12 @@ namespace GalnelorValneLix.Tests.Core
             Assert.Equal(new[] { "jdoe", "5" }, resolved.Select(p => p.Value));
             Assert.Equal(new[] { "jdoe", "5 GB" }, resolved.Select(p => p.ValueDisplayName));
             Assert.Equal(3, requestActivity.RequestParameters.Count);
+
+            var password = new ParameterSettings { VariableName = "Password", ParameterId = 9, Required = false, Visible = ParameterVisibility.Visible, EncryptParameterValue = true };
+            var secret = handler.ResolveParameters(step, requestActivity, new[] { password }, null,
+                (wa, p, s, r) => new ParameterSettings { Value = "pa55", ValueDisplayName = "pa55" }).Single();
+            Assert.NotEqual("pa55", secret.Value);
+            Assert.NotEqual("pa55", secret.ValueDisplayName);
         }
 
         private class ParameterSettings : IParameterSettings
