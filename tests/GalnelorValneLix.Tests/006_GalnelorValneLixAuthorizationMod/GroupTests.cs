@@ -39,14 +39,24 @@ namespace GalnelorValneLix.Tests.Authorization
                     {
                         duplicate = e.Message;
                     }
+                    string sameName = "";
+                    try
+                    {
+                        new Group { Name = "Staff" }.CreateOrUpdate(null, false, true);
+                    }
+                    catch (GroupExistsException e)
+                    {
+                        sameName = e.Message;
+                    }
                     read.Name = "All staff";
                     read.CreateOrUpdate();
                     string parents = string.Join(",", Group.GetRolesForGroup("Helpdesk").Item1);
                     Group.GetGroup("All staff").Delete();
-                    return new[] { members, duplicate, parents, string.Join(",", Group.GetExistingGroupNames()) };
+                    return new[] { members, duplicate, sameName, parents, string.Join(",", Group.GetExistingGroupNames()) };
                 });
 
                 Assert.Equal(new[] { "Contractors:Deny,Helpdesk:Allow", "Group with the name 'Staff' already exists.",
+                    "Group with the name 'Staff' already exists.",
                     "All staff", "Contractors,Helpdesk" }, seen);
             }
         }
