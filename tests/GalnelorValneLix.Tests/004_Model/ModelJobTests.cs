@@ -71,6 +71,8 @@ namespace GalnelorValneLix.Tests.Remote.Model
             Assert.Equal(SearchExpression.Operator.NotEquals, and.ChildExpressions[1].Operator);
             Assert.True(and.ChildExpressions.All(e => e.EntityType == EntityType.Device));
             Assert.Equal(2, new SearchExpression().Tokenize("phone tablet").ChildExpressions.Single().ChildExpressions.Count);
+            // A chain of "and" stays one And group.
+            Assert.Equal(new[] { "a", "b", "c" }, new SearchExpression().Tokenize("a and b and c").ChildExpressions.Single().ChildExpressions.Select(e => e.Query));
 
             var index = new NameIndex();
             index.Nodes.AddRange(new IDirectoryNode[] { new Device("D1") { NodeName = "phone 1" }, new Device("D2") { NodeName = "tablet" }, new DeviceGroup("G1") { NodeName = "phones" } });
