@@ -28,6 +28,12 @@ namespace GalnelorValneLix.Tests.Remote.Cloud
                     Assert.Equal(service.GetChecksum(), copy.GetChecksum());
             }
 
+            // Without its element, signature validation stays on.
+            XmlNode store = DomainServiceFactory.CreateInitializedService("windowsstore").XmlWrite(new XmlDocument(), XmlWriteType.AllChildren);
+            XmlNode validation = store.SelectSingleNode(".//signaturevalidation");
+            validation.ParentNode.RemoveChild(validation);
+            Assert.False(((WindowsStoreService)DomainServiceFactory.CreateService(store)).DisableSignatureValidation);
+
             var dep = (AppleDepService)DomainServiceFactory.CreateInitializedService("AppleDEP");
             dep.AddProfile("P1", "Staff", true, false);
             dep.DeviceGroup = "Macs";
