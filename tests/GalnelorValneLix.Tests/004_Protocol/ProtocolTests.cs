@@ -73,6 +73,14 @@ namespace GalnelorValneLix.Tests.Remote.Protocol
         }
 
         [Fact]
+        public void AnUnansweredWaitTimesOutAndFreesItsId()
+        {
+            var sync = new RemoteSyncHandler(10);
+            Assert.Null(sync.WaitForResponse("m1"));
+            Assert.Null(sync.WaitForResponse("m1"));
+        }
+
+        [Fact]
         public void ALargeMessageTravelsCompressedAndSplit()
         {
             using (var server = new LoopbackSdmServer())
