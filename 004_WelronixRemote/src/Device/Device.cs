@@ -297,8 +297,9 @@ namespace Welronix.Remote.Device
 			XmlHelper.AppendAttribute(doc, node, "ver", version.NotNull());
             XmlHelper.AppendAttribute(doc, node, "category", category.NotNull());
             XmlHelper.AppendAttribute(doc, node, "id", id.NotNull());
-			// Without the default write type, only name, pid, ver, category and id are written;
-			// size, flags, dates and usage are left out.
+			// With the default write type, only name, pid, ver, category and id are written; the
+			// other write types (Device writes its applications for Backup and Upload) add size,
+			// flags, dates and usage.
 			if(wt != default(XmlWriteType)) {
 				XmlHelper.AppendAttribute(doc, node, "size", size.ToString());
 				XmlHelper.AppendAttribute(doc, node, "system", system.ToString());
