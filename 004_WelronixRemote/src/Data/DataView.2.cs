@@ -1,8 +1,0 @@
-using Welronix.Common;
-using Welronix.Remote.Statistics;
-using Welronix.Remote.Data;
-using Welronix.Xml;
-
-namespace Welronix.Remote.Data
-{
-}
