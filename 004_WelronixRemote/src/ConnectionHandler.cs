@@ -118,23 +118,23 @@ namespace Welronix.Remote
                                     {
                                         var theip = dt[0];
                                         var theport = int.Parse(dt[1]);
-                                        string[] shaships = null;
+                                        string[] domains = null;
                                         int clustersize = 0, hostsize = 0;
                                         string clusterhash = null;
                                 
                                         if (useCluster && data.Length > 6 && StringUtil.HasContent(data[3]))
                                         {
                                             clusterhash = data[3];
-                                            var shashes = data[4];
+                                            var domainList = data[4];
                                             clustersize = int.Parse(data[5]);
                                             hostsize = int.Parse(data[6]);
 
-                                            shaships = shashes.Split(',');
+                                            domains = domainList.Split(',');
                                         }
 
                                         if (!useCluster || ((clusterhash != null && clusterName != null && clusterName.Equals(clusterhash, StringComparison.CurrentCultureIgnoreCase))))
                                         {
-                                            cb.OnHeartbeat(clusterhash, ihost, theip, theport, shaships, clustersize, hostsize);
+                                            cb.OnHeartbeat(clusterhash, ihost, theip, theport, domains, clustersize, hostsize);
                                         }
                                     }
                                     else

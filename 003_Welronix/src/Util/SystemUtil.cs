@@ -12,7 +12,7 @@ namespace Welronix.Util
 		public static void AddEnviromentVariable(string variable, EnvironmentVariableTarget target, string value)
 		{
 			string s = System.Environment.GetEnvironmentVariable(variable, target);
-			bool add=false;
+			bool found=false;
 
 			if (StringUtil.HasContent(s))
 			{
@@ -30,9 +30,7 @@ namespace Welronix.Util
 
 							if (StringUtil.HasContent(nl) && nl.Equals(value,StringComparison.CurrentCultureIgnoreCase))
 							{
-								// Despite its name, this flag is set when the value is already
-								// present and so stops the append.
-								add = true;
+								found = true;
 								break;
 							}
 						}
@@ -40,7 +38,7 @@ namespace Welronix.Util
 				}
 			}
 
-			if (!add)
+			if (!found)
 				SetEnviromentVariable(variable, target, s+";"+value);
 		}
 

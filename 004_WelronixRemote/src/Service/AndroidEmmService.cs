@@ -164,21 +164,21 @@ namespace Welronix.Remote.Service
         /// </summary>
         protected override void OnUpdate(IDomainService s)
         {
-            var bdrs = (AndroidEmmService)s;
-            ServiceStatus = bdrs.ServiceStatus;
-            AccountType = bdrs.AccountType;
-            WorkProfilePolicy = bdrs.WorkProfilePolicy;
-            SkipEncryption = bdrs.SkipEncryption;
-            AutoInstallApps = bdrs.AutoInstallApps;
-            AutoRemoveApps = bdrs.AutoRemoveApps;
-            EnterpriseId = bdrs.EnterpriseId;
-            Language = bdrs.Language;
-            UserGroupRoot = bdrs.UserGroupRoot;
-            ProductBehaviour = bdrs.ProductBehaviour;
-            DefaultPermissions = bdrs.DefaultPermissions;
-            MainWorkProfileColor = bdrs.MainWorkProfileColor;
-            ProfileName = bdrs.ProfileName;
-            DefaultDeploymentId = bdrs.DefaultDeploymentId;
+            var other = (AndroidEmmService)s;
+            ServiceStatus = other.ServiceStatus;
+            AccountType = other.AccountType;
+            WorkProfilePolicy = other.WorkProfilePolicy;
+            SkipEncryption = other.SkipEncryption;
+            AutoInstallApps = other.AutoInstallApps;
+            AutoRemoveApps = other.AutoRemoveApps;
+            EnterpriseId = other.EnterpriseId;
+            Language = other.Language;
+            UserGroupRoot = other.UserGroupRoot;
+            ProductBehaviour = other.ProductBehaviour;
+            DefaultPermissions = other.DefaultPermissions;
+            MainWorkProfileColor = other.MainWorkProfileColor;
+            ProfileName = other.ProfileName;
+            DefaultDeploymentId = other.DefaultDeploymentId;
         }
 
         /// <summary>

@@ -202,16 +202,16 @@ namespace Welronix.Remote.Service
 
         protected override void OnUpdate(IDomainService s)
         {
-            var jdps = (AppleDepService)s;
-            ServiceStatus = jdps.ServiceStatus;
-            AssignmentPolicy = jdps.AssignmentPolicy;
-            DeviceGroup = jdps.DeviceGroup;
-            AssignmentText = jdps.AssignmentText;
-            AutoAssignUser = jdps.AutoAssignUser;
-            AccessTokenExpiry = jdps.AccessTokenExpiry;
+            var other = (AppleDepService)s;
+            ServiceStatus = other.ServiceStatus;
+            AssignmentPolicy = other.AssignmentPolicy;
+            DeviceGroup = other.DeviceGroup;
+            AssignmentText = other.AssignmentText;
+            AutoAssignUser = other.AutoAssignUser;
+            AccessTokenExpiry = other.AccessTokenExpiry;
             // Shares the source's list rather than copying it, so later AddProfile or
             // ClearProfiles on either instance affects both.
-            profiles = jdps.profiles;
+            profiles = other.profiles;
         }
 
         public override void OnXmlWrite(XmlNode node)

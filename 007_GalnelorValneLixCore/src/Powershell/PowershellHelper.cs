@@ -38,8 +38,8 @@ namespace Galnelor.ValneLix.Core.Powershell
 
         public string GetIgapProxyScript()
         {
-            var igapCoreModuleScript = System.IO.Path.Combine(_applicationHelper.CoreScripts, "IgapPowershellProxy.ps1");
-            return GetCachedScriptContent("IGAP_PROXY_SCRIPT", igapCoreModuleScript);
+            var igapProxyScript = System.IO.Path.Combine(_applicationHelper.CoreScripts, "IgapPowershellProxy.ps1");
+            return GetCachedScriptContent("IGAP_PROXY_SCRIPT", igapProxyScript);
         }
 
         public string GetObjectAttribute(string attributeName, PSObject output)
