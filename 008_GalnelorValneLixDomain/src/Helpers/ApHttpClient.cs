@@ -81,8 +81,7 @@ namespace Galnelor.ValneLix.Domain.Helpers
             var strContent = "{\"value\":\"" + EscapeJson(value) + "\"}";
             var response = HttpClient.PostAsync("/API/Encrypt", new StringContent(strContent, Encoding.UTF8, "application/json")).Result; //wait until done
             if (response.IsSuccessStatusCode) {
-                var decryptedValue = response.Content.ReadAsAsync<string>().Result;
-                return decryptedValue;
+                return response.Content.ReadAsAsync<string>().Result;
             }
             throw new Exception(string.Format("Failed to encrypt value with API. Error: {0}", response.RequestMessage));
         }
