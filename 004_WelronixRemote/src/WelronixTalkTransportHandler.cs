@@ -290,22 +290,22 @@ namespace Welronix.Remote
                     }
 
                     ushort signature = BitConverter.ToUInt16(signatureBuffer, 0);
-                    if (signature == 49099)
+                    if (signature == RTHeaderHelper.SignatureV1)
                     {
                         this.rtVersion = 1;
-                        headerBuffer = new byte[30];
-                        if (this.Read(this.readStream, headerBuffer, 30) == 0)
+                        headerBuffer = new byte[RTHeaderHelper.SizeV1];
+                        if (this.Read(this.readStream, headerBuffer, RTHeaderHelper.SizeV1) == 0)
                         {
                             closeOnExcep = true;
                             throw new Exception("Failed to read v1-header");
                         }
                         h = RTHeaderHelper.ReadHeaderV1(headerBuffer);
                     }
-                    else if (signature == 49100)
+                    else if (signature == RTHeaderHelper.SignatureV2)
                     {
                         this.rtVersion = 2;
-                        headerBuffer = new byte[54];
-                        if (this.Read(this.readStream, headerBuffer, 54) == 0)
+                        headerBuffer = new byte[RTHeaderHelper.SizeV2];
+                        if (this.Read(this.readStream, headerBuffer, RTHeaderHelper.SizeV2) == 0)
                         {
                             closeOnExcep = true;
                             throw new Exception("Failed to read v2-header");
