@@ -261,7 +261,7 @@ namespace Welronix.Remote.Cluster
         public bool XmlRead(XmlNode node) {
             if (node.Name.ToLower().Equals(ClusterInfo.XMLNODENAME)) {
                 this.Name = StringUtil.NotNull(XmlHelper.GetAttribute(node, "name"));
-                this.Heartbeat = XmlHelper.GetAttributeAsInt(node, "heartbeat", (int)0);
+                this.Heartbeat = XmlHelper.GetAttributeAsInt(node, "heartbeat", 0);
                 XmlWriteType wt = XmlHelper.GetAttributeAsEnum<XmlWriteType>(node, "wt", XmlWriteType.Complete);
 
                 // catch any server fields that have been updated in the xml

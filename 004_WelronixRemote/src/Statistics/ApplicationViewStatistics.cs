@@ -205,7 +205,7 @@ namespace Welronix.Remote.Statistics
 							continue;
 
 						Tuple5<String, string, string, string, long> Tsinglecount =
-							new Tuple5<String, string, string, string, long>(itApp.ProfileId, itApp.Name, itApp.Version.ToString(), itApp.Id, (long)0);
+							new Tuple5<String, string, string, string, long>(itApp.ProfileId, itApp.Name, itApp.Version.ToString(), itApp.Id, 0);
 						// Keyed on name plus profile id, so the same app under two profiles counts
 						// as two distinct apps in TotalInstalledAppsCount.
 						if (!appCounts.ContainsKey(itApp.Name + itApp.ProfileId))
@@ -214,7 +214,7 @@ namespace Welronix.Remote.Statistics
 						}
 
 						Tuple5<String, string, string, string, long> appinstalled =
-							new Tuple5<String, String, string, String, long>(itApp.ProfileId, itApp.Name, itApp.Version.ToString(), itApp.Id, (long)0);
+							new Tuple5<String, String, string, String, long>(itApp.ProfileId, itApp.Name, itApp.Version.ToString(), itApp.Id, 0);
 						if (!profileDic[itApp.ProfileId].ContainsKey(itApp.Name))
 						{
 							profileDic[itApp.ProfileId].Add(itApp.Name, appinstalled);
