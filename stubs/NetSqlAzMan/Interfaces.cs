@@ -1,6 +1,6 @@
 // Stand-in for NetSqlAzMan.Interfaces of the NetSqlAzMan library (not served): the enums and the
 // interfaces of storage, store, application, application group, group member, item, authorization and
-// SID, with the members ValneLix 006 and 007 call, plus the calls that create a store, an application,
+// SID, with the members Galnelor.ValneLix.AuthorizationModule and Galnelor.ValneLix.Core call, plus the calls that create a store, an application,
 // an item hierarchy and the account map (for setup).
 using System;
 using System.Collections.Generic;

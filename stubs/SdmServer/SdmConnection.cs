@@ -1,5 +1,5 @@
 // Stand-in for the SDM server's side of one client connection: Welronix.Remote's own server-side
-// WelronixClient answering version, login, ping, terminate and the SDM requests of the 009 cmdlets.
+// WelronixClient answering version, login, ping, terminate and the SDM requests of the SDM cmdlets.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for the ValneLix REST API that the workflow engine (010) calls. It serves the endpoints of
+// Stand-in for the ValneLix REST API that the workflow engine calls. It serves the endpoints of
 // WorkflowEngine.cs on 127.0.0.1:PORT over an in-memory store loaded from a JSON file (see example.json):
 // settings, activities, workflows, authorization roles, service accounts and activity logs. Lists are
 // wrapped in {"records":[...]}, writes need the XSRF token of the tokens endpoint, every status change is
