@@ -2178,21 +2178,17 @@ namespace Welronix.Remote
                         XmlDocument doc = new XmlDocument();
                         doc.LoadXml(msg.Data);
                         XmlNode node = doc.DocumentElement.SelectSingleNode("/payload/socket");
-                        long sid = XmlHelper.GetAttributeAsLong(node, "id", 0);
-                        lock (_proxySockets)
-                        {
-                            Pair<IWelronixProxySocketCallback, WelronixProxySocket> ps;
-                            if (_proxySockets.TryGetValue(sid, out ps))
-                            {
-                                ps.Second.Close();
-                                _proxySockets.Remove(sid);
-                            }
-                        }
+                        // The server closed it, so it is not told again.
+                        CloseProxySocket(XmlHelper.GetAttributeAsLong(node, "id", 0), false);
                         break;
                     }
             }
         }
         public void CloseProxySocket(long id)
+        {
+            CloseProxySocket(id, true);
+        }
+        private void CloseProxySocket(long id, bool notifyServer)
         {
             lock (this._proxySockets)
             {
@@ -2201,7 +2197,8 @@ namespace Welronix.Remote
                 {                    
                     p.Second.Close();
                     _proxySockets.Remove(id);
-                    SystemHandler.SendCloseProxySocket(null, id);
+                    if (notifyServer)
+                        SystemHandler.SendCloseProxySocket(null, id);
                 }
             }
         }
