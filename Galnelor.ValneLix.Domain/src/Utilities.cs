@@ -97,12 +97,15 @@ namespace Galnelor.ValneLix.Domain
                         case RequestActionStatus.Reject_Started:
                             requestActivity.ServiceInstance_Request.Status = ServiceInstanceRequestStatus.Rejected;
                             // Reloads the instance through the context so the Retired status is
-                            // tracked even if the navigated instance is not; throws if the
-                            // instance is null or missing.
-                            var ssSsrvicceInstance =
-                                context.ServiceInstances.Single(
-                                    si => si.Id == requestActivity.ServiceInstance_Request.ServiceInstance.Id);
-                            ssSsrvicceInstance.Status = ServiceInstanceStatus.Retired;
+                            // tracked even if the navigated instance is not; a request without an
+                            // instance has none to retire.
+                            if (requestActivity.ServiceInstance_Request.ServiceInstance != null)
+                            {
+                                var ssSsrvicceInstance =
+                                    context.ServiceInstances.Single(
+                                        si => si.Id == requestActivity.ServiceInstance_Request.ServiceInstance.Id);
+                                ssSsrvicceInstance.Status = ServiceInstanceStatus.Retired;
+                            }
                             break;
                         case RequestActionStatus.Complete_TimeOut:
                         case RequestActionStatus.TimeOut:

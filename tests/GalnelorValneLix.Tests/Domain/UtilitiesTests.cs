@@ -8,8 +8,8 @@ namespace GalnelorValneLix.Tests.Domain
     [Collection(DomainDatabase.Collection)]
     public class UtilitiesTests
     {
-        /// <summary>A request with one ordered service instance and two activities; returns the second activity's id.</summary>
-        private static int SeedRequest(RequestActionStatus first, RequestActionStatus second)
+        /// <summary>A request with one ordered service instance (or none) and two activities; returns the second activity's id.</summary>
+        private static int SeedRequest(RequestActionStatus first, RequestActionStatus second, bool withServiceInstance = true)
         {
             DomainDatabase.CreateFresh();
             using (var context = new DomainContainer())
@@ -17,7 +17,7 @@ namespace GalnelorValneLix.Tests.Domain
                 var serviceInstanceRequest = new ServiceInstance_Request
                 {
                     Request = new Request { Status = RequestStatus.Submitted },
-                    ServiceInstance = new ServiceInstance { Status = ServiceInstanceStatus.Ordered },
+                    ServiceInstance = withServiceInstance ? new ServiceInstance { Status = ServiceInstanceStatus.Ordered } : null,
                     Workflow = new Workflow { Name = "Order", Type = WorkflowType.Order }
                 };
                 serviceInstanceRequest.RequestActivities.Add(new RequestActivity { Prio = 1, Status = first });
@@ -62,6 +62,19 @@ namespace GalnelorValneLix.Tests.Domain
                 Assert.Equal(RequestStatus.Submitted, activity.ServiceInstance_Request.Request.Status);
                 Assert.Equal(new[] { "Service instance status set to Ordered", "Service instance request status set to Error" },
                     activity.ActivityLogs.OrderBy(l => l.Id).Select(l => l.Message).ToArray());
+            }
+        }
+
+        [Fact]
+        public void SavesARejectedStepOfARequestWithoutAServiceInstance()
+        {
+            int id = SeedRequest(RequestActionStatus.Complete, RequestActionStatus.Rejected, false);
+            Utilities.SetRequestStatus(new RequestActivity { Id = id, Status = RequestActionStatus.Rejected });
+            using (var context = new DomainContainer())
+            {
+                var activity = context.RequestActivities.Single(r => r.Id == id);
+                Assert.Equal(ServiceInstanceRequestStatus.Rejected, activity.ServiceInstance_Request.Status);
+                Assert.Equal(new[] { "Service instance request status set to Rejected" }, activity.ActivityLogs.Select(l => l.Message).ToArray());
             }
         }
 
