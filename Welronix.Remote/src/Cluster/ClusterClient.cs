@@ -1066,14 +1066,14 @@ namespace Welronix.Remote.Cluster
                         ClusterServerInfo cs;
                         bool assign = true;
                         bool reqacl = false;
-                        if (_serverInfoByDomain.TryGetValue(di.Name, out cs))
+                        if (_serverInfoByDomain.TryGetValue(di.Name.ToLower(), out cs))
                         {
                             // Is the domain already assigned to this server?
                             if (cs.Id == ci.Id)
                             {
                                 // Has the ACL in the domain info changed?
                                 DomainInfo oldDomain;
-                                oldDomains.TryGetValue(di.Name, out oldDomain);
+                                oldDomains.TryGetValue(di.Name.ToLower(), out oldDomain);
                                 reqacl = (oldDomain == null || oldDomain.HasAcl || di.HasAcl) && (oldDomain == null || oldDomain.Checksum != di.Checksum);
                             }
                             if (cs.Id != ci.Id && !di.Name.Equals("welronix", StringComparison.CurrentCultureIgnoreCase))
@@ -1096,8 +1096,8 @@ namespace Welronix.Remote.Cluster
 
                         if (assign)
                         {
-                            _serverInfoByDomain[di.Name] = ci;
-                            _serverInfoByDomainHash[Sha256.GetUInt64HashCode(di.Name)] = ci;
+                            _serverInfoByDomain[di.Name.ToLower()] = ci;
+                            _serverInfoByDomainHash[Sha256.GetUInt64HashCode(di.Name.ToLower())] = ci;
                         }
 
                         if (reqacl && _domainAclUpdateBlock != null)

@@ -59,18 +59,20 @@ namespace GalnelorValneLix.Tests.Remote.Protocol
                 client.Start();
                 MulticastSender heartbeat = MulticastSender.Create(Log, IPAddress.Parse("239.255.42.99"), port, 1, IPAddress.Loopback);
                 string xml = "<welronix cluster=\"c1\" cmt=\"Heartbeat\" ct=\"Server\"><instance>srv1</instance><id>42</id><heartbeat>1000</heartbeat>"
-                             + "<host><address>127.0.0.1</address><port>" + server.Port + "</port></host><domains>" + LoopbackSdmServer.DomainXml("acme") + "</domains></welronix>";
+                             + "<host><address>127.0.0.1</address><port>" + server.Port + "</port></host><domains>" + LoopbackSdmServer.DomainXml("acme") + LoopbackSdmServer.DomainXml("Beta") + "</domains></welronix>";
                 bool connected = ProtocolTests.WaitFor(() =>
                 {
                     heartbeat.Send(Encoding.UTF8.GetBytes(xml));
                     Thread.Sleep(250);
-                    return recorder.Cluster.Contains("Connected srv1") && recorder.Cluster.Contains("NewDomain srv1 acme");
+                    return recorder.Cluster.Contains("Connected srv1") && recorder.Cluster.Contains("NewDomain srv1 acme") && recorder.Cluster.Contains("NewDomain srv1 beta");
                 });
                 ClusterServerInfo info = client.GetByDomain("acme");
+                ClusterServerInfo beta = client.GetByDomain("beta");
                 client.Release();
                 heartbeat.Close();
                 Assert.True(connected, string.Join(";", recorder.Cluster));
                 Assert.Equal(ClusterServerInfoStatus.Connected, info.Status);
+                Assert.Same(info, beta);
                 Assert.True(info.Connection.IsLoggedIn());
                 info.CloseConnection("done");
             }
