@@ -1086,10 +1086,13 @@ namespace Welronix.Remote.Cluster
                         {
                             _log.Info("ClusterClient.UpdateDomainsInfo", "Assigning domain to server, domain=" + di + " Server=" + ci);
                             // Notify that there is a new domain
-                            ThreadPool.QueueUserWorkItem(delegate (object state)
+                            if (_cb != null)
                             {
-                                _cb.OnClusterServerEvent(ClusterCallbackServerEvent.NewDomain, ci, di.Name.ToLower());
-                            });
+                                ThreadPool.QueueUserWorkItem(delegate (object state)
+                                {
+                                    _cb.OnClusterServerEvent(ClusterCallbackServerEvent.NewDomain, ci, di.Name.ToLower());
+                                });
+                            }
 
                             reqacl = di.HasAcl;
                         }
@@ -1138,10 +1141,13 @@ namespace Welronix.Remote.Cluster
                 _serverInfoByDomainHash.Remove(Sha256.GetUInt64HashCode(name));
 
                 // Notify that a domain has been dropped
-                ThreadPool.QueueUserWorkItem(delegate (object state)
+                if (_cb != null)
                 {
-                    _cb.OnClusterServerEvent(ClusterCallbackServerEvent.DropDomain, ci, name.ToLower());
-                });
+                    ThreadPool.QueueUserWorkItem(delegate (object state)
+                    {
+                        _cb.OnClusterServerEvent(ClusterCallbackServerEvent.DropDomain, ci, name.ToLower());
+                    });
+                }
             }
         }
 
