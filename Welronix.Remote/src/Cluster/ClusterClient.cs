@@ -305,7 +305,7 @@ namespace Welronix.Remote.Cluster
                     try
                     {
                         byte[] buf = new byte[ClusterClient.HeartbeatBufferSize];
-                        _multicast.Receive(buf);
+                        Array.Resize(ref buf, _multicast.Receive(buf));
 
                         // Add packet to processing queue
                         lock (_messageQueue)
