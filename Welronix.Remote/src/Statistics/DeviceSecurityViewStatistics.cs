@@ -132,12 +132,9 @@ namespace Welronix.Remote.Statistics
 		}
 		#endregion
 
-		/// <summary>
-		/// DeviceCount is not reset here, so calling this twice on one object adds the device count
-		/// on top of the previous total.
-		/// </summary>
 		public void Populate(IDirectoryNode[] devices)
 		{
+			this.DeviceCount = 0;
 			this.DevicesNotPasscodeCompliant = 0;
 			this.DeviceStatusCheckoutCount = 0;
 			this.DevicesTamperedCount = 0;

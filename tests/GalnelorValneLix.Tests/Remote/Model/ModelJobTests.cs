@@ -47,6 +47,12 @@ namespace GalnelorValneLix.Tests.Remote.Model
             var server = new ServerStatistics(NodeXmlTests.Write(new ServerStatistics { System = new SystemStatistics { InstanceId = 4 }, Inventory = { inventory } }));
             Assert.Equal(4, server.System.InstanceId);
             Assert.Equal(2, server.GetDomainInventory("ACME").Devices);
+
+            var security = new DeviceSecurityViewStatistics();
+            var devices = new IDirectoryNode[] { new Device("D1"), new Device("D2") };
+            security.Populate(devices);
+            security.Populate(devices);
+            Assert.Equal(2, security.DeviceCount);
         }
 
         class NameIndex : IWelronixDictionary<string, IDirectoryNode>
