@@ -198,10 +198,9 @@ namespace Welronix.Remote.File
       return fi;
     }
 
-    public static void CopyFile(Connection connection, string path, bool createPath, out RemoteResult result)
+    public static void CopyFile(Connection connection, string path, string targetPath, bool createPath, out RemoteResult result)
     {
-      // The source and destination are both path, and the createPath argument is not passed on.
-      IMessage response = syncHandler.WaitForResponse(connection.MessageHandler.SendCopyFile(syncHandler, path, path, false ));
+      IMessage response = syncHandler.WaitForResponse(connection.MessageHandler.SendCopyFile(syncHandler, path, targetPath, createPath ));
       result = response != null ? WelronixMessage.GetResult(response) : RemoteResult.Timeout;
     }
   }

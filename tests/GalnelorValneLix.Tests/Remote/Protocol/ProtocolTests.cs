@@ -118,6 +118,21 @@ namespace GalnelorValneLix.Tests.Remote.Protocol
         }
 
         [Fact]
+        public void AFileIsCopiedToItsTargetOnTheServer()
+        {
+            using (var server = new LoopbackSdmServer())
+            {
+                server.Handlers["copyfile"] = m => m.CreateReplyMessage(RemoteResult.Ok);
+                RemoteResult r;
+                Connection c = Open(server, "secret", out r);
+                global::Welronix.Remote.File.FileHelper.CopyFile(c, "/apps/a.ipa", "/archive/a.ipa", true, out r);
+                c.Close("done");
+                Assert.Equal(RemoteResult.Ok, r);
+                Assert.Contains("copyfile <payload><path node=\"/apps/a.ipa\" targetnode=\"/archive/a.ipa\" create=\"True\"/></payload>", server.Requests);
+            }
+        }
+
+        [Fact]
         public void SmsAndApplePushPayloadsReachTheMessagingPlugin()
         {
             using (var server = new LoopbackSdmServer())
