@@ -166,9 +166,6 @@ namespace Welronix.Remote.Multicast
                     log.Info("MulticastSender.CreateEP", "Creating Multicast Endpoint, address=" + MulticastAddress + " port=" + MulticastPort + " localaddress=" + LocalAddress.ToString() + " TTL=" + TimeToLive);
                     IPEndPoint targEp = new IPEndPoint(MulticastAddress, MulticastPort);
                     socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                    // Joins the group on LocalAddress, in addition to setting it as the outgoing
-                    // interface below.
-                    socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(MulticastAddress, LocalAddress));
                     socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, TimeToLive);
 
                     // Picks the outgoing interface by its IPv4 address bytes.
@@ -179,6 +176,9 @@ namespace Welronix.Remote.Multicast
 
                     // Bind to any address, random port.
                     socket.Bind(new IPEndPoint(IPAddress.Any, 0));
+                    // Joins the group on LocalAddress, in addition to setting it as the outgoing
+                    // interface above; joining must happen after Bind.
+                    socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(MulticastAddress, LocalAddress));
                     multicastEndpoint = new MulticastEP(targEp, socket);
                     localReturnValue = true;
                 }
