@@ -23,11 +23,7 @@ namespace Welronix.Remote.Data
         Hour = 3600,
         Day = 86400,
         Week = 604800,
-        /// <summary>
-        /// 18748800 seconds is 217 days, not a calendar month; do not use this value as 30 days of
-        /// seconds.
-        /// </summary>
-        Month = 18748800
+        Month = 2678400
     }
 
     /// <summary>
