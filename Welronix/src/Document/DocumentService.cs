@@ -295,6 +295,7 @@ namespace Welronix.Document
 
             if (fileNamePath.EndsWith(DocumentService.WELRONIX_DOC_EXT) == false)
                 fileNamePath += DocumentService.WELRONIX_DOC_EXT;
+            documentInfo.FileNamePath = fileNamePath;
 
             switch (documentInfo.Type)
             {
