@@ -110,10 +110,9 @@ namespace Welronix.Util
     	{
     		bool equal = false;
     		
-    		// Equality here means equal hash codes, so two different pairs can compare as equal. A
-    		// null argument gives false.
+    		// A null argument gives false.
     		if(p1 != null && p2 != null)
-    			equal = (p1.GetHashCode() == p2.GetHashCode());
+    			equal = p1.Equals(p2);
     		
     		return equal;
     	}
@@ -137,15 +136,15 @@ namespace Welronix.Util
     			
     			for(int i = 0; i < a1.Length; ++i)
     			{
-    				// Order does not matter; each hash code must occur equally often in both
-    				// arrays. A null element throws.
+    				// Order does not matter; each pair must occur equally often in both arrays.
+    				// A null element throws.
     				hashes1[i] = a1[i].GetHashCode();
     				hashes2[i] = a2[i].GetHashCode();
     				hash1 += hashes1[i];
     				hash2 += hashes2[i];
     			}
     			
-    			if(hash1 == hash2 && ListEquals(hashes1, hashes2, false))
+    			if(hash1 == hash2 && ListEquals(a1, a2, false))
     				equals = true;
     		}
     		

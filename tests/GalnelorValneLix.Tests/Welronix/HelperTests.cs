@@ -125,6 +125,13 @@ namespace GalnelorValneLix.Tests.Welronix
 
             Assert.Equal(new DateTime(2020, 1, 2, 4, 0, 0), DateTimeUtil.Round(new DateTime(2020, 1, 2, 3, 30, 0), DateTimeUtil.RoundTo.Hour));
             Assert.Equal(new DateTime(2020, 1, 2, 23, 59, 59), DateTimeUtil.RoundToEndOfDay(new DateTime(2020, 1, 2, 8, 0, 0)));
+
+            // Two pairs whose hash codes collide are still different pairs.
+            var zero = new global::Welronix.Collection.Pair<string, object>("k", 0L);
+            var other = new global::Welronix.Collection.Pair<string, object>("k", 0x100000001L);
+            Assert.False(Compare.Equals(zero, other));
+            Assert.False(Compare.Equals(new[] { zero }, new[] { other }));
+            Assert.True(Compare.Equals(new[] { zero, other }, new[] { other, new global::Welronix.Collection.Pair<string, object>("k", 0L) }));
         }
     }
 }
