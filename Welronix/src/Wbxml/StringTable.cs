@@ -56,7 +56,7 @@ namespace Welronix.Wbxml
                 int index = this.Length;
 
                 this.stringTableIndexDictionary.Add(index, value);
-                this.Length += value.Length + 1;
+                this.Length += Encoding.UTF8.GetByteCount(value) + 1;
             }
         }
 
