@@ -181,7 +181,7 @@ namespace Welronix.Wbxml
 
             // Loaded stringtable and version and public identifier, if we're at the end of the
             // stream, there's no body so no point in continuing
-            if (bufferedStream.Position == bufferedStream.Length)
+            if (bufferedStream.CanSeek && bufferedStream.Position == bufferedStream.Length)
             {
                 throw new WBXMLException("WBXML document contains no body");
             }
@@ -246,7 +246,9 @@ namespace Welronix.Wbxml
                             // This should be a binary block of data
                             int dataLength = ReadMultiByteAsInt(bufferedStream);
                             byte[] buf = new byte[dataLength];
-                            bufferedStream.Read(buf, 0, dataLength);
+                            int read = 0, n;
+                            while (read < dataLength && (n = bufferedStream.Read(buf, read, dataLength - read)) > 0)
+                                read += n;
                             currentXmlNode.InnerText = this.Encoding.GetString(buf);
 
                             break;
@@ -410,7 +412,7 @@ namespace Welronix.Wbxml
 
                     if (hasAttributes)
                     {
-                        tag |= (byte)0x80;
+                        throw new WBXMLException(String.Format("Attributes of '{0}' not supported. Must implement", xmlNode.Name));
                     }
 
                     if (hasContent)

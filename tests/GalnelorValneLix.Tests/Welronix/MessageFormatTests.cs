@@ -44,6 +44,26 @@ namespace GalnelorValneLix.Tests.Welronix
             Assert.Equal(Ns, back.DocumentElement.NamespaceURI);
             Assert.Equal(doc.DocumentElement.InnerText, back.DocumentElement.InnerText);
             Assert.Equal("1201", back.GetElementsByTagName("Data")[0].InnerText);
+
+            // An attribute the encoder cannot write is refused instead of flagged without its list.
+            var withAttribute = new WBXMLDocument();
+            withAttribute.LoadXml(Request("<Alert><CmdID>2</CmdID><Data kind='x'>1201</Data></Alert><Final/>"));
+            Assert.Throws<WBXMLException>(() => withAttribute.SaveWBXML(new MemoryStream(), new SyncMLCodeSpace()));
+
+            // An opaque block read from a network-like stream: no seeking, a few bytes at a time.
+            var opaque = new WBXMLDocument();
+            opaque.LoadWBXML(new TrickleStream(new byte[] { 0x02, 0xA4, 0x01, 0x6A, 0x00, 0x6D, 0x4F, 0xC3, 0x0A }
+                .Concat(Encoding.UTF8.GetBytes("0123456789")).Concat(new byte[] { 0x01, 0x01 }).ToArray()), new SyncMLCodeSpace());
+            Assert.Equal("0123456789", opaque.GetElementsByTagName("Data")[0].InnerText);
+        }
+
+        private class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data) { }
+            public override bool CanSeek { get { return false; } }
+            public override long Length { get { throw new System.NotSupportedException(); } }
+            public override long Position { get { throw new System.NotSupportedException(); } set { throw new System.NotSupportedException(); } }
+            public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, System.Math.Min(count, 4)); }
         }
 
         [Fact]
@@ -58,6 +78,7 @@ namespace GalnelorValneLix.Tests.Welronix
 
             var back = new WBXMLDocument();
             back.LoadWBXML(new MemoryStream(wbxml.ToArray()), new SyncMLCodeSpace());
+            Assert.Equal("DM/1.2", doc.StringTable.GetStringByIndex(8));
             Assert.Equal("DM/1.2", back.StringTable.GetStringByIndex(8));
             Assert.Equal(doc.DocumentElement.InnerText, back.DocumentElement.InnerText);
         }
