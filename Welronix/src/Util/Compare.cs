@@ -131,17 +131,13 @@ namespace Welronix.Util
     		{
     			long hash1 = 0;
     			long hash2 = 0;
-    			int[] hashes1 = new int[a1.Length];
-    			int[] hashes2 = new int[a2.Length];
     			
     			for(int i = 0; i < a1.Length; ++i)
     			{
     				// Order does not matter; each pair must occur equally often in both arrays.
     				// A null element throws.
-    				hashes1[i] = a1[i].GetHashCode();
-    				hashes2[i] = a2[i].GetHashCode();
-    				hash1 += hashes1[i];
-    				hash2 += hashes2[i];
+    				hash1 += a1[i].GetHashCode();
+    				hash2 += a2[i].GetHashCode();
     			}
     			
     			if(hash1 == hash2 && ListEquals(a1, a2, false))
