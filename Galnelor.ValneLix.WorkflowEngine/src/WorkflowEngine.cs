@@ -39,8 +39,6 @@ namespace Galnelor.ValneLix.WorkflowEngine
         public WorkflowEngine()
         {
             Client.BaseAddress = new Uri(Settings.Default.ApplicationUrl);
-            GetRalleToRootFolder(60);
-            _proxyScriptPath = RalleToRootFolder + "CoreScripts\\IgapPowershellProxy.ps1";
 
             InitializeComponent();
         }
@@ -67,14 +65,14 @@ namespace Galnelor.ValneLix.WorkflowEngine
         /// <param name="retry">number of time to retry if fails</param>
         private static void GetRalleToRootFolder(int retry)
         {
-            // Each attempt waits 60 seconds, so the constructor's argument of 60 allows roughly an
+            // Each attempt waits 60 seconds, so the first cycle's argument of 60 allows roughly an
             // hour before the process exits with -1.
             if (retry == 0)
             {
                 Log(EventLogEntryType.Error, "Max attempts to get root folder from ValneLix API reached. Terminating process...", typeof(WorkflowEngine), -1, -1);
                 Environment.Exit(-1);
             }
-            // Blocks the constructor until a non-blank root folder is returned; _proxyScriptPath
+            // Blocks the first cycle until a non-blank root folder is returned; _proxyScriptPath
             // is built from this value right after, so it must end with a path separator.
             RalleToRootFolder = InvokeWebRequestObject<string>($"{Client.BaseAddress}api/Setting/ValneLixRootFolder/SettingValueByName");
             if (string.IsNullOrWhiteSpace(RalleToRootFolder))
@@ -136,6 +134,14 @@ namespace Galnelor.ValneLix.WorkflowEngine
             // Cleared for the duration of the cycle so that a tick arriving meanwhile does no
             // work.
             _doWork = false;
+
+            // The root folder is fetched on the first cycle, not in the constructor, so the service
+            // starts while the API is still unreachable.
+            if (string.IsNullOrWhiteSpace(RalleToRootFolder))
+            {
+                GetRalleToRootFolder(60);
+                _proxyScriptPath = RalleToRootFolder + "CoreScripts\\IgapPowershellProxy.ps1";
+            }
 
             // Post-handling runs before the running list is read, so activities already handled
             // this cycle are not inspected for hung processes.

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -96,6 +97,14 @@ namespace GalnelorValneLix.Tests.WorkflowEngine
             Assert.Contains("ArgumentOutOfRangeException", Log(4));
             Assert.Contains("Error parsing JSON after invoking api: 'http://", _run.EventLog());
             Assert.DoesNotContain("errorLog.txt", Mail(14));
+        }
+
+        [Fact]
+        public void IsBuiltAtOnceWhileTheApiIsUnreachable()
+        {
+            // Nothing answers on the default ApplicationUrl in the test host; the root folder is
+            // fetched on the first cycle, so the service manager is not kept waiting.
+            Assert.True(Task.Run(() => new global::Galnelor.ValneLix.WorkflowEngine.WorkflowEngine()).Wait(10000));
         }
 
         [Fact]
