@@ -246,12 +246,19 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
         }
 
         /// <summary>
-        /// Throws, rather than returning false, when no computer or several computers match.
+        /// False, as the constructor throws, when no computer or several computers match.
         /// </summary>
         public static bool IsComputer(string computerID)
         {
-            var user = new ADComputer(computerID);
-            return !String.IsNullOrEmpty(user.cn);
+            try
+            {
+                var user = new ADComputer(computerID);
+                return !String.IsNullOrEmpty(user.cn);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         public override string ToString()

@@ -297,12 +297,19 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
         }
 
         /// <summary>
-        /// Throws, rather than returning false, when no contact or several contacts match.
+        /// False, as the constructor throws, when no contact or several contacts match.
         /// </summary>
         public static bool IsContact(string userID)
         {
-            var user = new ADContact(userID);
-            return !String.IsNullOrEmpty(user.cn);
+            try
+            {
+                var user = new ADContact(userID);
+                return !String.IsNullOrEmpty(user.cn);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         public override string ToString()

@@ -288,8 +288,16 @@ namespace Galnelor.ValneLix.Domain.ActiveDirectory
         }
         public static bool IsUser(string userID)
         {
-            ADUser user = new ADUser(userID);
-            return !string.IsNullOrEmpty(user.sAMAccountName);
+            // The constructor throws when no user, or more than one, matches the ID.
+            try
+            {
+                ADUser user = new ADUser(userID);
+                return !string.IsNullOrEmpty(user.sAMAccountName);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
         /// <summary>
         /// Replaces the filter-special characters and NUL with a backslash plus two hex digits,

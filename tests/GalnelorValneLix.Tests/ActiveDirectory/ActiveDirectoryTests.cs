@@ -40,6 +40,9 @@ namespace GalnelorValneLix.Tests.ActiveDirectory
             }
             Assert.Contains("No users was found", Assert.Throws<Exception>(() => new ADUser("nobody")).Message);
             Assert.Contains("More than one", Assert.Throws<Exception>(() => new ADContact("Support Desk")).Message);
+            // The Is checks answer false where the constructors throw.
+            Assert.Equal(new[] { true, false, true, false, true, false }, new[] { ADUser.IsUser("anbe01"), ADUser.IsUser("nobody"),
+                ADContact.IsContact("Eva Lund"), ADContact.IsContact("Support Desk"), ADComputer.IsComputer("PC1"), ADComputer.IsComputer("PC9") });
         }
 
         [Fact]
