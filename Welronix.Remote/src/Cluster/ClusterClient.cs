@@ -761,7 +761,8 @@ namespace Welronix.Remote.Cluster
             {
                 foreach (KeyValuePair<string, ClusterServerInfo> kvp in _serverInfoByDomain)
                 {
-                    ret.AddRange(kvp.Value.ListDomainInfo());
+                    // Only the entry's own domain: the server's other domains have entries of their own.
+                    ret.AddRange(kvp.Value.ListDomainInfo().Where(di => di.Name.ToLower() == kvp.Key));
                 }
             }
             return ret;

@@ -68,11 +68,13 @@ namespace GalnelorValneLix.Tests.Remote.Protocol
                 });
                 ClusterServerInfo info = client.GetByDomain("acme");
                 ClusterServerInfo beta = client.GetByDomain("beta");
+                string[] domains = client.GetDomains().Select(d => d.Name).OrderBy(n => n, StringComparer.Ordinal).ToArray();
                 client.Release();
                 heartbeat.Close();
                 Assert.True(connected, string.Join(";", recorder.Cluster));
                 Assert.Equal(ClusterServerInfoStatus.Connected, info.Status);
                 Assert.Same(info, beta);
+                Assert.Equal(new[] { "Beta", "acme" }, domains);
                 Assert.True(info.Connection.IsLoggedIn());
                 info.CloseConnection("done");
             }
